@@ -1,0 +1,5 @@
+namespace PellaNia.Core;
+
+public class Class1
+{
+}
