@@ -28,11 +28,7 @@ public sealed record CloudSubmitRequest
     public string? AuthorizationGeneration { get; init; }
     public string? FileType { get; init; }
 
-    /// <summary>
-    /// Defaults to NotApplicable, so a request built without an installation review still
-    /// serializes a defined value.
-    /// </summary>
-    public InstallationReview InstallationReview { get; init; } = InstallationReview.NotApplicable;
+    public InstallationReview? InstallationReview { get; init; }
     public string? FileLocationCategory { get; init; }
     public string? VersionInfo { get; init; }
 
@@ -56,7 +52,7 @@ public sealed record CloudDecision
     public string? TargetUserSid { get; init; }
     public string? AuthorizationGeneration { get; init; }
     public string? FileType { get; init; }
-    public InstallationReview InstallationReview { get; init; } = InstallationReview.NotApplicable;
+    public InstallationReview? InstallationReview { get; init; }
     public DateTime? ExpiresAt { get; init; }
 
     public string? InstallCode { get; init; }

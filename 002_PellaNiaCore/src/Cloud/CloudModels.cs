@@ -2,34 +2,6 @@ using PellaNia.Core.Models;
 
 namespace PellaNia.Core.Cloud;
 
-public sealed record CloudSubmitRequest(
-    string MachineId, string DeviceName, string? TargetUserSid, string? InstalledByAccount, string InstallSource,
-    string FileName, string FileType, long FileSize, string Sha256,
-    string VendorName, string ApplicationName, string PublisherName, string ReadableVersion,
-    string RawDisplayName, string RawDisplayVersion, string RawPublisher,
-    string? CertificateThumbprint, string? CertificateSubject,
-    string SignatureStatus, string RiskLevel,
-    List<string> Reasons, List<string> DetectedKeywordsVisible, List<string> DetectedKeywordsLearned,
-    bool InvisibilityRiskDetected,
-    List<string> BlockingProcesses, bool RestartRequired, int? InstallExitCode, string ExecutionResult,
-    RequestApprovalMode ApprovalMode = RequestApprovalMode.LocalManual,
-    string RequestId = "", DateTime CreatedAt = default, DateTime? ExpiresAt = null,
-    InstallationReview? InstallationReview = null, bool RemoteDeployment = false,
-    string? AuthorizationGeneration = null,
-    ApprovalRequestKind RequestKind = ApprovalRequestKind.Install);
-
-public sealed record CloudSubmitResponse { public string RequestId { get; init; } = ""; public bool Ok { get; init; } public string Message { get; init; } = ""; }
-
-public sealed record CloudCapabilities
-{
-    public string Cloud { get; init; } = "";
-    public int SchemaVersion { get; init; }
-    public bool CloudApproval { get; init; }
-    public bool CloudAutomaticApproval { get; init; }
-    public bool ManualCodeFallback { get; init; }
-    public int ManualCodeMinRiskIndex { get; init; }
-}
-
 /// <summary>
 /// Rules deciding whether a cloud-automatic approval may be submitted or acted on. Local manual
 /// requests bypass all of them.
@@ -46,7 +18,7 @@ public static class CloudApprovalContract
     public static bool ValidSubmission(CloudSubmitRequest request, DateTime utcNow)
     {
         // Manual requests are never checked, since approval happens on the device itself.
-        if (request.ApprovalMode == RequestApprovalMode.LocalManual) return true;
+        if (request.ApprovalMode == RequestApprovalMode.Legacy) return true;
         // An automatic submission needs N-format GUIDs, a 64-hex-digit hash, a positive size, a
         // domain-style SID, a creation time at most two minutes in the future, and an expiry still
         // ahead but within seven days of creation. For example, created at 10:00 allows expiry up
@@ -78,7 +50,7 @@ public static class CloudApprovalContract
     /// minutes after now and before expiry. A decision carrying an install code is rejected.
     /// </summary>
     public static bool Matches(InstallRequest request, CloudDecision decision, string machineId, string currentSid, DateTime utcNow) =>
-        IsAutomatic(request) && request.Status == InstallRequestStatus.PendingApproval && request.ApprovalMachineId == machineId
+        IsAutomatic(request) && request.Status == RequestStatus.Pending && request.ApprovalMachineId == machineId
         && decision.MachineId == machineId && request.Id == decision.RequestId && decision.ApprovalMode == request.ApprovalMode
         && decision.RequestKind == Kind(request) && decision.TargetUserSid == request.UserSid && request.UserSid == currentSid
         && decision.AuthorizationGeneration == request.RemoteDeploymentAuthorizationId
@@ -112,10 +84,3 @@ public static class CloudApprovalContract
 }
 
 public sealed record CloudRemoteCommand(string CommandId, string DeviceId, string Action, int Minutes, string? Payload = null);
-
-public sealed record CloudExecutionResult(string RequestId, string MachineId, string State, bool? Installed, string DetectionLayer, string Message)
-{
-    public string? OutcomeCode { get; init; }
-    public string? ClientVersion { get; init; }
-    public string? TargetUserSid { get; init; }
-}

@@ -182,7 +182,7 @@ public sealed class InstallRequest
     /// <summary>
     /// Pending and Approved are the only statuses that are not terminal.
     /// </summary>
-    [JsonIgnore] public bool IsTerminal => Status is RequestStatus.Installed or RequestStatus.Rejected or RequestStatus.Expired or RequestStatus.Blocked or RequestStatus.APIError;
+    [JsonIgnore] public bool IsTerminal => Status is RequestStatus.Installed or RequestStatus.Rejected or RequestStatus.Expired or RequestStatus.Failed or RequestStatus.Cancelled or RequestStatus.RunAllowed;
 }
 
 public sealed record RemoteInstallPlan(
@@ -215,7 +215,7 @@ public sealed record RemoteInstallPlan(
     [JsonIgnore] public string ScopeText => Scope == InstallScope.AllUsers
         ? "所有 Windows 账户"
         : "仅当前老人账户";
-    [JsonIgnore] public string PresentationText => Presentation == InstallPresentation.Silent
+    [JsonIgnore] public string PresentationText => Presentation == InstallPresentation.Background
         ? "后台安装并核验"
         : "老人当前桌面的安装向导";
 }

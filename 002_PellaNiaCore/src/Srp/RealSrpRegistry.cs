@@ -29,7 +29,7 @@ public sealed class RealSrpRegistry : ISrpRegistry
             using var root = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
             foreach (var level in new[] { SafetyLevel.Disallowed, SafetyLevel.Unrestricted })
             {
-                foreach (var (path, kind) in new[] { ("Path", SrpRuleKind.Path), ("Hash", SrpRuleKind.Hash) })
+                foreach (var (path, kind) in new[] { ("Paths", SrpRuleKind.Path), ("Hashes", SrpRuleKind.Hash) })
                 {
                     using var levelKey = root.OpenSubKey($@"{SrpRegistryConstants.CodeIdentifiersRoot}\{SrpRegistryConstants.LevelKey(level)}\{path}");
                     if (levelKey is null) continue;
