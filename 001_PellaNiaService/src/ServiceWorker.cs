@@ -121,7 +121,7 @@ public sealed class ServiceWorker : BackgroundService {
         SrpEngine srpEngine = new(_store, _args.DryRun);
 
         // 云端协调器
-        CloudSyncService cloud = new(_store, _loggerFactory.CreateLogger<CloudSyncService>());
+        CloudSyncService cloud = new(_store, _loggerFactory.CreateLogger<CloudSyncService>(), new HttpClient());
         ApprovalManager approval = new(_store, srpEngine, cloud,
             _loggerFactory.CreateLogger<ApprovalManager>());
         CloudAutomaticCoordinator automatic = new(_store, _loggerFactory.CreateLogger<CloudAutomaticCoordinator>());
@@ -142,7 +142,7 @@ public sealed class ServiceWorker : BackgroundService {
             _loggerFactory.CreateLogger<NewSoftwareWatcher>());
 
         // 守护组件
-        AutoUpdateService autoUpdater = new(_store, _loggerFactory.CreateLogger<AutoUpdateService>());
+        AutoUpdateService autoUpdater = new(_store, _loggerFactory.CreateLogger<AutoUpdateService>(), new HttpClient());
 
         // 允许远程请求触发一次“立即检查更新”。
         cloud.OnRemoteUpdateRequested = async () => {
@@ -160,7 +160,7 @@ public sealed class ServiceWorker : BackgroundService {
         if (strict != null) {
             // Runs before the pipe and API servers start, so no client sees strict codes left over
             // from before the restart.
-            dispatcher.SweepStrictCode(forceSweep: true);
+            dispatcher.SweepStrictCode(all: true);
         }
 
         PipeServer pipeServer = new(dispatcher, _loggerFactory.CreateLogger<PipeServer>());
@@ -268,7 +268,7 @@ public sealed class ServiceWorker : BackgroundService {
                         _logger.LogWarning(ex, "同步撤销的运行许可失败，将在下一轮重试");
                     }
                     if (strict != null) {
-                        dispatcher.SweepStrictCode(forceSweep: false);
+                        dispatcher.SweepStrictCode(all: false);
                     }
                     approval.SweepExpired();
                     newWatcher.PollOnce();

@@ -499,14 +499,14 @@ public sealed class PipeDispatcher
     {
         var cfg = _store.Config;
         var status = new StatusPayload(
-            protectionEnabled: cfg.ProtectionEnabled,
-            watchdogEnabled: cfg.WatchdogEnabled,
-            passwordSet: PasswordHasher.IsSet(cfg.GuardianPasswordHash),
-            cloudReady: !string.IsNullOrWhiteSpace(cfg.CloudBaseUrl) && (!string.IsNullOrWhiteSpace(cfg.FamilyKey) || !string.IsNullOrWhiteSpace(cfg.DeviceToken)),
-            whitelistCount: _store.Whitelist.Count,
-            pendingCount: _approval.PendingCount(),
-            blockedToday: _store.BlockedToday(),
-            serviceVersion: "0.3.39");
+            ProtectionEnabled: cfg.ProtectionEnabled,
+            WatchdogEnabled: cfg.WatchdogEnabled,
+            PasswordSet: PasswordHasher.IsSet(cfg.GuardianPasswordHash),
+            CloudReady: !string.IsNullOrWhiteSpace(cfg.CloudBaseUrl) && (!string.IsNullOrWhiteSpace(cfg.FamilyKey) || !string.IsNullOrWhiteSpace(cfg.DeviceToken)),
+            WhitelistCount: _store.Whitelist.Count,
+            PendingCount: _approval.PendingCount(),
+            BlockedToday: _store.BlockedToday(),
+            ServiceVersion: "0.3.39");
         return PipeReply.Ok2(new StatusData
         {
             Status = status,
@@ -727,7 +727,7 @@ public sealed class PipeDispatcher
         {
             lock (_store.StrictPolicyLock)
             {
-                var decisionError = _approval.ApplyDecision(payload.RequestId, approved: true, note: note, recordAutoPermit: false);
+                var decisionError = _approval.ApplyDecision(payload.RequestId, approved: true, note: note, pendingOnly: false);
                 return decisionError is null ? PipeReply.Ok2(new { ok = true }) : PipeReply.Fail(decisionError);
             }
         }
@@ -744,6 +744,16 @@ public sealed class PipeDispatcher
 
         var (view, error) = _approval.ApproveByCode(payload.RequestId, payload.Code.Trim(), null);
         return view is null ? PipeReply.Fail(error) : PipeReply.Ok2(view);
+    }
+
+    /// <summary>老人账户上传的安装包（/strict-request）。暂存失败的异常交给本地 API 映射为 413 或 507。</summary>
+    internal PipeReply SubmitStrictRequest(Stream body, string fileName, string sid, long contentLength, string? downloadHost, string? sourcePath)
+    {
+        var protection = _store.StrictProtection;
+        if (protection.Mode != "enforced" || protection.UserSid != sid)
+            return PipeReply.Fail("请切换到受严格保护的老人账户后再提交安装包。");
+        var request = _approval.CreateStrictRequest(body, fileName, sid, contentLength, downloadHost, sourcePath);
+        return PipeReply.Ok2(InstallRequestView.From(request));
     }
 
     internal PipeReply SubmitRunRequest(RunRequestPayload payload, string sid)

@@ -77,7 +77,7 @@ public sealed class AppLockerBlockListener : IDisposable
             var installedRestriction = record.Id == 8004 && !runOnly ? InstalledProgramRestriction(path) : null;
             _store.AddEvent(new()
             {
-                Source = "AppLocker", Action = Core.Models.BlockAction.Blocked, FilePath = path,
+                Source = "AppLocker", Action = Core.Models.BlockAction.BlockedByPolicy, FilePath = path,
                 UserSid = policy.UserSid, RunOnly = runOnly, SilentBackground = suppressBackground,
                 RunApprovalUnavailableReason = installedRestriction, ProcessName = Path.GetFileName(path),
                 SoftwareName = Path.GetFileNameWithoutExtension(path),

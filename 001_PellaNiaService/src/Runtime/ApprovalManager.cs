@@ -147,7 +147,7 @@ public sealed class ApprovalManager
             var blocked = new BlockedEvent
             {
                 FilePath = filePath, ProcessName = identity.FileName, Source = source,
-                Action = BlockAction.BlockedCreatedRequest, SoftwareName = name, WhitelistEntryName = match.Entry?.Name,
+                Action = BlockAction.AwaitingApproval, SoftwareName = name, WhitelistEntryName = match.Entry?.Name,
                 RequestId = existing.Id
             };
             _store.AddEvent(blocked);
@@ -243,7 +243,7 @@ public sealed class ApprovalManager
             不确定就拒绝：家人控制台 → 申请审批 → ✘ 拒绝
             """;
         var (ok, err) = await DirectPusher.SendAsync(config.PushChannel, config.PushServerChanKey, config.PushPushPlusToken,
-            $"【电脑守护】{(request.Report?.Conclusion == ConclusionLevel.Allow ? "✅建议放行" : request.Report?.Conclusion == ConclusionLevel.Reject ? "🔴建议拒绝" : "⚠️需判断")}：{request.SoftwareName}", body);
+            $"【电脑守护】{(request.Report?.Conclusion == ConclusionLevel.Approve ? "✅建议放行" : request.Report?.Conclusion == ConclusionLevel.Reject ? "🔴建议拒绝" : "⚠️需判断")}：{request.SoftwareName}", body);
         var pushSucceeded = ok;
         var pushError = err;
         // For direct deployment the push result decides the request's fate, since ApproveByCode
@@ -530,7 +530,7 @@ public sealed class ApprovalManager
         // back to manual approval.
         var approvalMode = _store.Config.CloudAutomaticApprovalEnabled
             ? RequestApprovalMode.CloudAutomatic
-            : RequestApprovalMode.GuardianAppManual;
+            : RequestApprovalMode.Legacy;
         if (approvalMode == RequestApprovalMode.CloudAutomatic &&
             !_store.Config.CloudAutomaticReady)
             throw new InvalidOperationException("请家属先保存有效的云端地址和家庭密钥。");
@@ -538,7 +538,7 @@ public sealed class ApprovalManager
         // A run request needs an AppLocker block event that belongs to the same user SID as the
         // current strict-protected account.
         if (lockerEvent is null || lockerEvent.Source != "AppLocker" ||
-            lockerEvent.Action != BlockAction.Blocked || !lockerEvent.RunOnly ||
+            lockerEvent.Action != BlockAction.BlockedByPolicy || !lockerEvent.RunOnly ||
             lockerEvent.UserSid != userSid || !_store.StrictEnforced ||
             _store.StrictProtection.UserSid != userSid)
             throw new InvalidOperationException("找不到当前账户的程序拦截记录，请重新打开原软件后再申请。");
@@ -593,7 +593,7 @@ public sealed class ApprovalManager
                     FileSize = file.Length,
                     PublisherHint = report.Signer ?? identity.CompanyName,
                     Report = report,
-                    ApprovalCode = approvalMode == RequestApprovalMode.GuardianAppManual ? GenerateCode() : null
+                    ApprovalCode = approvalMode == RequestApprovalMode.Legacy ? GenerateCode() : null
                 };
                 _store.Requests.Insert(0, request);
                 // If the save fails, the request is removed from memory again, so memory never
@@ -601,7 +601,7 @@ public sealed class ApprovalManager
                 try { _store.SaveRequests(); }
                 catch { _store.Requests.Remove(request); throw; }
                 // Only manual mode pushes a code; cloud mode gets no code.
-                if (approvalMode == RequestApprovalMode.GuardianAppManual) _ = PushCodeDirectAsync(request);
+                if (approvalMode == RequestApprovalMode.Legacy) _ = PushCodeDirectAsync(request);
                 return request;
             }
     }
@@ -780,6 +780,98 @@ public sealed class ApprovalManager
                 _engine.Apply();
             }
         }
+    }
+
+    /// <summary>待审批申请超时失效，已过期的临时放行收回；有变化时重新应用策略。</summary>
+    public void SweepExpired()
+    {
+        lock (_store.RequestsLock)
+        {
+            var now = DateTime.Now;
+            var expired = ApprovalFlow.ExpirePending(_store.Requests, now, _store.Config.RequestExpiresHours)
+                .Concat(ApprovalFlow.ExpirePermits(_store.Requests, now)).ToList();
+            if (expired.Count == 0) return;
+            _store.SaveRequests();
+            _engine.Apply();
+            _logger.LogInformation("已过期的申请或放行：{Count} 条", expired.Count);
+        }
+    }
+
+    /// <summary>
+    /// 严格保护下老人提交的安装包：暂存到 strict-install-staging\{申请编号}，边写边算哈希，
+    /// 再生成需要家属批准的安装申请。包名或大小不对抛 InvalidDataException，磁盘空间不足抛 IOException。
+    /// </summary>
+    internal InstallRequest CreateStrictRequest(Stream body, string fileName, string sid, long contentLength, string? downloadHost, string? sourcePath)
+    {
+        var name = Path.GetFileName(fileName.Trim());
+        var extension = Path.GetExtension(name).ToLowerInvariant();
+        if (name.Length is 0 or > 260 || extension is not (".exe" or ".msi") || name.Any(char.IsControl))
+            throw new InvalidDataException("只能提交 EXE 或 MSI 安装包。");
+        var staging = Path.Combine(_store.RootPath, "strict-install-staging");
+        Directory.CreateDirectory(staging);
+        StrictDirectory.RequireTrusted(staging);
+        if (new DriveInfo(Path.GetFullPath(staging)).AvailableFreeSpace < contentLength + StrictStagingReserve)
+            throw new IOException("磁盘空间不足，无法暂存安装包。");
+        var request = new InstallRequest();
+        var path = Path.Combine(staging, request.Id + extension);
+        StrictDirectory.RequireTrustedFile(path);
+        string sha256;
+        try
+        {
+            using (var output = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+            using (var hash = IncrementalHash.CreateHash(HashAlgorithmName.SHA256))
+            {
+                var buffer = new byte[81920];
+                long total = 0;
+                int read;
+                while ((read = body.Read(buffer, 0, buffer.Length)) > 0)
+                {
+                    total += read;
+                    if (total > contentLength) throw new InvalidDataException("安装包大小与声明不符。");
+                    hash.AppendData(buffer, 0, read);
+                    output.Write(buffer, 0, read);
+                }
+                if (total != contentLength) throw new InvalidDataException("安装包上传不完整，请重新提交。");
+                output.Flush(true);
+                sha256 = Convert.ToHexString(hash.GetHashAndReset()).ToLowerInvariant();
+            }
+        }
+        catch
+        {
+            File.Delete(path);
+            throw;
+        }
+
+        var identity = FileIdentityReader.Read(path) with { FileName = name };
+        var match = InstallerHeuristics.MatchWhitelist(identity, _store.Whitelist);
+        var report = SoftwareAnalyzer.Analyze(path, identity, match, downloadHost);
+        // 不需要管理员权限的 EXE 在老人自己的账户里运行原安装向导，其余由家属安装。
+        var originalUser = extension == ".exe" && RemoteInstallerInspector.ReadExecutionLevel(path) is not ("requireAdministrator" or "highestAvailable");
+        request.SoftwareName = string.IsNullOrWhiteSpace(identity.ProductName) ? InstallerHeuristics.GuessSoftwareName(identity) : identity.ProductName;
+        request.FilePath = path;
+        request.OriginalFileName = name;
+        request.OriginalSourcePath = VerifyOriginalUninstallerSourcePath(sourcePath, name, sha256, contentLength);
+        request.UserSid = sid;
+        request.RequiresGuardianInstall = true;
+        request.InstallAsOriginalUser = originalUser;
+        request.UserInstallCodeExpiresUtc = originalUser ? CloudExpiry() : null;
+        request.Sha256 = sha256;
+        request.FileSize = contentLength;
+        request.PublisherHint = report.Signer ?? identity.CompanyName;
+        request.WhitelistMatch = match.Entry is not null;
+        request.Report = report;
+        lock (_store.RequestsLock)
+        {
+            request.ApprovalCode = GenerateCode();
+            _store.Requests.Insert(0, request);
+            try { _store.SaveRequests(); }
+            catch { _store.Requests.Remove(request); File.Delete(path); throw; }
+        }
+        _ = PushCodeDirectAsync(request);
+        if (!string.IsNullOrWhiteSpace(_store.Config.VirusTotalApiKey))
+            _ = QueryVirusTotalAsync(request, _store.Config.VirusTotalApiKey);
+        _logger.LogInformation("严格保护安装包已提交：{File} → {Request}", name, request.Id);
+        return request;
     }
 
     /// <summary>撤销此前自动放行的临时许可。</summary>

@@ -526,7 +526,7 @@ public sealed class AutoUpdateService
         if (requireAuthenticode)
         {
             var signature = SignatureVerifier.Verify(filePath);
-            if (signature.Status != SignatureStatus.Verified || string.IsNullOrWhiteSpace(signature.Signer))
+            if (signature.Status != SignatureStatus.Valid || string.IsNullOrWhiteSpace(signature.Signer))
                 return (false, $"更新包缺少有效数字签名（{signature.Status}）");
 
             if (!string.IsNullOrWhiteSpace(expectedSignerSubject)

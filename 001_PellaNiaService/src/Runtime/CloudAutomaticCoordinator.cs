@@ -37,8 +37,8 @@ internal sealed class CloudAutomaticCoordinator
     /// In single-account state, silent plans also go through the desktop wizard path.
     /// </summary>
     private bool IsWizardPlan(InstallRequest request)
-        => request.RemoteInstallPlan?.Presentation is InstallPresentation.GuidedInstaller or InstallPresentation.LegacyGuidedPackage
-        || (StrictPolicyController.IsSingleAccountState(_store.RootPath) && request.RemoteInstallPlan?.Presentation == InstallPresentation.Silent);
+        => request.RemoteInstallPlan?.Presentation is InstallPresentation.UserWizard or InstallPresentation.ElevatedWizard
+        || (StrictPolicyController.IsSingleAccountState(_store.RootPath) && request.RemoteInstallPlan?.Presentation == InstallPresentation.Background);
 
     internal void Reconcile()
     {

@@ -245,15 +245,15 @@ public sealed class CloudSyncService
                 RemoteDeployment = r.RemoteDeployment,
                 ApprovalMode = r.ApprovalMode,
                 RequestKind = CloudApprovalContract.Kind(r),
-                TargetUserSid = r.ApprovalMode == RequestApprovalMode.RemoteVerified ? r.UserSid : null,
-                AuthorizationGeneration = r.ApprovalMode == RequestApprovalMode.RemoteVerified ? r.RemoteDeploymentAuthorizationId : null,
-                FileType = r.ApprovalMode == RequestApprovalMode.RemoteVerified ? CloudApprovalContract.FileType(r) : null,
+                TargetUserSid = r.ApprovalMode == RequestApprovalMode.CloudAutomatic ? r.UserSid : null,
+                AuthorizationGeneration = r.ApprovalMode == RequestApprovalMode.CloudAutomatic ? r.RemoteDeploymentAuthorizationId : null,
+                FileType = r.ApprovalMode == RequestApprovalMode.CloudAutomatic ? CloudApprovalContract.FileType(r) : null,
                 InstallationReview = r.InstallationReview ?? BuildDisplayReviewFromReport(r),
                 FileLocationCategory = ClassifyLocation(r.FilePath, r.RunOnly),
                 VersionInfo = FormatVersionInfo(r.Report),
                 WhitelistMatch = r.WhitelistMatch,
                 CreatedAt = r.CreatedAt,
-                ExpiresAt = r.ApprovalMode == RequestApprovalMode.RemoteVerified
+                ExpiresAt = r.ApprovalMode == RequestApprovalMode.CloudAutomatic
                     ? r.CloudApprovalExpiresAtUtc
                     : config.RequestExpiresHours > 0 ? r.CreatedAt.AddHours(config.RequestExpiresHours).ToUniversalTime() : null
             });
@@ -320,7 +320,7 @@ public sealed class CloudSyncService
     /// <summary>为迁移期历史请求生成显示用完整审查；新请求必须使用独立权威审查。</summary>
     private static InstallationReview? BuildDisplayReviewFromReport(InstallRequest request)
     {
-        if (request.ApprovalMode != RequestApprovalMode.LegacyUnverified || request.Report is null) return null;
+        if (request.ApprovalMode != RequestApprovalMode.Legacy || request.Report is null) return null;
 
         // SHA256 不是 64 位时用全 0 占位。
         var packageName = request.Report.Signature.ToString();
@@ -330,6 +330,6 @@ public sealed class CloudSyncService
         var displaySha = request.Sha256 is { Length: 64 } ? request.Sha256 : new string('0', 64);
         return new InstallationReview(
             packageName, displaySigner, displayDownloadSource,
-            displayBehavior, AssistiveSummaryFirst: false, ReviewSource: "UserWizard", Sha256: displaySha);
+            displayBehavior, RequiresAdministrator: false, InstallationMethod: "UserWizard", PlanDigest: displaySha);
     }
 }

@@ -146,6 +146,8 @@ public sealed class NewSoftwareWatcher
         // Keys are display names compared case-insensitively, so "App" and "app" from different
         // hives count as one program.
         var result = new Dictionary<string, InstalledInfo>(StringComparer.OrdinalIgnoreCase);
+        // 卸载项在注册表里；没有注册表的系统上清单为空。
+        if (!OperatingSystem.IsWindows()) return result;
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
             using var hklmRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);

@@ -65,7 +65,7 @@ internal sealed partial class ControlledDeployment
         // caller is refused before a single file is read.
         if (Environment.UserInteractive || Process.GetCurrentProcess().SessionId != 0)
             throw new UnauthorizedAccessException("后台安装任务须在非交互式会话运行。");
-        StrictDirectory.RequireTrusted(ju);
+        StrictDirectory.RequireTrusted(Root);
         StrictDirectory.RequireTrusted(Catalog);
         if (!Directory.Exists(Jobs)) return;
         StrictDirectory.RequireTrusted(Jobs);
@@ -142,7 +142,7 @@ internal sealed partial class ControlledDeployment
 
     internal string VerifyRemoteAuthorizationAndTask(string expectedGeneration)
     {
-        StrictDirectory.RequireTrusted(ju);
+        StrictDirectory.RequireTrusted(Root);
         using var _ = Lock();
         RemoteAuthorization? authorization = ReadRemoteAuthorization();
         if (authorization is null || !string.Equals(authorization.Generation, expectedGeneration, StringComparison.Ordinal))

@@ -19,7 +19,7 @@ internal sealed partial class ControlledDeployment
         // The request ID must be a 32-digit GUID and the pipe must carry the expected prefix. This
         // keeps the donor file name and the pipe inside known forms.
         if (!Guid.TryParseExact(requestId, "N", out _) || !pipeName.StartsWith(DonorPipePrefix, StringComparison.Ordinal)) throw new InvalidDataException("令牌移交参数无效。");
-        StrictDirectory.RequireTrusted(ju);
+        StrictDirectory.RequireTrusted(Root);
         using var stateLock = Lock();
         Directory.CreateDirectory(Jobs);
         StrictDirectory.RequireTrusted(Jobs);
@@ -60,11 +60,11 @@ internal sealed partial class ControlledDeployment
             // Evidence is written before any check. A failed attempt still records which account,
             // session and process picked up the job.
             WriteWorkerEvidence(workerPath, new(job.RequestId, workerSid, Process.GetCurrentProcess().SessionId, Environment.ProcessId, null, WindowsIdentity.GetCurrent().IsSystem, DateTime.UtcNow, null, null));
-            StrictDirectory.RequireTrustedFile(Path.Combine(ju, "requests.json"));
-            var request = JsonSerializer.Deserialize<List<InstallRequest>>(File.ReadAllText(Path.Combine(ju, "requests.json")))?.Find(item => item.Id == job.RequestId);
-            var statePath = Path.Combine(ju, "strict-applocker-state.json"); StrictDirectory.RequireTrustedFile(statePath);
+            StrictDirectory.RequireTrustedFile(Path.Combine(Root, "requests.json"));
+            var request = JsonSerializer.Deserialize<List<InstallRequest>>(File.ReadAllText(Path.Combine(Root, "requests.json")))?.Find(item => item.Id == job.RequestId);
+            var statePath = Path.Combine(Root, "strict-applocker-state.json"); StrictDirectory.RequireTrustedFile(statePath);
             var state = JsonSerializer.Deserialize<ProtectionState>(File.ReadAllText(statePath));
-            var cloudApproved = request?.ApprovalMode == RequestApprovalMode.OutsideUninstaller;
+            var cloudApproved = request?.ApprovalMode == RequestApprovalMode.CloudAutomatic;
             var ext = request is null ? "" : Path.GetExtension(request.FilePath).ToLowerInvariant();
             // Every condition here must hold against the current files, not the queued job. The
             // worker identity, the request owner, the hash, the enforced state with no pending
@@ -80,7 +80,7 @@ internal sealed partial class ControlledDeployment
                 throw new InvalidOperationException("申请或当前严格保护状态已改变。");
             if (cloudApproved)
             {
-                var configPath = Path.Combine(ju, "config.json"); StrictDirectory.RequireTrustedFile(configPath);
+                var configPath = Path.Combine(Root, "config.json"); StrictDirectory.RequireTrustedFile(configPath);
                 var config = JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(configPath));
                 // A cloud approval is bound to this machine and to a future expiry. It may not be
                 // combined with direct deployment or with installing as the original user.
@@ -89,11 +89,11 @@ internal sealed partial class ControlledDeployment
                     throw new InvalidOperationException("云端安装绑定、时效或配置已经改变。");
                 if (request.RemoteInstallPlan is { } cloudPlan)
                 {
-                    if (cloudPlan.Presentation != InstallPresentation.Silent) throw new InvalidOperationException("此申请计划为桌面向导安装，不能由后台静默任务执行。");
+                    if (cloudPlan.Presentation != InstallPresentation.Background) throw new InvalidOperationException("此申请计划为桌面向导安装，不能由后台静默任务执行。");
                     RemotePlanSecurity.Validate(cloudPlan, request.RemoteInstallPlanDigest ?? "", job.RemoteAuthorizationId, job.UserSid, request.Sha256, request.FileSize, DateTime.UtcNow);
                     // The plan controls the installer engine and arguments. A valid approval for
                     // the same content-addressed object must not authorize executing it elsewhere.
-                    RemotePlanSecurity.RequireExactPackagePath(ju, request);
+                    RemotePlanSecurity.RequireExactPackagePath(Root, request);
                 }
             }
             string packagePath;
@@ -140,7 +140,7 @@ internal sealed partial class ControlledDeployment
                     throw new InvalidOperationException("手机审批安装授权已撤销或过期。");
             }
             // A legacy request has no cloud plan and falls back to the MSI command.
-            var engine = request.RemoteInstallPlan?.Engine ?? InstallerEngine.MsiExec;
+            var engine = request.RemoteInstallPlan?.Engine ?? InstallerEngine.WindowsInstaller;
             (var command, var args) = BuildSilentCommand(engine, packagePath);
             // The before-image is taken only for cloud approvals. The after-image is compared
             // against it to find which programs the installer added, and only those become
@@ -199,13 +199,13 @@ internal sealed partial class ControlledDeployment
                             // programs" response and does not abort the result.
                             if (candidates.Count == 0 && ext == ".msi")
                             {
-                                try { foreach (var pair in ControlledMsiApplications.VerifyPayloads(ju, request, packagePath, false)) candidates[pair.Key] = pair.Value; }
+                                try { foreach (var pair in ControlledMsiApplications.VerifyPayloads(Root, request, packagePath, false)) candidates[pair.Key] = pair.Value; }
                                 catch (Exception exception) { Trace.TraceWarning("MSI payload fallback skipped for {0}: {1}", request.Id, exception.Message); }
                             }
-                            if (candidates.Count > 0) { InstallationSnapshot.SaveChanges(ju, request, candidates); response = StrictCommandRunner.UseHomeBackend ? HomeAdminTransport.Invoke(ju, ["--strict-allow-snapshot-apps", request.Id]) : ToCommandResponse(InstallationSnapshot.Allow(ju, request)); }
+                            if (candidates.Count > 0) { InstallationSnapshot.SaveChanges(Root, request, candidates); response = StrictCommandRunner.UseHomeBackend ? HomeAdminTransport.Invoke(Root, ["--strict-allow-snapshot-apps", request.Id]) : ToCommandResponse(InstallationSnapshot.Allow(Root, request)); }
                             else response = new StrictCommandResponse(1, "", "安装已结束，但未在受控目录检测到新增程序；可能已有相同版本或未安装到老人可用位置。");
                         }
-                        else response = StrictCommandRunner.UseHomeBackend ? HomeAdminTransport.Invoke(ju, ["--strict-allow-controlled-apps", request.Id]) : ToCommandResponse(ControlledMsiApplications.Allow(ju, request, packagePath));
+                        else response = StrictCommandRunner.UseHomeBackend ? HomeAdminTransport.Invoke(Root, ["--strict-allow-controlled-apps", request.Id]) : ToCommandResponse(ControlledMsiApplications.Allow(Root, request, packagePath));
                         allowed = response.ExitCode == 0;
                         if (!allowed) { authorizationError = response.Error; Trace.TraceWarning("Automatic application authorization failed for {0}: {1}", request.Id, response.Error); }
                     }
@@ -227,12 +227,12 @@ internal sealed partial class ControlledDeployment
         {
             try {
                 if (job.Remote && ReadRemoteAuthorization()?.Generation != job.RemoteAuthorizationId) return false;
-                var state = JsonSerializer.Deserialize<ProtectionState>(File.ReadAllText(Path.Combine(ju, "strict-applocker-state.json")));
+                var state = JsonSerializer.Deserialize<ProtectionState>(File.ReadAllText(Path.Combine(Root, "strict-applocker-state.json")));
                 if (state is null || state.Mode != "enforced" || state.PendingPolicy is not null || state.UserSid != job.UserSid) return false;
                 // Periodic revalidation must include the application request ledger. A reject or
                 // timeout cancels the request, so an active-file-only check would let an already
                 // launched administrator installer continue in the background.
-                var request = JsonSerializer.Deserialize<List<InstallRequest>>(File.ReadAllText(Path.Combine(ju, "requests.json")))?.Find(item => item.Id == job.RequestId);
+                var request = JsonSerializer.Deserialize<List<InstallRequest>>(File.ReadAllText(Path.Combine(Root, "requests.json")))?.Find(item => item.Id == job.RequestId);
                 // Only the Approved status keeps the install running. A missing request or any
                 // other status ends it.
                 return request?.Status == RequestStatus.Approved;
@@ -248,11 +248,11 @@ internal sealed partial class ControlledDeployment
         // The limit flags are kill-on-job-close (0x2000) and an active-process cap (0x0008), so
         // closing the handle ends every installer descendant, and no more than 128 processes can
         // run inside the job at once.
-        var limits = new JobExtendedLimits { Basic = new() { Flags = 0x2000 | 0x0008, ActiveProcesses = 128 } };
-        if (!SetInformationJobObject(handle, 9, ref limits, (uint)Marshal.SizeOf<JobExtendedLimits>())) { handle.Dispose(); throw new Win32Exception(Marshal.GetLastWin32Error()); }
+        var limits = new RemoteNativeProcess.ExtendedLimits { Basic = new() { Flags = 0x2000 | 0x0008, ActiveProcesses = 128 } };
+        if (!SetInformationJobObject(handle, 9, ref limits, (uint)Marshal.SizeOf<RemoteNativeProcess.ExtendedLimits>())) { handle.Dispose(); throw new Win32Exception(Marshal.GetLastWin32Error()); }
         return handle;
     }
-    private static uint ActiveJobProcesses(SafeFileHandle job) => QueryInformationJobObject(job, 1, out var accounting, (uint)Marshal.SizeOf<JobBasicAccounting>(), nint.Zero) ? accounting.Active : 0;
+    private static uint ActiveJobProcesses(SafeFileHandle job) => QueryInformationJobObject(job, 1, out var accounting, (uint)Marshal.SizeOf<RemoteNativeProcess.BasicAccounting>(), nint.Zero) ? accounting.Active : 0;
 
     private static StrictCommandResponse ToCommandResponse(StrictPolicyResult result) => result.Success
         ? new(0, result.Message, "")

@@ -1,9 +1,6 @@
 using System.IO.Pipes;
 using System.Security.Principal;
-using PellaNia.Core.Communication;
 using PellaNia.Service.StrictPolicy;
-using PellaNia.Service.StrictReconciliation;
-using PellaNia.Service.StrictRepair;
 
 namespace PellaNia.Service.StrictInstall;
 

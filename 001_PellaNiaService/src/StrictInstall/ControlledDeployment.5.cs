@@ -13,7 +13,7 @@ internal sealed partial class ControlledDeployment
     internal string EnableRemote(WindowsIdentity identity)
     {
         RequireGuardian(identity);
-        StrictDirectory.RequireTrusted(ju);
+        StrictDirectory.RequireTrusted(Root);
 
         using var _ = Lock();
         Directory.CreateDirectory(Catalog);
@@ -42,7 +42,7 @@ internal sealed partial class ControlledDeployment
 
     internal void DisableRemote()
     {
-        StrictDirectory.RequireTrusted(ju);
+        StrictDirectory.RequireTrusted(Root);
         using var _ = Lock();
         File.Delete(RemoteAuthorizationPath);
     }
@@ -69,7 +69,7 @@ internal sealed partial class ControlledDeployment
         {
             throw new InvalidDataException("安装申请编号无效。");
         }
-        string root = Path.GetFullPath(Path.Combine(ju, "strict-install-staging"));
+        string root = Path.GetFullPath(Path.Combine(Root, "strict-install-staging"));
         // OriginalFileName takes precedence, so the extension is taken from it when present rather
         // than from the staged path.
         string extension = Path.GetExtension(request.OriginalFileName ?? request.FilePath).ToLowerInvariant();
@@ -90,7 +90,7 @@ internal sealed partial class ControlledDeployment
 
     private FileStream Lock()
     {
-        string path = Path.Combine(ju, "strict-deploy.lock");
+        string path = Path.Combine(Root, "strict-deploy.lock");
         StrictDirectory.RequireTrustedFile(path);
         var clock = Stopwatch.StartNew();
         while (true)

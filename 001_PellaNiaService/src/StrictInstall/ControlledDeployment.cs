@@ -23,13 +23,13 @@ internal sealed partial class ControlledDeployment
         {
                 switch (engine)
                 {
-                        case InstallerEngine.Msi:
+                        case InstallerEngine.WindowsInstaller:
                                 return (Path.Combine(Environment.SystemDirectory, "msiexec.exe"), new[] { "/i", package, "/qn", "/norestart", "ALLUSERS=1" });
-                        case InstallerEngine.Inno:
+                        case InstallerEngine.InnoSetup:
                                 return (package, new[] { "/VERYSILENT", "/SUPPRESSMSGBOXES", "/NORESTART" });
                         case InstallerEngine.Nsis:
                                 return (package, new[] { "/S" });
-                        case InstallerEngine.InstallShield:
+                        case InstallerEngine.OneDrive:
                                 return (package, new[] { "/allusers", "/silent" });
                         default:
                                 throw new InvalidOperationException("此安装包没有静默后台命令，需按原计划走交互向导。");
@@ -50,11 +50,11 @@ internal sealed partial class ControlledDeployment
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
     private static extern Microsoft.Win32.SafeHandles.SafeFileHandle CreateJobObject(nint sa, string? name);
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool SetInformationJobObject(Microsoft.Win32.SafeHandles.SafeFileHandle job, int cls, ref JobExtendedLimits info, uint len);
+    private static extern bool SetInformationJobObject(Microsoft.Win32.SafeHandles.SafeFileHandle job, int cls, ref RemoteNativeProcess.ExtendedLimits info, uint len);
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool AssignProcessToJobObject(Microsoft.Win32.SafeHandles.SafeFileHandle job, nint process);
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
-    private static extern bool QueryInformationJobObject(Microsoft.Win32.SafeHandles.SafeFileHandle job, int cls, out JobBasicAccounting info, uint len, nint ret);
+    private static extern bool QueryInformationJobObject(Microsoft.Win32.SafeHandles.SafeFileHandle job, int cls, out RemoteNativeProcess.BasicAccounting info, uint len, nint ret);
     [System.Runtime.InteropServices.DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool TerminateJobObject(Microsoft.Win32.SafeHandles.SafeFileHandle job, uint exitCode);
     [System.Runtime.InteropServices.DllImport("advapi32.dll", SetLastError = true)]
@@ -151,7 +151,7 @@ internal sealed partial class ControlledDeployment
     {
         if (!request.RequiresGuardianInstall || !request.IsPermitActive || request.UserSid != sid
             || Path.GetExtension(request.FilePath).ToLowerInvariant() is not (".msi" or ".exe")
-            || Path.GetExtension(request.FilePath) == ".exe" && request.ApprovalMode != RequestApprovalMode.Remote) return false;
+            || Path.GetExtension(request.FilePath) == ".exe" && request.ApprovalMode != RequestApprovalMode.CloudAutomatic) return false;
         StrictPolicy.StrictDirectory.RequireTrusted(Root);
         using var _ = Lock();
         bool remote = request.RemoteDeployment;
@@ -161,10 +161,10 @@ internal sealed partial class ControlledDeployment
         // A remote request must carry the generation of the current authorization. After a revoke
         // and re-authorize, older approvals no longer match.
         if (remote && (authorization is null || !request.RemoteDeploymentApproved || !string.Equals(request.RemoteDeploymentAuthorizationId, authorization.Generation, StringComparison.Ordinal))) return false;
-        if (request.ApprovalMode == RequestApprovalMode.Remote && request.RemoteInstallPlan is { } approved)
+        if (request.ApprovalMode == RequestApprovalMode.CloudAutomatic && request.RemoteInstallPlan is { } approved)
         {
             // Only quiet plans can run in the background task.
-            if (approved.Presentation != InstallPresentation.Quiet) return false;
+            if (approved.Presentation != InstallPresentation.Background) return false;
             RemotePlanSecurity.Validate(approved, request.RemoteInstallPlanDigest ?? "", authorization!.Generation, sid, request.Sha256, request.FileSize, DateTime.UtcNow);
             RemotePlanSecurity.RequireExactPackagePath(Root, request);
         }
@@ -182,7 +182,7 @@ internal sealed partial class ControlledDeployment
         else entry = ReadEntry(request.Sha256)!;
         if (entry is null || entry.Size != request.FileSize) return false;
         // The Id names the claim and job files, so only the 32-hex "N" GUID form is accepted.
-        if (!Guid.TryParseExact(request.Id, "N", out _)) throw new InvalidDataException("安装申请编号无效。");
+        if (!Guid.TryParseExact(request.Id, "N", out Guid _)) throw new InvalidDataException("安装申请编号无效。");
         dynamic scheduler = Scheduler(); dynamic task = GetTask(scheduler.GetFolder("\\")) ?? throw new InvalidOperationException("预授权的安装任务不可用，请家属重新登记。");
         string taskSid = VerifyTask(task);
         // A remote authorization is tied to the administrator the task ran as when it was granted.
@@ -199,7 +199,7 @@ internal sealed partial class ControlledDeployment
         {
             // A repeated remote request counts as already queued and returns true. A repeated
             // local approval is refused.
-            if (request.ApprovalMode == RequestApprovalMode.Remote) return true;
+            if (request.ApprovalMode == RequestApprovalMode.CloudAutomatic) return true;
             throw new InvalidOperationException("这份批准已用于安装。如需再试，请重新提交申请。");
         }
         var jobPath = Path.Combine(Jobs, request.Id + ".json");
@@ -215,7 +215,7 @@ internal sealed partial class ControlledDeployment
         {
             // For local approvals the claim and job are removed on failure, so the same approval
             // can be retried.
-            if (request.ApprovalMode != RequestApprovalMode.Remote)
+            if (request.ApprovalMode != RequestApprovalMode.CloudAutomatic)
             {
                 File.Delete(jobPath);
                 File.Delete(claim);   // remote (write-once) claim must be KEPT even on failure

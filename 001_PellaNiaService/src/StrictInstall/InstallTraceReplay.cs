@@ -43,7 +43,7 @@ static class InstallTraceReplay
                     ledger.Name(record.FileKey, record.Path);
                     break;
                 case InstallTraceKind.Close:
-                    ledger.Close(record.FileObject);
+                    ledger.Close(record.FileObject, record.Path);
                     break;
                 case InstallTraceKind.Write:
                 case InstallTraceKind.Mutation:

@@ -37,6 +37,36 @@ static class InstallationSnapshot
                   p.Equals("Desktop", StringComparison.OrdinalIgnoreCase))
         || !directory && Path.GetFileNameWithoutExtension(path).StartsWith("unins", StringComparison.OrdinalIgnoreCase);
     internal sealed record Image(Dictionary<string, string> Files, string[] Unreadable);
+    /// <summary>
+    /// 各根目录下全部 EXE 的 SHA-256；读不了的文件或目录记入 Unreadable，比较时整体跳过。
+    /// </summary>
+    internal static Image Capture(IReadOnlyList<string> roots)
+    {
+        var files = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        var unreadable = new List<string>();
+        var pending = new Stack<string>(roots.Where(Directory.Exists));
+        while (pending.Count > 0)
+        {
+            var directory = pending.Pop();
+            try
+            {
+                foreach (var child in Directory.EnumerateDirectories(directory))
+                    if (!Excluded(child, true) && (File.GetAttributes(child) & FileAttributes.ReparsePoint) == 0) pending.Push(child);
+                foreach (var file in Directory.EnumerateFiles(directory, "*.exe"))
+                {
+                    if (Excluded(file)) continue;
+                    try
+                    {
+                        using var stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        files[Path.GetFullPath(file)] = Convert.ToHexString(SHA256.HashData(stream));
+                    }
+                    catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { unreadable.Add(Path.GetFullPath(file)); }
+                }
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { unreadable.Add(Path.GetFullPath(directory)); }
+        }
+        return new Image(files, [.. unreadable]);
+    }
     internal static Dictionary<string, string> Difference(Image before, Image after, string packageSha256,
         IReadOnlyList<string> protectedRoots, IReadOnlySet<string> attributedUserFiles)
     {
@@ -103,7 +133,7 @@ static class InstallationSnapshot
     {
         // Snapshot allowance requires complete approval and remote deployment; a present review
         // must be valid and match the plan digest.
-        if (request.ApprovalMode != RequestApprovalMode.Complete ||
+        if (request.ApprovalMode != RequestApprovalMode.CloudAutomatic ||
             !request.RemoteDeploymentApproved ||
             request.InstallationReview is not null &&
                 (!request.InstallationReview.IsValid ||

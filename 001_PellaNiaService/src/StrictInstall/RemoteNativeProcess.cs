@@ -32,12 +32,12 @@ internal static class RemoteNativeProcess
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool QueryInformationJobObject(SafeFileHandle job, int type, out BasicAccounting info, uint length, nint returned);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool AssignProcessToJobObject(SafeFileHandle job, nint process);
     [DllImport("kernel32.dll")] private static extern bool TerminateJobObject(SafeFileHandle job, uint code);
-    [DllImport("kernel32.dll")] private static extern uint WaitForSingleObject(nint handle, uint milliseconds);
-    [DllImport("kernel32.dll", SetLastError = true)] private static extern bool GetExitCodeProcess(nint process, out uint code);
+    [DllImport("kernel32.dll")] internal static extern uint WaitForSingleObject(nint handle, uint milliseconds);
+    [DllImport("kernel32.dll", SetLastError = true)] internal static extern bool GetExitCodeProcess(nint process, out uint code);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern uint ResumeThread(nint thread);
-    [DllImport("kernel32.dll")] private static extern bool CloseHandle(nint handle);
+    [DllImport("kernel32.dll")] internal static extern bool CloseHandle(nint handle);
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CreateProcessAsUser(SafeAccessTokenHandle token, string? app, StringBuilder command, nint processAttributes, nint threadAttributes, bool inherit, uint flags, nint environment, string directory, ref StartupInfo startup, out ProcessInfo process);
+    internal static extern bool CreateProcessAsUser(SafeAccessTokenHandle token, string? app, StringBuilder command, nint processAttributes, nint threadAttributes, bool inherit, uint flags, nint environment, string directory, ref StartupInfo startup, out ProcessInfo process);
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)] private static extern bool LookupPrivilegeValue(string? system, string name, out Luid luid);
     [DllImport("advapi32.dll", SetLastError = true)] private static extern bool AdjustTokenPrivileges(SafeAccessTokenHandle token, bool disable, ref TokenPrivileges privileges, uint length, nint previous, nint returned);
     internal static IReadOnlyList<InstallSession> Sessions()
@@ -77,7 +77,7 @@ internal static class RemoteNativeProcess
         // Without a pre-authorized administrator token, only current-user installs may run.
         if (command.Scope != Core.Models.InstallScope.CurrentUser && administratorToken is null)
             throw new InvalidOperationException("默认审批通道只沿用老人原有身份，不执行系统权限代安装。");
-        if (command.Presentation == Core.Models.InstallPresentation.Visible
+        if (command.Presentation == Core.Models.InstallPresentation.UserWizard
             && command.Scope != Core.Models.InstallScope.CurrentUser)
             throw new InvalidOperationException("不能向普通用户桌面放置系统权限的安装窗口。");
         if (!Path.IsPathFullyQualified(command.Executable)
@@ -89,7 +89,7 @@ internal static class RemoteNativeProcess
         var session = sessions.SingleOrDefault(s => s.UserSid == command.UserSid
             && (singleAccount || !s.AdministratorAccount)
             && (administratorToken is null || s.Active
-                || command.Presentation == Core.Models.InstallPresentation.Hidden))
+                || command.Presentation == Core.Models.InstallPresentation.Background))
             ?? throw new InvalidOperationException("受保护账户必须已登录；无法定位唯一的目标会话。");
         using var job = CreateJobObject(IntPtr.Zero, null);
         if (job.IsInvalid) throw Error();
@@ -100,7 +100,7 @@ internal static class RemoteNativeProcess
             Flags = 0x2008, ActiveProcesses = 128 } };
         if (!SetInformationJobObject(job, 9, ref limits, (uint)Marshal.SizeOf<ExtendedLimits>())) throw Error();
         using var interactive = administratorToken is not null
-            && command.Presentation != Core.Models.InstallPresentation.Hidden
+            && command.Presentation != Core.Models.InstallPresentation.Background
             ? InteractiveAdminSession.Create(administratorToken, session.SessionId) : null;
         using var token = interactive is not null ? null : administratorToken is null
             ? UserToken((uint)session.SessionId, command.UserSid, command.ApprovedInstaller, singleAccount)
@@ -111,7 +111,7 @@ internal static class RemoteNativeProcess
         // A hidden administrator run is placed in session 0 by AdministratorToken, so the later
         // check expects 0 there.
         var processSessionId = administratorToken is not null
-            && command.Presentation == Core.Models.InstallPresentation.Hidden
+            && command.Presentation == Core.Models.InstallPresentation.Background
             ? 0 : session.SessionId;
         var environment = IntPtr.Zero;
         var values = IntPtr.Zero;
@@ -137,7 +137,7 @@ internal static class RemoteNativeProcess
                 .OrderBy(p => p.Key, StringComparer.OrdinalIgnoreCase).Select(p => $"{p.Key}={p.Value}")) + "\0\0";
             values = Marshal.StringToHGlobalUni(block);
             var startup = new StartupInfo { Size = Marshal.SizeOf<StartupInfo>(),
-                Desktop = command.Presentation == Core.Models.InstallPresentation.Hidden
+                Desktop = command.Presentation == Core.Models.InstallPresentation.Background
                 ? null : "winsta0\\default" };
             // Only the executable path is quoted. Arguments are passed through exactly as given.
             var commandLine = new StringBuilder(Quote(command.Executable)
@@ -145,7 +145,7 @@ internal static class RemoteNativeProcess
             // 0x4 creates the process suspended, so it can be checked and put in the job before
             // any of its code runs. 0x400 is needed because the block is UTF-16. 0x08000000
             // suppresses a console window for hidden runs.
-            var flags = (uint)(0x4 | 0x400 | (command.Presentation == Core.Models.InstallPresentation.Hidden ? 0x08000000 : 0));
+            var flags = (uint)(0x4 | 0x400 | (command.Presentation == Core.Models.InstallPresentation.Background ? 0x08000000 : 0));
             EnablePrivilege("SeAssignPrimaryTokenPrivilege");
             EnablePrivilege("SeIncreaseQuotaPrivilege");
             if (!CreateProcessAsUser(executionToken!, command.Executable, commandLine, IntPtr.Zero, IntPtr.Zero,
@@ -191,7 +191,7 @@ internal static class RemoteNativeProcess
             var code = unchecked((int)rawCode);
             // 1641 and 3010 are the Windows Installer codes for success with a restart started or
             // required. They count as success here only for visible runs in single-account state.
-            var compatible = singleAccount && command.Presentation != Core.Models.InstallPresentation.Hidden
+            var compatible = singleAccount && command.Presentation != Core.Models.InstallPresentation.Background
                 && code is 0 or 1641 or 3010;
             var waiting = System.Diagnostics.Stopwatch.StartNew();
             // Children still alive after exit get 5 seconds when the result counts as compatible,
@@ -360,13 +360,13 @@ internal static class RemoteNativeProcess
     }
     private static Win32Exception Error() => new(Marshal.GetLastWin32Error());
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private struct StartupInfo
+    internal struct StartupInfo
     {
         internal int Size; internal string? Reserved; internal string? Desktop;
         internal string? Title; internal uint X, Y, XSize, YSize, XChars, YChars, Fill, Flags;
         internal ushort Show, ReservedSize; internal nint ReservedBytes, Input, Output, Error;
     }
-    private struct ProcessInfo
+    internal struct ProcessInfo
     {
         internal nint Process, Thread; internal uint ProcessId, ThreadId;
     }
@@ -416,20 +416,20 @@ internal static class RemoteNativeProcess
                 || Marshal.GetLastWin32Error() == 1300) throw Error();
         }
     }
-    private struct BasicLimits
+    internal struct BasicLimits
     {
         internal long ProcessTime, JobTime; internal uint Flags; internal nuint MinWorkingSet, MaxWorkingSet;
         internal uint ActiveProcesses; internal nuint Affinity; internal uint Priority, Scheduling;
     }
-    private struct ExtendedLimits
+    internal struct ExtendedLimits
     {
         internal BasicLimits Basic; internal IoCounters Io; internal nuint ProcessMemory, JobMemory, PeakProcessMemory, PeakJobMemory;
     }
-    private struct IoCounters
+    internal struct IoCounters
     {
         internal ulong ReadOperations, WriteOperations, OtherOperations, ReadBytes, WriteBytes, OtherBytes;
     }
-    private struct BasicAccounting
+    internal struct BasicAccounting
     {
         internal long User, Kernel, PeriodUser, PeriodKernel;
         internal uint PageFaults, Total, Active, Terminated;

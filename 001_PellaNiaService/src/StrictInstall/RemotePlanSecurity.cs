@@ -50,15 +50,15 @@ internal static class RemotePlanSecurity
         if (!identity.IsAccountSid())
             throw new InvalidDataException("安装目标必须是受保护的普通账户。");
 
-        if (plan.Presentation == InstallPresentation.Interactive && plan.Scope != InstallScope.CurrentUser)
+        if (plan.Presentation == InstallPresentation.UserWizard && plan.Scope != InstallScope.CurrentUser)
             throw new InvalidDataException("交互安装向导必须使用老人自己的普通账户权限。");
-        if (plan.Presentation == InstallPresentation.ElevatedInteractive && plan.Scope != InstallScope.Machine)
+        if (plan.Presentation == InstallPresentation.ElevatedWizard && plan.Scope != InstallScope.AllUsers)
             throw new InvalidDataException("提权安装向导必须采用管理员安装范围。");
-        if (plan.Engine == InstallerEngine.UnsupportedExe && plan.Presentation == InstallPresentation.Unattended)
+        if (plan.Engine == InstallerEngine.InteractiveExe && plan.Presentation == InstallPresentation.Background)
             throw new InvalidDataException("此 EXE 没有已验证的后台安装接口。");
         // An ExeUser plan must use machine scope, so the install does not land in the account of
         // the family member who approved it.
-        if (plan.Engine == InstallerEngine.ExeUser && plan.Scope != InstallScope.Machine)
+        if (plan.Engine == InstallerEngine.OneDrive && plan.Scope != InstallScope.AllUsers)
             throw new InvalidDataException("OneDrive 的远程安装采用全用户范围，避免安装到家属账户。");
     }
 
@@ -68,7 +68,7 @@ internal static class RemotePlanSecurity
         // the id cannot contain path characters.
         if (!Guid.TryParseExact(requestId, "N", out _))
             throw new InvalidDataException("安装任务编号无效。");
-        return Path.Combine(Path.GetFullPath(root), "strict-install-staging", requestId + (engine == InstallerEngine.Msi ? ".msi" : ".exe"));
+        return Path.Combine(Path.GetFullPath(root), "strict-install-staging", requestId + (engine == InstallerEngine.WindowsInstaller ? ".msi" : ".exe"));
     }
 
     internal static void RequireExactPackagePath(string root, InstallRequest request)

@@ -47,7 +47,7 @@ public static class StrictInstallLauncher
         // Launch is offered only once: any existing claim or result file, even an unreadable one,
         // blocks it, as does an expired approval, a temporary approval or an install as the
         // original user.
-        var canLaunch = request.ApprovalMode != RequestApprovalMode.Temporary
+        var canLaunch = request.ApprovalMode != RequestApprovalMode.CloudAutomatic
             && !request.InstallAsOriginalUser
             && currentApproval
             && result is null
@@ -63,9 +63,9 @@ public static class StrictInstallLauncher
             result?.ExitCode,
             result?.ApplicationsAllowed ?? false,
             result?.Message ?? request.CloudExecutionResult?.Message ?? "",
-            result?.NeedsReview == true || (result is null && (claimed || resultFile || request.Status is RequestStatus.Running or RequestStatus.Failed)),
+            result?.NeedsReview == true || (result is null && (claimed || resultFile || request.Status is RequestStatus.Installed or RequestStatus.Failed)),
             request.InstallAsOriginalUser,
-            request.ApprovalMode == RequestApprovalMode.Temporary,
+            request.ApprovalMode == RequestApprovalMode.CloudAutomatic,
             request.CloudExecutionResult?.State);
     }
 
@@ -86,7 +86,7 @@ public static class StrictInstallLauncher
         // requests can be confirmed.
         if (request is null || !request.RequiresGuardianInstall || request.InstallAsOriginalUser ||
             !StringComparer.Ordinal.Equals(request.UserSid, userSid) ||
-            request.Status is not RequestStatus.Approved and not RequestStatus.Expired and not RequestStatus.Running)
+            request.Status is not RequestStatus.Approved and not RequestStatus.Expired and not RequestStatus.Installed)
         {
             throw new InvalidOperationException("这个申请还没有可确认的安装结果。");
         }
@@ -97,6 +97,54 @@ public static class StrictInstallLauncher
             throw new InvalidOperationException("这个申请还没有可确认的安装结果。");
         }
         return request;
+    }
+
+    /// <summary>
+    /// 家属在本机以管理员身份运行获批的安装包（--install-approved）。每份批准只能启动一次；
+    /// wait 时等安装程序结束并记下退出码。
+    /// </summary>
+    public static InstallResult Install(StateStore store, string requestId, string userSid, bool wait)
+    {
+        if (!HasElevatedAdministratorToken()) throw new UnauthorizedAccessException("请以管理员身份运行获批的安装包。");
+        var view = GetWindowState(store, requestId, userSid);
+        if (!view.CanStart) throw new InvalidOperationException("这份批准已使用、已过期或不能由家属直接安装。");
+        var request = store.FindRequest(Guid.Parse(requestId).ToString("N"))!;
+        var state = Path.Combine(store.RootPath, "strict-install-state");
+        Directory.CreateDirectory(state);
+        PellaNia.Service.StrictPolicy.StrictDirectory.RequireTrusted(state);
+        var result = Path.Combine(state, request.Id + ".result.json");
+        if (!IsSafeRegularFile(request.FilePath)) throw new InvalidDataException("获批安装包不存在或不是普通文件。");
+        using var package = new FileStream(request.FilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (package.Length != request.FileSize ||
+            !Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(package)).Equals(request.Sha256, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("获批安装包已改变，请重新申请。");
+        // 领取文件只能创建一次，同一份批准不会被再次启动。
+        using (var claim = new FileStream(Path.Combine(state, request.Id + ".claim"), FileMode.CreateNew, FileAccess.Write, FileShare.Read)) claim.Flush(true);
+        var msi = Path.GetExtension(request.FilePath).Equals(".msi", StringComparison.OrdinalIgnoreCase);
+        var start = new System.Diagnostics.ProcessStartInfo(msi ? Path.Combine(Environment.SystemDirectory, "msiexec.exe") : request.FilePath)
+        {
+            UseShellExecute = false,
+            WorkingDirectory = Path.GetDirectoryName(request.FilePath)!,
+        };
+        if (msi) { start.ArgumentList.Add("/i"); start.ArgumentList.Add(request.FilePath); }
+        System.Diagnostics.Process? process;
+        try { process = System.Diagnostics.Process.Start(start); }
+        catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+        {
+            return WriteResult(result, false, "安装程序未能启动：" + ex.Message, null);
+        }
+        if (process is null) return WriteResult(result, false, "安装程序未能启动。", null);
+        using (process)
+        {
+            var started = WriteResult(result, true, "安装程序已启动，请按向导完成安装。", process.Id);
+            if (!wait) return started;
+            process.WaitForExit();
+            var code = process.ExitCode;
+            var success = code is 0 or 1641 or 3010;
+            return WriteResult(result, true,
+                success ? "安装程序已结束，请选择要放行的已装程序。" : InstallationProgress.FailureDetails(code, null),
+                process.Id, completed: success, exitCode: code);
+        }
     }
 
     public static void RecordApplicationsAllowed(StateStore store, string requestId)

@@ -158,7 +158,8 @@ internal static class HomeAdminTransport
             "--strict-setup-audit" => args.Length >= 2 && IsSid(args[1]),
             "--strict-inventory-apply" or "--strict-inventory-revoke" => args.Length >= 4 && IsSid(args[1]) && Guid.TryParseExact(args[2], "N", out _) && args.Skip(3).All(id => Guid.TryParseExact(id, "N", out _)),
             "--strict-allow-installed" => args.Length >= 3 && IsRequestId(args[1]),
-            "--strict-allow-controlled-apps" => args.Length == 2 && Guid.TryParseExact(args[1], "N", out _),
+            "--strict-allow-controlled-apps" or "--strict-allow-snapshot-apps" => args.Length == 2 && Guid.TryParseExact(args[1], "N", out _),
+            "--strict-audit" => args.Length == 3 && IsSid(args[1]) && Path.IsPathFullyQualified(args[2]),
             "--strict-emergency-recover" => args.Length is 1 or 2 && (args.Length == 1 || args[1] == "--reset-password"),
             "--strict-quick-enable" => args.Length is 1 or 2 && (args.Length == 1 || IsSid(args[1])),
             _ => false

@@ -185,7 +185,7 @@ internal static class StrictCommandRunner
                 var request = requests.FindRequest(args[1]);
                 if (request is null || !request.RemoteDeployment || !request.RemoteDeploymentApproved
                     || !request.RequiresGuardianInstall
-                    || request.Status is not (RequestStatus.Downloaded or RequestStatus.Scanning)
+                    || request.Status is not RequestStatus.Approved
                     || StrictInstallLauncher.GetLaunchResult(requests, request.Id) is not { Started: true, Completed: false, ExitCode: 0 or 1641 or 3010 })
                     return Fail("这份申请没有获得后台安装授权。");
                 var appPath = new ControlledDeployment(root).CanonicalStagingPath(request);
@@ -199,10 +199,10 @@ internal static class StrictCommandRunner
                 var request = requests.FindRequest(args[1]);
                 // The snapshot path additionally requires ControlledRemote approval mode; the
                 // other conditions match the MSI path above.
-                if (request is null || request.ApprovalMode != RequestApprovalMode.ControlledRemote
+                if (request is null || request.ApprovalMode != RequestApprovalMode.CloudAutomatic
                     || !request.RemoteDeployment || !request.RemoteDeploymentApproved
                     || !request.RequiresGuardianInstall
-                    || request.Status is not (RequestStatus.Downloaded or RequestStatus.Scanning)
+                    || request.Status is not RequestStatus.Approved
                     || StrictInstallLauncher.GetLaunchResult(requests, request.Id) is not { Started: true, Completed: false, ExitCode: 0 or 1641 or 3010 })
                     return Fail("这份申请没有获得快照放行授权。");
                 var result = InstallationSnapshot.Allow(root, request);
