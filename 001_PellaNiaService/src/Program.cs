@@ -24,6 +24,8 @@ public static class Program
         if (args.Length > 0 && (args[0].StartsWith("--strict-", StringComparison.Ordinal) || args[0] == "--install-approved"))
         {
             var response = StrictCommandRunner.Execute(args);
+            // 托盘程序按 UTF-8 读取子命令的输出（JSON 与中文提示）。
+            Console.OutputEncoding = new System.Text.UTF8Encoding(false);
             Console.Out.Write(response.Output);
             Console.Error.Write(response.Error);
             return response.ExitCode;

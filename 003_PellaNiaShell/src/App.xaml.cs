@@ -240,7 +240,7 @@ public partial class App : System.Windows.Application
             FilePath = @"C:\Users\张三\Downloads\某个特别特别长的安装包文件名Setup_102_613750_x64.exe",
             Report = new PellaNia.Core.Models.SoftwareReport
             {
-                Signature = PellaNia.Core.Models.SignatureStatus.Trusted,
+                Signature = PellaNia.Core.Models.SignatureStatus.Valid,
                 Signer = "CN=\"Beijing AoLanDe Information Technology Co., Ltd.\", O=\"Beijing AoLanDe Information Technology Co., Ltd.\", S=Beijing, C=CN",
                 SignerMatchesWhitelist = false,
                 DownloadHost = "www.onlinedown.net",
@@ -248,7 +248,7 @@ public partial class App : System.Windows.Application
                 VersionProduct = "360安全浏览器 X64 正式版特别长",
                 VersionCompany = "北京奇智技术开发有限公司",
                 VirusTotal = new PellaNia.Core.Models.VirusTotalResult { Malicious = 45, Suspicious = 3, TotalEngines = 70 },
-                Conclusion = PellaNia.Core.Models.ConclusionLevel.Likely,
+                Conclusion = PellaNia.Core.Models.ConclusionLevel.Approve,
                 ConclusionReason = "疑似冒名：文件像“微信”，但签名公司是“北京奥兰德信息技术有限公司”还有更多更长的说明文字"
             }
         };

@@ -82,8 +82,8 @@ public sealed class ShellHub
         StatusRefreshed?.Invoke();
         if (CanSubmitStrictRequest)
         foreach (var request in data.Requests.Where(r =>
-            r.ApprovalMode == RequestApprovalMode.sha256 &&
-            r.Status == RequestStatus.installed &&
+            r.ApprovalMode == RequestApprovalMode.CloudAutomatic &&
+            r.Status == RequestStatus.Installed &&
             r.GuardianApplicationsAllowed &&
             r.ApprovedApplications.Count > 0))
         {
@@ -131,9 +131,9 @@ public sealed class ShellHub
             foreach (var request in data.Requests)
             {
                 if (before.TryGetValue(request.Id, out var old)
-                    && old.Status == RequestStatus.pending
-                    && request.Status == RequestStatus.approved
-                    && request.ApprovalMode != RequestApprovalMode.sha256
+                    && old.Status == RequestStatus.Pending
+                    && request.Status == RequestStatus.Approved
+                    && request.ApprovalMode != RequestApprovalMode.CloudAutomatic
                     && !request.RequiresGuardianInstall
                     && File.Exists(request.FilePath)
                     && _notifiedRequests.Add("ready:" + request.Id))
@@ -179,12 +179,12 @@ public sealed class ShellHub
 
             switch (evt.Action)
             {
-                case BlockAction.blocked:
-                case BlockAction.allowed:
-                case BlockAction.suppressed:
+                case BlockAction.BlockedByPolicy:
+                case BlockAction.AwaitingApproval:
+                case BlockAction.KilledByWatchdog:
                     BlockPopup?.Invoke(evt);
                     break;
-                case BlockAction.approved:
+                case BlockAction.AutoAllowed:
                     var req = data.Requests.FirstOrDefault(r => r.Id == evt.RequestId);
                     if (req is not null && !req.RequiresGuardianInstall && File.Exists(req.FilePath)
                         && _notifiedRequests.Add("ready:" + req.Id))
@@ -199,7 +199,7 @@ public sealed class ShellHub
         try
         {
             // Re-check immediately before handoff: nothing may substitute or amend the verified bytes.
-            if (request.ApprovalMode == RequestApprovalMode.sha256)
+            if (request.ApprovalMode == RequestApprovalMode.CloudAutomatic)
                 throw new InvalidOperationException("云端批准后由守护服务自动处理，无需再次启动安装。");
             if (request.RunOnly)
                 throw new InvalidOperationException("请重新打开原软件来运行已获批的组件。");
@@ -215,7 +215,7 @@ public sealed class ShellHub
                 // all match the bytes just read.
                 var current = await _pipe.CallAsync("get-request", new RequestIdPayload(request.Id));
                 var active = PipeClient.DataOf<InstallRequestView>(current);
-                if (active?.Status != RequestStatus.approved
+                if (active?.Status != RequestStatus.Approved
                     || active.PermitExpiresAt is not { } expiresAt
                     || expiresAt < DateTime.Now
                     || !string.Equals(active.FilePath, request.FilePath, StringComparison.OrdinalIgnoreCase)

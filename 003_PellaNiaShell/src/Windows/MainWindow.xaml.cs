@@ -285,7 +285,7 @@ public partial class MainWindow : Window
             // A Completed request only gets the green badge once the approved programs are
             // actually allowed; otherwise it falls through to the cloud-state cases and then to
             // "finished".
-            case RequestStatus.Completed when r.GuardianApplicationsAllowed:
+            case RequestStatus.Installed when r.GuardianApplicationsAllowed:
                 (badge, badgeBg, badgeFg) = ("可直接使用", "#E8F7EC", "#1B6E2D");
                 break;
             case RequestStatus.RunAllowed:
@@ -294,7 +294,7 @@ public partial class MainWindow : Window
             case RequestStatus.Pending:
                 (badge, badgeBg, badgeFg) = ("待审批", "#FFF4E0", "#8A5300");
                 break;
-            case RequestStatus.Denied:
+            case RequestStatus.Rejected:
                 (badge, badgeBg, badgeFg) = ("已拒绝", "#FDECEC", "#A51D17");
                 break;
             case RequestStatus.Failed:
@@ -342,7 +342,7 @@ public partial class MainWindow : Window
         return (r.RunOnly, r.Status, r.GuardianInstallStarted) switch
         {
             (_, RequestStatus.RunAllowed, _) => "✔ 已允许运行",
-            (true, RequestStatus.Denied, _) => "❌ 家人暂未同意运行",
+            (true, RequestStatus.Rejected, _) => "❌ 家人暂未同意运行",
             _ when r.GuardianInstallCompleted && r.GuardianInstallRebootRequired
                 => "安装完成，需要重启",
             // 直接部署或原用户安装完成：若也放行成功，让老人直接打开；放行失败则如实提示，绝不能误报可打开。
@@ -357,7 +357,7 @@ public partial class MainWindow : Window
             _ when r.GuardianInstallStarted is true && r.InstallAsOriginalUser => "正在继续原安装流程",
             _ when r.GuardianInstallStarted is true => "家人已启动安装",
             _ when r.GuardianInstallStarted is false => "安装失败，可以重新申请" + FailureSuffix(r),
-            (_, RequestStatus.Denied, _) => "❌ 家人觉得先不装",
+            (_, RequestStatus.Rejected, _) => "❌ 家人觉得先不装",
             (_, RequestStatus.Pending, _) => "🕐 正在等家人同意",
             (_, RequestStatus.Approved, _) when r.DirectDeployment => "✅ 开通码已验证，等待后台安装",
             // 远程自动部署：家人已同意，等老人输入开通码由服务执行安装。
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
             (_, RequestStatus.Approved, _) when r.RequiresGuardianInstall => "✅ 家人已同意，等待家人安装",
             (_, RequestStatus.Approved, _) => "✅ 家人已同意，可以安装",
             (_, RequestStatus.Expired, _) => "⏰ 申请过期了，可重新申请",
-            (_, RequestStatus.Completed, _) => "✔ 已装好",
+            (_, RequestStatus.Installed, _) => "✔ 已装好",
             (_, RequestStatus.Failed, _) => "⚠ 没装成功，可再试",
             (_, RequestStatus.Cancelled, _) => "已取消",
             _ => r.Status.ToString(),
@@ -427,7 +427,7 @@ public partial class MainWindow : Window
         var request = SelectedRequest();
         OpenApprovedButton.Visibility =
             App.Hub.CanSubmitStrictRequest
-            && request?.Status is RequestStatus.Completed
+            && request?.Status is RequestStatus.Installed
             && request.GuardianApplicationsAllowed
             && request.ApprovedApplications.Count > 0
                 ? Visibility.Visible

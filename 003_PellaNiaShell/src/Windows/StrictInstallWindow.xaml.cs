@@ -60,7 +60,7 @@ public partial class StrictInstallWindow : Window
             _canChoose = _canStart = false; _applications.Clear();
             var cloud = new InstallRequestView
             {
-                ApprovalMode = RequestApprovalMode.Cloud,
+                ApprovalMode = RequestApprovalMode.CloudAutomatic,
                 Status = result.ApprovalStatus,
                 CloudExecutionState = result.CloudExecutionState,
                 CloudExecutionMessage = string.IsNullOrWhiteSpace(result.Message) ? null : result.Message
@@ -89,7 +89,7 @@ public partial class StrictInstallWindow : Window
         _canStart = result.CanStart && _phase == InstallationPhase.NotStarted;
         // Programs can be listed and allowed only after a confirmed success. NeedsReview and
         // Failed never expose candidates, even if approval passed.
-        _canChoose = _phase is InstallationPhase.Completed or InstallationPhase.Allowed;
+        _canChoose = _phase is InstallationPhase.Succeeded or InstallationPhase.Ready;
         // Clearing on any non-choosable phase drops candidates and hand-picked files left from an
         // earlier successful read.
         if (!_canChoose) _applications.Clear();
@@ -103,20 +103,20 @@ public partial class StrictInstallWindow : Window
                 {
                     RequestStatus.Pending => "等待审批，尚未安装",
                     RequestStatus.Expired => "审批已过期，尚未安装",
-                    RequestStatus.Denied => "审批未通过，尚未安装",
+                    RequestStatus.Rejected => "审批未通过，尚未安装",
                     _ => "申请已失效，尚未安装"
                 };
                 StateText.Text = _canStart ? "家属已批准本次申请，安装包还没有启动。" : "当前申请不能启动安装。审批通过与安装完成会分别显示。";
                 NextStepText.Text = _canStart ? "点击「启动原安装包」，在安装向导中完成安装。可选择时，请为所有用户安装。" : "返回控制台处理审批；已过期或已失效的申请，请由老人账户重新提交适用的官方安装包。";
                 EmptyStateText.Text = "安装尚未完成，这里暂不列出程序。";
                 break;
-            case InstallationPhase.Running:
+            case InstallationPhase.Installing:
                 StateTitleText.Text = "安装中";
                 StateText.Text = string.IsNullOrWhiteSpace(result.Message) ? "管理员已启动安装包，尚未收到结束结果。" : result.Message;
                 NextStepText.Text = "请在安装向导中完成操作，再点击「刷新安装状态」。若安装窗口已经退出且结果一直不更新，请重新提交申请。";
                 EmptyStateText.Text = "正在等待安装结果，暂不能选择或放行程序。";
                 break;
-            case InstallationPhase.NeedsReview:
+            case InstallationPhase.Unconfirmed:
                 StateTitleText.Text = "安装结果待核验";
                 StateText.Text = string.IsNullOrWhiteSpace(result.Message) ? "这份申请已有启动记录，但没有可确认的成功结果。" : result.Message;
                 NextStepText.Text = "请先等待后台核验或点击「刷新安装状态」。结果持续不明时，请由管理员检查安装情况或重新提交申请；当前不能直接放行程序。";
