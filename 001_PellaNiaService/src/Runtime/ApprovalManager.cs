@@ -803,7 +803,7 @@ public sealed class ApprovalManager
     /// </summary>
     internal InstallRequest CreateStrictRequest(Stream body, string fileName, string sid, long contentLength, string? downloadHost, string? sourcePath)
     {
-        var name = Path.GetFileName(fileName.Trim());
+        var name = Path.GetFileName(fileName.Trim().Replace('\\', '/'));
         var extension = Path.GetExtension(name).ToLowerInvariant();
         if (name.Length is 0 or > 260 || extension is not (".exe" or ".msi") || name.Any(char.IsControl))
             throw new InvalidDataException("只能提交 EXE 或 MSI 安装包。");

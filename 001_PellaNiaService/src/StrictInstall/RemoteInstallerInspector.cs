@@ -13,8 +13,14 @@ internal static partial class RemoteInstallerInspector
     [GeneratedRegex(@"requestedExecutionLevel[^>]*\blevel\s*=\s*[""'](\w+)[""']", RegexOptions.IgnoreCase)]
     private static partial Regex ExecutionLevel();
 
-    /// <summary>嵌入清单里的 requestedExecutionLevel（如 requireAdministrator）；没有清单时为 null。</summary>
+    /// <summary>嵌入清单里的 requestedExecutionLevel（如 requireAdministrator）；没有清单或不是 PE 文件时为 null。</summary>
     internal static string? ReadExecutionLevel(string path)
+    {
+        try { return ReadManifestLevel(path); }
+        catch (BadImageFormatException) { return null; }
+    }
+
+    private static string? ReadManifestLevel(string path)
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);
         using var reader = new PEReader(stream);

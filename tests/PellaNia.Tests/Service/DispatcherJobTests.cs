@@ -149,3 +149,30 @@ public class DispatcherJobTests
         Assert.Equal("legacy", host.Store.StrictProtection.Mode);
     }
 }
+
+public class StrictUploadTests
+{
+    private const string Sid = "S-1-5-21-1111111111-2222222222-3333333333-1001";
+
+    [Fact]
+    public void UploadIsStagedUnderItsRequestIdForTheProtectedAccountOnly()
+    {
+        var host = new ServiceHost();
+        var bytes = "MZ installer"u8.ToArray();
+        Assert.False(host.Dispatcher.SubmitStrictRequest(new MemoryStream(bytes), "Notes.exe", Sid, bytes.Length, null, null).Ok);
+
+        host.Store.StrictProtection = new StrictPolicyView("enforced", Sid);
+        var reply = host.Dispatcher.SubmitStrictRequest(new MemoryStream(bytes), @"..\NotesSetup.exe", Sid, bytes.Length, "dl.example.org", null);
+        Assert.True(reply.Ok, reply.Error);
+        var request = host.Store.FindRequest(reply.Data!.Value.GetProperty("id").GetString()!)!;
+        Assert.True(request.RequiresGuardianInstall && request.InstallAsOriginalUser);
+        Assert.Equal("NotesSetup.exe", request.OriginalFileName);
+        Assert.True(PellaNia.Service.StrictInstall.StrictCodeInstall.IsStagedPath(host.Root, request.FilePath, "Exe"));
+        Assert.Equal(bytes, File.ReadAllBytes(request.FilePath));
+        Assert.Equal(6, request.ApprovalCode!.Length);
+
+        Assert.Throws<InvalidDataException>(() => host.Dispatcher.SubmitStrictRequest(new MemoryStream(bytes), "notes.zip", Sid, bytes.Length, null, null));
+        Assert.Throws<InvalidDataException>(() => host.Dispatcher.SubmitStrictRequest(new MemoryStream(bytes), "short.exe", Sid, bytes.Length + 1, null, null));
+        Assert.Single(Directory.GetFiles(Path.Combine(host.Root, "strict-install-staging")));
+    }
+}
