@@ -72,8 +72,9 @@ public class StrictInstallTests
     [Fact]
     public void SnapshotDifferenceKeepsNewProgramsUnderProtectedRoots()
     {
-        // Outside the system temp folder: paths through any "Temp" folder are never compared.
-        var root = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "snapshot-" + Guid.NewGuid().ToString("N"))).FullName;
+        // Outside any temp folder (a checkout may sit in one too): paths through a "Temp" folder are never compared.
+        var root = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
+            "pellania-snapshot-" + Guid.NewGuid().ToString("N"))).FullName;
         var app = Directory.CreateDirectory(Path.Combine(root, "App")).FullName;
         File.WriteAllText(Path.Combine(app, "old.exe"), "old");
         var before = InstallationSnapshot.Capture([root]);
@@ -91,5 +92,6 @@ public class StrictInstallTests
         Assert.Empty(InstallationSnapshot.Difference(before, after, package, [Path.Combine(root, "Elsewhere")], new HashSet<string>()));
         var unstable = after with { Unreadable = [app] };
         Assert.Empty(InstallationSnapshot.Difference(before, unstable, package, [root], new HashSet<string>()));
+        Directory.Delete(root, recursive: true);
     }
 }
