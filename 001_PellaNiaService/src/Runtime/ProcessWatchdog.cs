@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
+using PellaNia.Core.Analysis;
 using PellaNia.Core.Models;
 using PellaNia.Core.Watchdog;
 
@@ -69,7 +70,7 @@ public sealed class ProcessWatchdog : IDisposable
         catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException) { return; }
         if (path is null || !HighRiskPathDetector.IsHighRisk(path)) return;
         var name = Path.GetFileName(path);
-        if (UninstallerGuardian.IsUninstaller(name) || _store.IsWhitelistedProcessName(name)) return;
+        if (UninstallerDetector.IsUninstaller(path) || _store.IsWhitelistedProcessName(name)) return;
         try
         {
             using (var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))

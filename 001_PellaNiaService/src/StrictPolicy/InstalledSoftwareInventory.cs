@@ -11,7 +11,10 @@ public static class InstalledSoftwareInventory
 {
     public sealed record CapturedFile(string Path, string Sha256, long Length, string Condition);
 
-    public sealed record Entry(string Id, string Name, List<CapturedFile> Files);
+    /// <summary>打包应用（appx:）按发布者与包名放行。</summary>
+    public sealed record PackageIdentity(string Publisher, string Name);
+
+    public sealed record Entry(string Id, string Name, List<CapturedFile> Files, PackageIdentity? Package = null);
 
     public sealed record Snapshot(string ScanId, string UserSid, DateTime CapturedAtUtc, List<Entry> Entries);
 
@@ -39,13 +42,18 @@ public static class InstalledSoftwareInventory
             try { entries.Add(new Entry(Guid.NewGuid().ToString("N"), name, [Capture(path)])); }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or System.ComponentModel.Win32Exception) { }
         }
+        var families = preview.Applications.Where(app => app.Path.StartsWith(StrictSetupCommands.PackagePrefix, StringComparison.OrdinalIgnoreCase))
+            .ToDictionary(app => app.Path[StrictSetupCommands.PackagePrefix.Length..], app => app.Name, StringComparer.OrdinalIgnoreCase);
+        foreach (var package in Packages(families.Keys))
+            entries.Add(new Entry(Guid.NewGuid().ToString("N"), families[package.Family], [], new PackageIdentity(package.Publisher, package.Name)));
         var snapshot = new Snapshot(Guid.NewGuid().ToString("N"), sid, DateTime.UtcNow, entries);
         Directory.CreateDirectory(Folder(root));
         StrictDirectory.RequireTrusted(Folder(root));
         var file = SnapshotPath(root, snapshot.ScanId);
         StrictDirectory.RequireTrustedFile(file);
         File.WriteAllText(file, JsonSerializer.Serialize(snapshot));
-        return new ScanResult(snapshot.ScanId, entries.Select(entry => new ApplicationView(entry.Id, entry.Name, entry.Files[0].Path)).ToList());
+        return new ScanResult(snapshot.ScanId, entries.Select(entry => new ApplicationView(entry.Id, entry.Name,
+            entry.Package is { } package ? StrictSetupCommands.PackagePrefix + package.Name : entry.Files[0].Path)).ToList());
     }
 
     public static Snapshot LoadSnapshot(string root, string sid, string scanId)
@@ -85,6 +93,21 @@ public static class InstalledSoftwareInventory
             stream.Dispose();
             throw;
         }
+    }
+
+    private sealed record InstalledPackage(string Name, string Publisher, string Family);
+
+    /// <summary>已安装打包应用的发布者与包名。</summary>
+    private static List<InstalledPackage> Packages(IEnumerable<string> families)
+    {
+        var list = string.Join(",", families.Select(StrictPolicyController.QuotePowerShell));
+        if (list.Length == 0) return [];
+        var output = StrictPolicyController.PowerShell($$"""
+            $rows = @(Get-AppxPackage -AllUsers -PackageTypeFilter Main | Where-Object { $_.PackageFamilyName -in @({{list}}) } |
+                Sort-Object PackageFamilyName -Unique | ForEach-Object { [pscustomobject]@{ Name = $_.Name; Publisher = $_.Publisher; Family = $_.PackageFamilyName } })
+            [Console]::Write((ConvertTo-Json -InputObject $rows -Compress))
+            """, false, 20000);
+        return JsonSerializer.Deserialize<List<InstalledPackage>>(string.IsNullOrWhiteSpace(output) ? "[]" : output) ?? [];
     }
 
     private static CapturedFile Capture(string path)

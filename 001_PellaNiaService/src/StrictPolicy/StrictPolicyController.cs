@@ -192,8 +192,9 @@ public sealed class StrictPolicyController
             using var _ = Lock();
             var policy = XDocument.Load(policyPath);
             var home = StrictCommandRunner.UseHomeBackend;
-            // 第一次设置前记下原有策略，恢复时还原。
-            var original = home ? HomeAppLockerStore.Read() : PowerShell("Get-AppLockerPolicy -Local -Xml", false, 20000);
+            // 第一次设置前记下原有策略，恢复时还原。家庭版只有本软件写 CSP，恢复即清空。
+            if (home) HomeAppLockerStore.RequireUnmanaged();
+            var original = home ? EmptyPolicy : PowerShell("Get-AppLockerPolicy -Local -Xml", false, 20000);
             File.WriteAllText(Path.Combine(_root, OriginalName), string.IsNullOrWhiteSpace(original) ? EmptyPolicy : original);
             SetEnforcement(policy, "AuditOnly");
             Install(new State("audit", sid, null, home, administrator), policy, "audit");
@@ -313,6 +314,8 @@ public sealed class StrictPolicyController
             var policy = LoadPolicy();
             var files = snapshot.Entries.SelectMany(entry => entry.Files).ToArray();
             HomeAppLockerRules.AddCapturedHashes(policy, files.Select(file => XElement.Parse(file.Condition)));
+            HomeAppLockerRules.AddPackages(policy, snapshot.Entries.Select(entry => entry.Package).OfType<InstalledSoftwareInventory.PackageIdentity>()
+                .Where(package => !HasPackage(policy, package)).Select(package => (package.Publisher, package.Name)));
             var approved = ApprovedPaths(state).Concat(files.Select(file => file.Path)).Distinct(StringComparer.OrdinalIgnoreCase);
             if (enforceImmediately && state.Mode == "audit") SetEnforcement(policy, "Enabled");
             Install(state with { ApprovedFiles = [.. approved] }, policy, enforceImmediately && state.Mode == "audit" ? "enforced" : state.Mode);
@@ -328,6 +331,12 @@ public sealed class StrictPolicyController
         var data = files.Select(file => HashData(XElement.Parse(file.Condition))).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var policy = LoadPolicy();
         var removed = RemoveHashes(policy, data);
+        foreach (var package in selection.Entries.Select(entry => entry.Package).OfType<InstalledSoftwareInventory.PackageIdentity>())
+        {
+            var conditions = PackageConditions(policy, package).ToList();
+            conditions.Remove();
+            removed += conditions.Count;
+        }
         var paths = files.Select(file => file.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
         Install(state with { ApprovedFiles = [.. ApprovedPaths(state).Where(path => !paths.Contains(path))] }, policy, state.Mode);
         return $"已收回 {removed} 条运行规则。";
@@ -589,6 +598,12 @@ public sealed class StrictPolicyController
         conditions.Remove();
         return conditions.Count;
     }
+
+    private static IEnumerable<XElement> PackageConditions(XDocument policy, InstalledSoftwareInventory.PackageIdentity package) =>
+        DenyRule(policy, "Appx").Element("Exceptions")?.Elements("FilePublisherCondition").Where(condition =>
+            (string?)condition.Attribute("PublisherName") == package.Publisher && (string?)condition.Attribute("ProductName") == package.Name) ?? [];
+
+    private static bool HasPackage(XDocument policy, InstalledSoftwareInventory.PackageIdentity package) => PackageConditions(policy, package).Any();
 
     private static int RuleCount(XDocument policy) => policy.Descendants("Exceptions").Sum(exceptions => exceptions.Elements().Count());
 

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using PellaNia.Core.Analysis;
 using PellaNia.Core.Models;
 using PellaNia.Core.Security;
 
@@ -24,7 +25,7 @@ public static partial class InstallerHeuristics
         var extension = Path.GetExtension(identity.FileName);
         if (extension.Equals(".msi", StringComparison.OrdinalIgnoreCase) || extension.Equals(".msp", StringComparison.OrdinalIgnoreCase))
             return true;
-        if (UninstallerGuardian.IsUninstaller(identity.FileName)) return false;
+        if (UninstallerDetector.IsUninstaller(identity.FilePath)) return false;
         return InstallerWords().IsMatch(Path.GetFileNameWithoutExtension(identity.FileName))
                || (identity.ProductName is { } product && InstallerWords().IsMatch(product));
     }
