@@ -6,6 +6,7 @@ using System.Xml.Linq;
 using PellaNia.Core.Models;
 using PellaNia.Core.Protocol;
 using PellaNia.Core.Security;
+using PellaNia.Core.Store;
 using PellaNia.Service.Runtime;
 
 namespace PellaNia.Service.StrictPolicy;
@@ -25,7 +26,6 @@ public sealed class StrictPolicyController
     private const string PauseName = "maintenance-pause.json";
     private const string AddedFilesName = "strict-setup-added.json";
     private const string EmptyPolicy = "<AppLockerPolicy Version=\"1\" />";
-    private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
     private readonly string _root;
 
@@ -163,7 +163,7 @@ public sealed class StrictPolicyController
             var policy = LoadPolicy();
             SetEnforcement(policy, "AuditOnly");
             var until = DateTime.UtcNow.AddMinutes(minutes);
-            WriteJson(PausePath, new Pause(DateTime.UtcNow, until));
+            new JsonStore<Pause>(PausePath).Save(new Pause(DateTime.UtcNow, until));
             Install(state, policy, "paused");
             return $"已暂停拦截 {minutes} 分钟，到期自动恢复（{until.ToLocalTime():HH:mm}）。";
         });
@@ -369,9 +369,9 @@ public sealed class StrictPolicyController
         StrictDirectory.RequireTrusted(Backups);
         var id = Guid.NewGuid().ToString("N");
         File.Copy(PolicyPath, Path.Combine(Backups, id + ".xml"));
-        WriteJson(Path.Combine(Backups, id + ".json"), new BackupView(id, DateTime.UtcNow, state.Mode, RuleCount(LoadPolicy())));
+        new JsonStore<BackupView>(Path.Combine(Backups, id + ".json")).Save(new BackupView(id, DateTime.UtcNow, state.Mode, RuleCount(LoadPolicy())));
         return "已保存策略备份：" + id;
-    }, install: false);
+    });
 
     public List<BackupView> ListBackups()
     {
@@ -420,7 +420,7 @@ public sealed class StrictPolicyController
         }
         Install(state with { PendingPolicy = null }, XDocument.Load(pending), state.Mode);
         return "已接受未完成的策略改动。";
-    }, install: false, allowPending: true);
+    }, allowPending: true);
 
     /// <summary>试用检查期间 AppLocker 记录的“本会被拦截”的程序。</summary>
     public List<AuditFinding> ReadAuditFindings()
@@ -439,7 +439,7 @@ public sealed class StrictPolicyController
         return JsonSerializer.Deserialize<List<AuditFinding>>(string.IsNullOrWhiteSpace(output) ? "[]" : output) ?? [];
     }
 
-    private StrictPolicyResult Change(Func<State, string> change, bool install = true, bool allowPending = false)
+    private StrictPolicyResult Change(Func<State, string> change, bool allowPending = false)
     {
         try
         {
@@ -513,16 +513,10 @@ public sealed class StrictPolicyController
     {
         StrictDirectory.RequireTrustedFile(StatePath);
         StrictDirectory.RequireTrustedFile(StatePath + ".tmp");
-        WriteJson(StatePath, state);
+        new JsonStore<State>(StatePath).Save(state);
     }
 
     private Pause? ReadPause() => File.Exists(PausePath) ? JsonSerializer.Deserialize<Pause>(File.ReadAllText(PausePath)) : null;
-
-    private static void WriteJson<T>(string path, T value)
-    {
-        File.WriteAllText(path + ".tmp", JsonSerializer.Serialize(value, Indented));
-        File.Move(path + ".tmp", path, true);
-    }
 
     private FileStream Lock()
     {
