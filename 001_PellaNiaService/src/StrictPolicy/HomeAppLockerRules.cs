@@ -271,10 +271,10 @@ internal static class HomeAppLockerRules
     /// Single throws when a collection or its deny rule is missing or duplicated. Callers other
     /// than Build and AddInstalled rely on the policy already matching this shape.
     /// </summary>
-    private static XElement FindDeny(XDocument policy, string type) => policy.Root!.Elements()
+    internal static XElement FindDeny(XDocument policy, string type) => policy.Root!.Elements()
         .Single(c => (string?)c.Attribute("Type") == type).Elements().Single(r => (string?)r.Attribute("Action") == "Deny");
 
-    private static void AddException(XElement rule, XElement condition)
+    internal static void AddException(XElement rule, XElement condition)
     {
         // This reuses the rule's existing Exceptions element, or creates one and attaches it on
         // first use, so a rule never ends up with two Exceptions elements.
@@ -338,7 +338,7 @@ internal static class HomeAppLockerRules
         }
     }
 
-    private static string HashData(XElement condition) =>
+    internal static string HashData(XElement condition) =>
         (string)condition.Element("FileHash")!.Attribute("Data")!;
 
     private static bool IsAllowedException(string type, XElement condition, string? root)

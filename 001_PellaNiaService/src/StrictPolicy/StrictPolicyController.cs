@@ -239,13 +239,13 @@ public sealed class StrictPolicyController
     public StrictPolicyResult SetOfficialUpdates(bool enable) => Change(state =>
     {
         var policy = LoadPolicy();
-        var deny = DenyRule(policy, "Exe");
+        var deny = HomeAppLockerRules.FindDeny(policy, "Exe");
         deny.Element("Exceptions")?.Elements("FilePublisherCondition").Remove();
         if (enable)
         {
             var files = ApprovedPaths(state).Where(path => Path.GetExtension(path).Equals(".exe", StringComparison.OrdinalIgnoreCase) && File.Exists(path)).ToArray();
             foreach (var condition in PublisherConditions(files))
-                AddException(deny, condition);
+                HomeAppLockerRules.AddException(deny, condition);
         }
         if (deny.Element("Exceptions") is { HasElements: false } empty) empty.Remove();
         Install(state with { OfficialUpdatesEnabled = enable }, policy, state.Mode);
@@ -270,7 +270,7 @@ public sealed class StrictPolicyController
         using var stream = StrictDirectory.OpenInstalledExecutable(request.FilePath);
         var condition = HomeAppLockerRules.FileHash(stream, request.FilePath);
         HomeAppLockerRules.AddCapturedHashes(policy, [condition]);
-        var permits = new Dictionary<string, string>(state.RunPermits ?? new()) { [request.Id] = HashData(condition) };
+        var permits = new Dictionary<string, string>(state.RunPermits ?? new()) { [request.Id] = HomeAppLockerRules.HashData(condition) };
         Install(state with { RunPermits = permits }, policy, state.Mode);
         return "已允许运行：" + Path.GetFileName(request.FilePath);
     });
@@ -328,7 +328,7 @@ public sealed class StrictPolicyController
     {
         if (selection.ScanId != snapshot.ScanId || selection.UserSid != state.UserSid) throw new InvalidOperationException("软件清单不属于受保护账户。");
         var files = selection.Entries.SelectMany(entry => entry.Files).ToArray();
-        var data = files.Select(file => HashData(XElement.Parse(file.Condition))).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var data = files.Select(file => HomeAppLockerRules.HashData(XElement.Parse(file.Condition))).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var policy = LoadPolicy();
         var removed = RemoveHashes(policy, data);
         foreach (var package in selection.Entries.Select(entry => entry.Package).OfType<InstalledSoftwareInventory.PackageIdentity>())
@@ -573,18 +573,6 @@ public sealed class StrictPolicyController
             collection.SetAttributeValue("EnforcementMode", mode);
     }
 
-    private static XElement DenyRule(XDocument policy, string type) => policy.Root!.Elements("RuleCollection")
-        .Single(c => (string?)c.Attribute("Type") == type).Elements().Single(r => (string?)r.Attribute("Action") == "Deny");
-
-    private static void AddException(XElement rule, XElement condition)
-    {
-        var exceptions = rule.Element("Exceptions");
-        if (exceptions is null) rule.Add(exceptions = new XElement("Exceptions"));
-        exceptions.Add(condition);
-    }
-
-    private static string HashData(XElement condition) => (string)condition.Element("FileHash")!.Attribute("Data")!;
-
     private static int RemoveHashes(XDocument policy, IReadOnlySet<string> data)
     {
         var conditions = policy.Descendants("FileHashCondition")
@@ -594,7 +582,7 @@ public sealed class StrictPolicyController
     }
 
     private static IEnumerable<XElement> PackageConditions(XDocument policy, InstalledSoftwareInventory.PackageIdentity package) =>
-        DenyRule(policy, "Appx").Element("Exceptions")?.Elements("FilePublisherCondition").Where(condition =>
+        HomeAppLockerRules.FindDeny(policy, "Appx").Element("Exceptions")?.Elements("FilePublisherCondition").Where(condition =>
             (string?)condition.Attribute("PublisherName") == package.Publisher && (string?)condition.Attribute("ProductName") == package.Name) ?? [];
 
     private static bool HasPackage(XDocument policy, InstalledSoftwareInventory.PackageIdentity package) => PackageConditions(policy, package).Any();
