@@ -201,6 +201,14 @@ public sealed class ServiceWorker : BackgroundService {
         try {
             while (await timer.WaitForNextTickAsync(stoppingToken)) {
                 tick++;
+                // 另一个进程（重置守护人密码、应急恢复）改写 config.json 后，下一个 tick 就读入。
+                try {
+                    if (_store.ReloadConfigIfChanged()) {
+                        _logger.LogInformation("config.json 已被其他进程修改，已重新读入");
+                    }
+                } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) {
+                    _logger.LogWarning(ex, "重新读入 config.json 失败，将在下一轮重试");
+                }
                 // 命令通道启用时优先响应命令，只偶尔做一次过期恢复检查和漂移扫描。
                 if (commandChannelActive) {
                     try {

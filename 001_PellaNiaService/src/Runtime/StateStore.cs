@@ -39,6 +39,8 @@ public sealed class StateStore
     /// through Volatile so other threads see a replaced view without taking a lock.
     /// </summary>
     private StrictPolicyView _strictProtection = new("legacy", null, null, false, false, null);
+    // config.json 上次由本对象读入或写出时的修改时间；不同即说明另一个进程改写了它。
+    private DateTime _configFileTime;
 
     public AppConfig Config { get; private set; } = new();
     public List<WhitelistEntry> Whitelist { get; private set; } = new();
@@ -78,6 +80,7 @@ public sealed class StateStore
             // Each loader's fallback runs only when its file yields nothing, so a first start gets
             // a machine id and the preset allow list.
             Config = _configStore.Load(CreateDefaultConfig);
+            _configFileTime = ConfigFileTime();
             Whitelist = _whitelistStore.Load(() => PresetWhitelist.Build());
             Requests = _requestsStore.Load(() => []);
             Events = _eventsStore.Load(() => []);
@@ -116,6 +119,7 @@ public sealed class StateStore
             Config = Config.Clone();
             Config.UpdatedAt = DateTime.Now;
             _configStore.Save(Config);
+            _configFileTime = ConfigFileTime();
             return Config;
         }
     }
@@ -125,8 +129,27 @@ public sealed class StateStore
         lock (_lock)
         {
             _configStore.Save(Config);
+            _configFileTime = ConfigFileTime();
         }
     }
+
+    /// <summary>
+    /// 另一个进程（--reset-guardian-password、应急恢复）改写了 config.json 时重新读入配置；
+    /// 本对象自己的保存不算改动。
+    /// </summary>
+    public bool ReloadConfigIfChanged()
+    {
+        lock (_lock)
+        {
+            var time = ConfigFileTime();
+            if (time == _configFileTime) return false;
+            Config = _configStore.Load(CreateDefaultConfig);
+            _configFileTime = time;
+            return true;
+        }
+    }
+
+    private DateTime ConfigFileTime() => File.GetLastWriteTimeUtc(_configStore.Path);
 
     public void SaveWhitelist()
     {

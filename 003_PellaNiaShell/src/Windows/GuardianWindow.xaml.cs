@@ -25,6 +25,13 @@ public partial class GuardianWindow : Window
 
     private async Task SignInAsync()
     {
+        // 还没有（或刚清空了）守护人密码：没有能验证的密码，和 App.ShowFirstRunSetup 一样先设置。
+        if (PipeClient.DataOf<StatusData>(await App.Pipe.CallAsync("get-status")) is { Status.PasswordSet: false })
+        {
+            new FirstRunWizardWindow("守护人密码尚未设置或已被清空，请设置新的守护人密码。").Show();
+            Close();
+            return;
+        }
         var prompt = new PasswordPromptWindow("请输入守护人密码") { Owner = this };
         if (prompt.ShowDialog() != true)
         {

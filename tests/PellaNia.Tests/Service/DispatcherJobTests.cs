@@ -1,6 +1,8 @@
 using System.Text.Json;
 using PellaNia.Core.Models;
 using PellaNia.Core.Protocol;
+using PellaNia.Core.Security;
+using PellaNia.Service.Runtime;
 
 namespace PellaNia.Tests.Service;
 
@@ -25,6 +27,26 @@ public class DispatcherJobTests
         Assert.False(host.Call("set-password", new SetPasswordPayload("123"), ServiceHost.Password).Ok);
         host.Ok("set-password", new SetPasswordPayload("another-1"));
         Assert.True(host.Ok("verify-password", password: "another-1").GetProperty("valid").GetBoolean());
+    }
+
+    [Fact]
+    public void PasswordClearedByAnotherProcessIsTakenInAndANewOneSet()
+    {
+        var host = new ServiceHost().WithPassword();
+        Assert.False(host.Store.ReloadConfigIfChanged());
+        Thread.Sleep(50);
+        // What --reset-guardian-password and the emergency recovery do from their own process.
+        var other = new StateStore(host.Root);
+        other.ReloadAll();
+        other.Config.GuardianPasswordHash = "";
+        other.SaveConfig();
+        Assert.True(host.Store.ReloadConfigIfChanged());
+        Assert.False(host.Ok("get-status", password: null).GetProperty("status").GetProperty("passwordSet").GetBoolean());
+        host.Ok("set-password", new SetPasswordPayload("after-reset-1"), null);
+        var onDisk = new StateStore(host.Root);
+        onDisk.ReloadAll();
+        Assert.True(PasswordHasher.Verify("after-reset-1", onDisk.Config.GuardianPasswordHash!));
+        Assert.False(PasswordHasher.Verify(ServiceHost.Password, onDisk.Config.GuardianPasswordHash!));
     }
 
     [Fact]
