@@ -13,6 +13,7 @@ public partial class GuardianWindow : Window
 {
     private string _password = "";
     private List<WhitelistEntry> _whitelist = [];
+    private List<InstallRequestView> _requests = [];
     private WhitelistEntry? _editing;
 
     private sealed record Row(string Id, string Text);
@@ -173,9 +174,22 @@ public partial class GuardianWindow : Window
 
     private async Task LoadRequestsAsync()
     {
-        var requests = PipeClient.DataOf<List<InstallRequestView>>(await CallAsync("get-requests")) ?? [];
-        RequestList.ItemsSource = requests.Select(r => new Row(r.Id,
+        _requests = PipeClient.DataOf<List<InstallRequestView>>(await CallAsync("get-requests")) ?? [];
+        RequestList.ItemsSource = _requests.Select(r => new Row(r.Id,
             $"{r.CreatedAt:MM-dd HH:mm}  {r.SoftwareName}  [{r.Status}]  {r.Report?.ConclusionText}")).ToList();
+    }
+
+    /// <summary>由家人安装（不以老人身份安装）的申请，才有守护人控制台打开的安装向导。</summary>
+    private InstallRequestView? SelectedFamilyInstall => RequestList.SelectedItem is Row row
+        ? _requests.Find(r => r.Id == row.Id && r.RequiresGuardianInstall && !r.InstallAsOriginalUser)
+        : null;
+
+    private void OnRequestSelected(object sender, SelectionChangedEventArgs e)
+        => InstallButton.Visibility = SelectedFamilyInstall is null ? Visibility.Collapsed : Visibility.Visible;
+
+    private void OnOpenInstall(object sender, RoutedEventArgs e)
+    {
+        if (SelectedFamilyInstall is { } request) new StrictInstallWindow(request.Id).Show();
     }
 
     private async void OnRefreshRequests(object sender, RoutedEventArgs e) => await LoadRequestsAsync();
