@@ -2,6 +2,7 @@
 // guardian routes (/guardian/...) that the real cloud takes from the guardian's phone.
 using System.Text.Json;
 using PellaNia.Core.Cloud;
+using PellaNia.Core.Models;
 using PellaNia.Core.Protocol;
 using PellaNia.Core.Security;
 
@@ -89,6 +90,9 @@ public sealed class FamilyCloud(StubOptions options, OutsideServices outside)
             TargetUserSid = s.TargetUserSid, AuthorizationGeneration = s.AuthorizationGeneration, FileType = s.FileType,
             InstallationReview = s.InstallationReview, ExpiresAt = s.ExpiresAt,
             Status = status, DecidedAt = DateTime.UtcNow, GuardianNote = note,
+            // A phone-approved remote deployment gets the six-digit code that the guardian passes to the elder.
+            InstallCode = status == "Approved" && s.RemoteDeployment && s.ApprovalMode == RequestApprovalMode.Legacy
+                ? System.Security.Cryptography.RandomNumberGenerator.GetInt32(100_000, 1_000_000).ToString() : null,
         };
         Decisions.Add(decision);
         return StubResponse.Json(200, decision);

@@ -8,6 +8,7 @@ using PellaNia.Core.Watchdog;
 using PellaNia.Service.StrictInstall;
 using PellaNia.Service.StrictPolicy;
 using Microsoft.Extensions.Logging;
+using System.Diagnostics;
 using System.Security.Cryptography;
 using System.Security.Principal;
 
@@ -807,6 +808,14 @@ public sealed class ApprovalManager
         var extension = Path.GetExtension(name).ToLowerInvariant();
         if (name.Length is 0 or > 260 || extension is not (".exe" or ".msi") || name.Any(char.IsControl))
             throw new InvalidDataException("只能提交 EXE 或 MSI 安装包。");
+        var config = _store.Config;
+        var authorization = new ControlledDeployment(_store.RootPath).RemoteAuthorizationId();
+        // 与 CreateRunRequest 一样：云端自动审批未就绪时直接拒绝，不回退到开通码。
+        var cloudAutomatic = config.CloudAutomaticApprovalEnabled;
+        if (cloudAutomatic && !config.CloudAutomaticReady)
+            throw new InvalidDataException("请家属先保存有效的云端地址和家庭密钥。");
+        if (cloudAutomatic && authorization.Length == 0)
+            throw new InvalidDataException("请家属先用管理员账户开启远程受控部署。");
         var staging = Path.Combine(_store.RootPath, "strict-install-staging");
         Directory.CreateDirectory(staging);
         StrictDirectory.RequireTrusted(staging);
@@ -845,8 +854,13 @@ public sealed class ApprovalManager
         var identity = FileIdentityReader.Read(path) with { FileName = name };
         var match = InstallerHeuristics.MatchWhitelist(identity, _store.Whitelist);
         var report = SoftwareAnalyzer.Analyze(path, identity, match, downloadHost);
+        var elevated = extension == ".exe" && RemoteInstallerInspector.ReadExecutionLevel(path) is "requireAdministrator" or "highestAvailable";
         // 不需要管理员权限的 EXE 在老人自己的账户里运行原安装向导，其余由家属安装。
-        var originalUser = extension == ".exe" && RemoteInstallerInspector.ReadExecutionLevel(path) is not ("requireAdministrator" or "highestAvailable");
+        var originalUser = extension == ".exe" && !elevated && !cloudAutomatic;
+        // 远程受控部署只接 MSI：微信直推可用时把开通码直接推给家属，否则等家属在手机上审批、由云端下发开通码。
+        var direct = config.DirectPushReady;
+        var remote = !cloudAutomatic && extension == ".msi" && authorization.Length > 0 && (direct ||
+            CloudApprovalContract.IsEndpoint(config.CloudBaseUrl) && (!string.IsNullOrWhiteSpace(config.FamilyKey) || !string.IsNullOrWhiteSpace(config.DeviceToken)));
         request.SoftwareName = string.IsNullOrWhiteSpace(identity.ProductName) ? InstallerHeuristics.GuessSoftwareName(identity) : identity.ProductName;
         request.FilePath = path;
         request.OriginalFileName = name;
@@ -860,14 +874,40 @@ public sealed class ApprovalManager
         request.PublisherHint = report.Signer ?? identity.CompanyName;
         request.WhitelistMatch = match.Entry is not null;
         request.Report = report;
+        if (cloudAutomatic || remote) request.RemoteDeploymentAuthorizationId = authorization;
+        request.DirectDeployment = remote && direct;
+        request.DirectCodeExpiresAt = request.DirectDeployment ? CloudExpiry().ToLocalTime() : null;
+        if (cloudAutomatic)
+        {
+            // MSI 由预授权管理员在后台为所有账户安装；EXE 打开原安装向导：清单要求管理员的提权为所有账户安装，其余装在老人账户。
+            var (scope, presentation) = extension == ".msi" ? (InstallScope.AllUsers, InstallPresentation.Background)
+                : elevated ? (InstallScope.AllUsers, InstallPresentation.ElevatedWizard) : (InstallScope.CurrentUser, InstallPresentation.UserWizard);
+            request.ApprovalMode = RequestApprovalMode.CloudAutomatic;
+            request.ApprovalMachineId = config.MachineId;
+            request.CloudApprovalExpiresAtUtc = CloudExpiry();
+            request.RemoteInstallPlan = new RemoteInstallPlan(RemoteInstallPlan.CurrentSchema, authorization, sha256, contentLength, sid, scope,
+                extension == ".msi" ? InstallerEngine.WindowsInstaller : InstallerEngine.InteractiveExe, presentation,
+                scope == InstallScope.AllUsers ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) : RemoteInstallerInspector.UserApplicationRoot(sid),
+                request.SoftwareName, request.PublisherHint ?? "", FileVersionInfo.GetVersionInfo(path).ProductVersion ?? "", request.CloudApprovalExpiresAtUtc.Value);
+            request.RemoteInstallPlanDigest = request.RemoteInstallPlan.Digest();
+            request.InstallationReview = new InstallationReview(
+                report.Signature.ToString(),
+                report.Signer ?? identity.CompanyName ?? "未知",
+                report.DownloadHost ?? "老人提交的安装包",
+                report.ConclusionText + "\n" + report.Summary,
+                scope == InstallScope.AllUsers,
+                presentation switch { InstallPresentation.Background => "SilentAdmin", InstallPresentation.ElevatedWizard => "ElevatedWizard", _ => "UserWizard" },
+                request.RemoteInstallPlanDigest);
+        }
         lock (_store.RequestsLock)
         {
-            request.ApprovalCode = GenerateCode();
+            // 云端审批不用开通码；手机审批的开通码由云端随批准下发。
+            request.ApprovalCode = cloudAutomatic || remote && !direct ? null : GenerateCode();
             _store.Requests.Insert(0, request);
             try { _store.SaveRequests(); }
             catch { _store.Requests.Remove(request); File.Delete(path); throw; }
         }
-        _ = PushCodeDirectAsync(request);
+        if (request.ApprovalCode is not null) _ = PushCodeDirectAsync(request);
         if (!string.IsNullOrWhiteSpace(_store.Config.VirusTotalApiKey))
             _ = QueryVirusTotalAsync(request, _store.Config.VirusTotalApiKey);
         _logger.LogInformation("严格保护安装包已提交：{File} → {Request}", name, request.Id);

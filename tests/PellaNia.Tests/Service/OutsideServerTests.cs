@@ -3,7 +3,10 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using PellaNia.Core.Models;
 using PellaNia.Core.Protocol;
+using Microsoft.Extensions.Logging.Abstractions;
 using PellaNia.Core.Security;
+using PellaNia.Service.Runtime;
+using PellaNia.Service.StrictInstall;
 using PellaNia.Stubs;
 
 namespace PellaNia.Tests.Service;
@@ -114,6 +117,81 @@ public class OutsideServerTests(StandInFixture standIn) : IClassFixture<StandInF
         Assert.Equal(RequestStatus.Approved, request.Status);
         Assert.Equal("可以用", request.GuardianNote);
         Assert.True(request.PermitExpiresAt <= request.CloudApprovalExpiresAtUtc!.Value.ToLocalTime());
+    }
+
+    private static void EnableRemoteDeployment(ServiceHost host) => File.WriteAllText(Path.Combine(host.Root, "strict-deploy-remote.json"),
+        JsonSerializer.Serialize(new { AdministratorSid = Sid[..^4] + "1000", Generation = Guid.NewGuid().ToString("N"), EnabledAtUtc = DateTime.UtcNow }));
+
+    /// <summary>The elder's upload as LocalApiServer's /strict-request hands it to the dispatcher.</summary>
+    private static InstallRequest Upload(ServiceHost host, string name)
+    {
+        host.Store.StrictProtection = new StrictPolicyView("enforced", Sid);
+        var bytes = System.Text.Encoding.UTF8.GetBytes("installer " + name);
+        var reply = host.Dispatcher.SubmitStrictRequest(new MemoryStream(bytes), name, Sid, bytes.Length, null, null);
+        Assert.True(reply.Ok, reply.Error);
+        return host.Store.FindRequest(reply.Data!.Value.GetProperty("id").GetString()!)!;
+    }
+
+    [Fact]
+    public async Task CloudAutomaticUploadIsSubmittedApprovedAndQueuedByTheCoordinator()
+    {
+        var host = Host(c => c.CloudAutomaticApprovalEnabled = true);
+        Assert.Throws<InvalidDataException>(() => Upload(host, "Office.msi"));
+        EnableRemoteDeployment(host);
+        var request = Upload(host, "Office.msi");
+        Assert.Null(request.ApprovalCode);
+        Assert.Equal(InstallPresentation.Background, request.RemoteInstallPlan!.Presentation);
+        Assert.Equal(request.RemoteInstallPlanDigest, request.InstallationReview!.PlanDigest);
+
+        host.Cloud.OnDecision = host.Approval.ApplyCloudDecision;
+        await host.Cloud.SyncOnceAsync();
+        Assert.True(standIn.Server.Cloud.Submissions.ContainsKey(request.Id));
+        await standIn.GuardianAsync(HttpMethod.Post, $"/guardian/requests/{request.Id}/approve", new { note = "装吧" });
+        await host.Cloud.SyncOnceAsync();
+        Assert.True(request.Status == RequestStatus.Approved && request.RemoteDeploymentApproved);
+
+        InstallRequest? queued = null;
+        new CloudAutomaticCoordinator(host.Store, NullLogger.Instance, queue: r => (queued = r) is not null,
+            inspect: _ => new ControlledDeployment.Attempt(false, false, false, null, null)).Reconcile();
+        Assert.Same(request, queued);
+        Assert.Equal("Queued", request.CloudExecutionResult!.State);
+    }
+
+    [Fact]
+    public async Task DirectDeploymentPushesItsCodeWhichTheElderRedeemsOnce()
+    {
+        var host = Host(c => { c.PushChannel = "pushplus"; c.PushPushPlusToken = standIn.Server.Options.PushPlusToken; });
+        EnableRemoteDeployment(host);
+        var request = Upload(host, "Printer.msi");
+        Assert.True(request.DirectDeployment && request.RemoteDeployment);
+        for (var i = 0; i < 100 && !request.DirectCodeDelivered; i++) await Task.Delay(100);
+        var code = request.ApprovalCode!;
+        var pushes = await standIn.GuardianAsync(HttpMethod.Get, "/guardian/pushes");
+        Assert.Contains(pushes.EnumerateArray(), p => p.GetProperty("content").GetString()!.Contains(request.Id) && p.GetProperty("content").GetString()!.Contains("开通码：" + code));
+
+        Assert.NotNull(host.Approval.ApproveByCode(request.Id, code, Sid).View);
+        Assert.True(request.RemoteDeploymentApproved);
+        Assert.Null(host.Approval.ApproveByCode(request.Id, code, Sid).View);
+    }
+
+    [Fact]
+    public async Task RemoteUploadWithoutDirectPushTakesTheCodeOfThePhoneApproval()
+    {
+        var host = Host();
+        EnableRemoteDeployment(host);
+        host.Cloud.OnDecision = host.Approval.ApplyCloudDecision;
+        var request = Upload(host, "Scanner.msi");
+        Assert.True(request.RemoteDeployment && !request.DirectDeployment && request.ApprovalCode is null);
+        await host.Cloud.SyncOnceAsync();
+        var decision = await standIn.GuardianAsync(HttpMethod.Post, $"/guardian/requests/{request.Id}/approve", new { note = "可以" });
+        await host.Cloud.SyncOnceAsync();
+        var code = decision.GetProperty("installCode").GetString()!;
+        Assert.Equal(code, request.ApprovalCode);
+        Assert.NotNull(host.Approval.ApproveByCode(request.Id, code, Sid).View);
+
+        // Remote deployment takes MSI only: an EXE is the legacy request.
+        var exe = Upload(host, "Tool.exe");
+        Assert.True(exe.InstallAsOriginalUser && !exe.RemoteDeployment && exe.ApprovalMode == RequestApprovalMode.Legacy);
     }
 
     [Fact]
