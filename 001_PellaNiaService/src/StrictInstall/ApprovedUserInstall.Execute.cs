@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Security.Cryptography;
 using PellaNia.Core.Models;
 using PellaNia.Service.StrictPolicy;
@@ -20,8 +21,13 @@ internal sealed partial class ApprovedUserInstall
             var roots = InstalledRoots(sid);
             // 老人账户只在安装期间能读取暂存的安装包。
             SetAccess(request.FilePath, sid, execute: true);
+            // 单账户状态下向导用的是受 AppLocker 检查的老人令牌：像 StrictCodeInstall 一样，安装期间临时放行这个安装包。
+            var policy = new StrictPolicyController(stateStore.RootPath);
+            var singleAccount = StrictPolicyController.IsSingleAccountState(stateStore.RootPath);
             try
             {
+                if (singleAccount && policy.SetCodeInstallPath(sid, request.FilePath, true) is { Success: false } granted)
+                    throw new InvalidOperationException(granted.Message);
                 using var journal = new InstallWriteJournal();
                 var msi = Path.GetExtension(request.FilePath).Equals(".msi", StringComparison.OrdinalIgnoreCase);
                 var command = new RemoteProcessCommand(
@@ -62,6 +68,8 @@ internal sealed partial class ApprovedUserInstall
             }
             finally
             {
+                if (singleAccount && policy.SetCodeInstallPath(sid, request.FilePath, false) is { Success: false } revoked)
+                    Trace.TraceError("收回安装包的临时放行失败：{0}", revoked.Message);
                 SetAccess(request.FilePath, sid, execute: false, remove: true);
             }
         }

@@ -64,9 +64,15 @@ internal sealed class CloudAutomaticWizardRunner
                 msi ? "/i " + RemoteNativeProcess.Quote(request.FilePath) : "",
                 Path.GetDirectoryName(request.FilePath)!, plan.Scope, plan.Presentation, sid, new Dictionary<string, string>());
             using var administrator = plan.Scope == InstallScope.AllUsers ? BorrowAdministratorToken(deployment, request) : null;
-            var process = RemoteNativeProcess.Run(command, null,
-                (pid, _) => StrictInstallLauncher.WriteResult(result, true, "安装向导已在老人桌面打开。", pid),
-                CancellationToken.None, administrator?.AccessToken);
+            // 装在老人账户里的向导：和 ApprovedUserInstall 一样记录本次安装写入的程序，受保护目录以外只认这些。
+            using var journal = plan.Scope == InstallScope.CurrentUser ? new InstallWriteJournal() : null;
+            var process = RemoteNativeProcess.Run(command, null, (pid, _) =>
+            {
+                journal?.AddRoot(pid);
+                StrictInstallLauncher.WriteResult(result, true, "安装向导已在老人桌面打开。", pid);
+            }, CancellationToken.None, administrator?.AccessToken);
+            journal?.Drain();
+            var written = journal?.Finish() ?? [];
             var success = process.ExitCode is 0 or 1641 or 3010;
             if (!success)
             {
@@ -74,7 +80,7 @@ internal sealed class CloudAutomaticWizardRunner
                 return;
             }
             var added = InstallationSnapshot.Difference(before, InstallationSnapshot.Capture(roots), request.Sha256,
-                StrictDirectory.InstalledApplicationRoots, new HashSet<string>(StringComparer.OrdinalIgnoreCase));
+                StrictDirectory.InstalledApplicationRoots, new HashSet<string>(written, StringComparer.OrdinalIgnoreCase));
             if (added.Count == 0)
             {
                 StrictInstallLauncher.WriteResult(result, true, "安装已结束，但没有发现新增程序，请家属核对。", process.ProcessId, true, process.ExitCode, false, true);

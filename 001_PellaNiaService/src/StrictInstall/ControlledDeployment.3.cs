@@ -199,7 +199,7 @@ internal sealed partial class ControlledDeployment
                             // programs" response and does not abort the result.
                             if (candidates.Count == 0 && ext == ".msi")
                             {
-                                try { foreach (var pair in ControlledMsiApplications.VerifyPayloads(Root, request, packagePath, false)) candidates[pair.Key] = pair.Value; }
+                                try { foreach (var pair in ControlledMsiApplications.VerifyPayloads(request, packagePath, false)) candidates[pair.Key] = pair.Value; }
                                 catch (Exception exception) { Trace.TraceWarning("MSI payload fallback skipped for {0}: {1}", request.Id, exception.Message); }
                             }
                             if (candidates.Count > 0) { InstallationSnapshot.SaveChanges(Root, request, candidates); response = StrictCommandRunner.UseHomeBackend ? HomeAdminTransport.Invoke(Root, ["--strict-allow-snapshot-apps", request.Id]) : ToCommandResponse(InstallationSnapshot.Allow(Root, request)); }

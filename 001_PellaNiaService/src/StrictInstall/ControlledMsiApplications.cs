@@ -12,7 +12,7 @@ internal static class ControlledMsiApplications
 {
     internal static StrictPolicyResult Allow(string root, InstallRequest request, string packagePath)
     {
-        var payloads = VerifyPayloads(root, request, packagePath, true);
+        var payloads = VerifyPayloads(request, packagePath, true);
         var result = new StrictPolicyController(root).AllowInstalled(request, [.. payloads.Keys], payloads);
         if (!result.Success) return result;
         ApprovedApplications.Save(root, request, payloads);
@@ -21,9 +21,13 @@ internal static class ControlledMsiApplications
 
     /// <summary>
     /// 返回“安装路径 → SHA-256”。requireAll 时，包里任何一个 EXE 关键文件没有装到受保护目录都会拒绝。
+    /// 安装包须与申请的大小和 SHA-256 一致，读取组件表期间不能被改写。
     /// </summary>
-    internal static Dictionary<string, string> VerifyPayloads(string root, InstallRequest request, string packagePath, bool requireAll)
+    internal static Dictionary<string, string> VerifyPayloads(InstallRequest request, string packagePath, bool requireAll)
     {
+        using var package = new FileStream(packagePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+        if (package.Length != request.FileSize || !Convert.ToHexString(SHA256.HashData(package)).Equals(request.Sha256, StringComparison.OrdinalIgnoreCase))
+            throw new InvalidDataException("获批安装包已改变，不能据它放行程序。");
         var type = Type.GetTypeFromProgID("WindowsInstaller.Installer") ?? throw new InvalidOperationException("Windows Installer 不可用。");
         dynamic installer = Activator.CreateInstance(type)!;
         dynamic database = installer.OpenDatabase(packagePath, 0);

@@ -27,7 +27,7 @@ public static class InstalledSoftwareInventory
     /// <summary>扫描本机软件（外加调用方给出的 EXE），保存清单并返回可选的程序。</summary>
     public static ScanResult Scan(string root, string sid, IReadOnlyList<string>? extra = null)
     {
-        var preview = StrictSetupCommands.Preview();
+        var preview = StrictSetupCommands.Preview(inventory: true);
         if (!preview.Supported && preview.Applications.Count == 0) throw new InvalidOperationException(preview.Message);
         var candidates = preview.Applications
             .Where(app => !app.Path.StartsWith(StrictSetupCommands.PackagePrefix, StringComparison.OrdinalIgnoreCase))

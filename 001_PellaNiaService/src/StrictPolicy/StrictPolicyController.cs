@@ -401,6 +401,8 @@ public sealed class StrictPolicyController
         return Change(state =>
         {
             var policy = XDocument.Load(BackupPath(id));
+            // 备份可能取自试用检查或维护暂停，按当前状态的模式设定拦截方式。
+            SetEnforcement(policy, state.Mode == "enforced" ? "Enabled" : "AuditOnly");
             Install(state, policy, state.Mode);
             return "已恢复策略备份：" + id;
         });
@@ -546,17 +548,27 @@ public sealed class StrictPolicyController
         return saved.Concat(state.ApprovedFiles ?? []).Distinct(StringComparer.OrdinalIgnoreCase);
     }
 
-    private static IEnumerable<XElement> PublisherConditions(string[] files)
+    private IEnumerable<XElement> PublisherConditions(string[] files)
     {
         if (files.Length == 0) return [];
-        var list = string.Join(",", files.Select(QuotePowerShell));
-        var output = PowerShell($$"""
-            $rows = @(Get-AppLockerFileInformation -Path @({{list}}) | Where-Object { $_.Publisher } | ForEach-Object {
-                [pscustomobject]@{ Publisher = $_.Publisher.PublisherName; Product = $_.Publisher.ProductName;
-                    Binary = $_.Publisher.BinaryName; Version = $_.Publisher.BinaryVersion.ToString() }
-            })
-            [Console]::Write((ConvertTo-Json -InputObject $rows -Compress))
-            """, false, 60000);
+        // 几百个路径写进命令行会超过 Windows 的长度上限，所以和 Audit 一样经文件交给 PowerShell。
+        var list = Path.Combine(_root, "strict-updates-" + Guid.NewGuid().ToString("N") + ".json");
+        string? output;
+        try
+        {
+            using (var stream = new FileStream(list, FileMode.CreateNew, FileAccess.Write, FileShare.None))
+                JsonSerializer.Serialize(stream, new { Files = files });
+            StrictDirectory.RequireTrustedFile(list);
+            output = PowerShell($$"""
+                $selected = Get-Content -LiteralPath {{QuotePowerShell(list)}} -Raw -Encoding UTF8 | ConvertFrom-Json
+                $rows = @(Get-AppLockerFileInformation -Path @($selected.Files) | Where-Object { $_.Publisher } | ForEach-Object {
+                    [pscustomobject]@{ Publisher = $_.Publisher.PublisherName; Product = $_.Publisher.ProductName;
+                        Binary = $_.Publisher.BinaryName; Version = $_.Publisher.BinaryVersion.ToString() }
+                })
+                [Console]::Write((ConvertTo-Json -InputObject $rows -Compress))
+                """, false, 60000);
+        }
+        finally { File.Delete(list); }
         using var document = JsonDocument.Parse(string.IsNullOrWhiteSpace(output) ? "[]" : output);
         return document.RootElement.EnumerateArray().Select(row => new XElement("FilePublisherCondition",
                 new XAttribute("PublisherName", row.GetProperty("Publisher").GetString() ?? ""),

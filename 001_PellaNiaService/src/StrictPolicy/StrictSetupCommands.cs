@@ -185,7 +185,7 @@ public static class StrictSetupCommands
     /// Reports whether strict setup can start, together with the detected accounts and
     /// applications. Any failure becomes an unsupported preview carrying the exception message.
     /// </summary>
-    public static StrictSetupPreview Preview()
+    public static StrictSetupPreview Preview(bool inventory = false)
     {
         try
         {
@@ -219,8 +219,9 @@ public static class StrictSetupCommands
                     $_.ChildNodes.Count -gt 0 -or $_.EnforcementMode -in @('Enabled','AuditOnly')
                 }).Count
                 """;
-            // On the Home backend, refuse when the stored policy already holds rules.
-            if (home && XDocument.Parse(HomeAppLockerStore.Read()).Root!.HasElements)
+            // On the Home backend, refuse when the stored policy already holds rules. An inventory
+            // scan needs only the application list, so it passes this setup gate.
+            if (home && !inventory && XDocument.Parse(HomeAppLockerStore.Read()).Root!.HasElements)
             {
                 return new StrictSetupPreview(false,
                     "检测到已有严格策略，请先恢复上一次设置。", [], []);

@@ -40,6 +40,16 @@ public class StrictInstallTests
     }
 
     [Fact]
+    public void MsiComponentTableIsReadOnlyFromTheApprovedPackage()
+    {
+        var package = Path.Combine(Directory.CreateTempSubdirectory("msi-").FullName, "app.msi");
+        File.WriteAllText(package, "approved package");
+        var request = new InstallRequest { FileSize = new FileInfo(package).Length, Sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(package))) };
+        File.WriteAllText(package, "replaced package");
+        Assert.Throws<InvalidDataException>(() => ControlledMsiApplications.VerifyPayloads(request, package, true));
+    }
+
+    [Fact]
     public void TraceReplayCreditsOnlyFilesWrittenByTheInstallerTree()
     {
         var app = Path.Combine(Path.GetTempPath(), "App", "app.exe");
