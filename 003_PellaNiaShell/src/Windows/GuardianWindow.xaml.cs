@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using PellaNia.Core.Models;
 using PellaNia.Core.Protocol;
+using PellaNia.Core.Security;
 using PellaNia.Shell.Services;
 
 namespace PellaNia.Shell.Windows;
@@ -189,7 +190,18 @@ public partial class GuardianWindow : Window
 
     private void OnOpenInstall(object sender, RoutedEventArgs e)
     {
-        if (SelectedFamilyInstall is { } request) new StrictInstallWindow(request.Id).Show();
+        if (SelectedFamilyInstall is not { } request) return;
+        if (WindowsAdministrator.IsElevated) { new StrictInstallWindow(request.Id).Show(); return; }
+        try
+        {
+            // 控制台没有管理员权限：以 "runas" 另起一个只显示安装窗口的 Shell，由 Windows 弹出提权确认。
+            using var _ = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(
+                Environment.ProcessPath!, $"--strict-install {request.Id}") { UseShellExecute = true, Verb = "runas" });
+        }
+        catch (System.ComponentModel.Win32Exception)
+        {
+            MessageBox.Show("已取消管理员授权，安装窗口未打开。", "提示");
+        }
     }
 
     private async void OnRefreshRequests(object sender, RoutedEventArgs e) => await LoadRequestsAsync();
