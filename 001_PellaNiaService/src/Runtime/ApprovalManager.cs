@@ -580,15 +580,17 @@ public sealed class ApprovalManager
                 var softwareName = UninstallerDetector.IsUninstaller(path)
                     ? UninstallerDetector.FormatSoftwareDisplayName(baseName, path, identity.ProductName)
                     : baseName;
+                var created = DateTime.Now;
                 var request = new InstallRequest
                 {
+                    CreatedAt = created,
                     SoftwareName = softwareName,
                     FilePath = path,
                     UserSid = userSid,
                     RunOnly = true,
                     ApprovalMode = approvalMode,
                     ApprovalMachineId = approvalMode == RequestApprovalMode.CloudAutomatic ? _store.Config.MachineId : null,
-                    CloudApprovalExpiresAtUtc = approvalMode == RequestApprovalMode.CloudAutomatic ? CloudExpiry() : null,
+                    CloudApprovalExpiresAtUtc = approvalMode == RequestApprovalMode.CloudAutomatic ? CloudExpiry(created) : null,
                     InstallationReview = installationReview,
                     Sha256 = sha,
                     FileSize = file.Length,
@@ -631,13 +633,12 @@ public sealed class ApprovalManager
     }
 
     /// <summary>
-    /// Cloud approval window in UTC, capped at 168 hours (7 days). RequestExpiresHours of 24 gives
-    /// 24 hours; 0 or 500 gives 168.
+    /// Cloud approval window in UTC from the request's CreatedAt, capped at 168 hours (7 days).
+    /// RequestExpiresHours of 24 gives 24 hours; 0 or 500 gives 168.
     /// </summary>
-    private DateTime CloudExpiry()
+    private DateTime CloudExpiry(DateTime createdAt)
     {
-        var now = DateTime.UtcNow;
-        return now.AddHours(_store.Config.RequestExpiresHours > 0
+        return createdAt.ToUniversalTime().AddHours(_store.Config.RequestExpiresHours > 0
             ? Math.Min(_store.Config.RequestExpiresHours, 168)
             : 168);
     }
@@ -858,9 +859,11 @@ public sealed class ApprovalManager
         // 不需要管理员权限的 EXE 在老人自己的账户里运行原安装向导，其余由家属安装。
         var originalUser = extension == ".exe" && !elevated && !cloudAutomatic;
         // 远程受控部署只接 MSI：微信直推可用时把开通码直接推给家属，否则等家属在手机上审批、由云端下发开通码。
+        // 后台安装时还要求有效签名并通过远程 MSI 检查，达不到的安装包仍由家属按原方式安装。
         var direct = config.DirectPushReady;
         var remote = !cloudAutomatic && extension == ".msi" && authorization.Length > 0 && (direct ||
-            CloudApprovalContract.IsEndpoint(config.CloudBaseUrl) && (!string.IsNullOrWhiteSpace(config.FamilyKey) || !string.IsNullOrWhiteSpace(config.DeviceToken)));
+            CloudApprovalContract.IsEndpoint(config.CloudBaseUrl) && (!string.IsNullOrWhiteSpace(config.FamilyKey) || !string.IsNullOrWhiteSpace(config.DeviceToken)))
+            && report.Signature == SignatureStatus.Valid && ControlledDeployment.AcceptsRemoteMsi(path);
         request.SoftwareName = string.IsNullOrWhiteSpace(identity.ProductName) ? InstallerHeuristics.GuessSoftwareName(identity) : identity.ProductName;
         request.FilePath = path;
         request.OriginalFileName = name;
@@ -868,7 +871,7 @@ public sealed class ApprovalManager
         request.UserSid = sid;
         request.RequiresGuardianInstall = true;
         request.InstallAsOriginalUser = originalUser;
-        request.UserInstallCodeExpiresUtc = originalUser ? CloudExpiry() : null;
+        request.UserInstallCodeExpiresUtc = originalUser ? CloudExpiry(request.CreatedAt) : null;
         request.Sha256 = sha256;
         request.FileSize = contentLength;
         request.PublisherHint = report.Signer ?? identity.CompanyName;
@@ -876,7 +879,7 @@ public sealed class ApprovalManager
         request.Report = report;
         if (cloudAutomatic || remote) request.RemoteDeploymentAuthorizationId = authorization;
         request.DirectDeployment = remote && direct;
-        request.DirectCodeExpiresAt = request.DirectDeployment ? CloudExpiry().ToLocalTime() : null;
+        request.DirectCodeExpiresAt = request.DirectDeployment ? CloudExpiry(request.CreatedAt).ToLocalTime() : null;
         if (cloudAutomatic)
         {
             // MSI 由预授权管理员在后台为所有账户安装；EXE 打开原安装向导：清单要求管理员的提权为所有账户安装，其余装在老人账户。
@@ -884,7 +887,7 @@ public sealed class ApprovalManager
                 : elevated ? (InstallScope.AllUsers, InstallPresentation.ElevatedWizard) : (InstallScope.CurrentUser, InstallPresentation.UserWizard);
             request.ApprovalMode = RequestApprovalMode.CloudAutomatic;
             request.ApprovalMachineId = config.MachineId;
-            request.CloudApprovalExpiresAtUtc = CloudExpiry();
+            request.CloudApprovalExpiresAtUtc = CloudExpiry(request.CreatedAt);
             request.RemoteInstallPlan = new RemoteInstallPlan(RemoteInstallPlan.CurrentSchema, authorization, sha256, contentLength, sid, scope,
                 extension == ".msi" ? InstallerEngine.WindowsInstaller : InstallerEngine.InteractiveExe, presentation,
                 scope == InstallScope.AllUsers ? Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) : RemoteInstallerInspector.UserApplicationRoot(sid),

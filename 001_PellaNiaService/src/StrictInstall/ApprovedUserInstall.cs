@@ -158,7 +158,7 @@ internal sealed partial class ApprovedUserInstall
         if (stream.Length != request.FileSize || !Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(stream)).Equals(request.Sha256, StringComparison.OrdinalIgnoreCase))
             throw new InvalidDataException("获批安装包已改变，请重新申请。另一个文件不能使用本次开通码。");
     }
-    private static void SetAccess(string path, string sid, bool execute, bool remove = false)
+    internal static void SetAccess(string path, string sid, bool execute, bool remove = false)
     {
         var info = new FileInfo(path);
         var acl = info.GetAccessControl();

@@ -66,11 +66,28 @@ internal sealed class CloudAutomaticWizardRunner
             using var administrator = plan.Scope == InstallScope.AllUsers ? BorrowAdministratorToken(deployment, request) : null;
             // 装在老人账户里的向导：和 ApprovedUserInstall 一样记录本次安装写入的程序，受保护目录以外只认这些。
             using var journal = plan.Scope == InstallScope.CurrentUser ? new InstallWriteJournal() : null;
-            var process = RemoteNativeProcess.Run(command, null, (pid, _) =>
+            // 老人令牌运行的向导：和 ApprovedUserInstall 一样，安装期间让老人账户读取、执行暂存的安装包，单账户状态下临时放行它。
+            var user = plan.Scope == InstallScope.CurrentUser;
+            var policy = new StrictPolicyController(store.RootPath);
+            var singleAccount = user && StrictPolicyController.IsSingleAccountState(store.RootPath);
+            if (user) ApprovedUserInstall.SetAccess(request.FilePath, sid, execute: true);
+            RemoteProcessResult process;
+            try
             {
-                journal?.AddRoot(pid);
-                StrictInstallLauncher.WriteResult(result, true, "安装向导已在老人桌面打开。", pid);
-            }, CancellationToken.None, administrator?.AccessToken);
+                if (singleAccount && policy.SetCodeInstallPath(sid, request.FilePath, true) is { Success: false } granted)
+                    throw new InvalidOperationException(granted.Message);
+                process = RemoteNativeProcess.Run(command, null, (pid, _) =>
+                {
+                    journal?.AddRoot(pid);
+                    StrictInstallLauncher.WriteResult(result, true, "安装向导已在老人桌面打开。", pid);
+                }, CancellationToken.None, administrator?.AccessToken);
+            }
+            finally
+            {
+                if (singleAccount && policy.SetCodeInstallPath(sid, request.FilePath, false) is { Success: false } revoked)
+                    System.Diagnostics.Trace.TraceError("收回安装包的临时放行失败：{0}", revoked.Message);
+                if (user) ApprovedUserInstall.SetAccess(request.FilePath, sid, execute: false, remove: true);
+            }
             journal?.Drain();
             var written = journal?.Finish() ?? [];
             var success = process.ExitCode is 0 or 1641 or 3010;

@@ -11,6 +11,13 @@ namespace PellaNia.Service.StrictInstall;
 
 internal sealed partial class ControlledDeployment
 {
+    /// <summary>Whether RunJob's remote check would accept this MSI, for deciding if an upload may be remote.</summary>
+    internal static bool AcceptsRemoteMsi(string path)
+    {
+        try { ValidateOfflineMsi(path, true); return true; }
+        catch (Exception exception) when (exception is InvalidDataException or InvalidOperationException or System.Runtime.InteropServices.COMException) { return false; }
+    }
+
     /// <summary>
     /// Throws InvalidDataException on any rule breach; the caller treats a return as acceptance.
     /// With remote set, only the listed tables and InstallExecuteSequence actions are allowed.

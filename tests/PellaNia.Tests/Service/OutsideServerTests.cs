@@ -135,7 +135,7 @@ public class OutsideServerTests(StandInFixture standIn) : IClassFixture<StandInF
     [Fact]
     public async Task CloudAutomaticUploadIsSubmittedApprovedAndQueuedByTheCoordinator()
     {
-        var host = Host(c => c.CloudAutomaticApprovalEnabled = true);
+        var host = Host(c => { c.CloudAutomaticApprovalEnabled = true; c.RequestExpiresHours = 0; });
         Assert.Throws<InvalidDataException>(() => Upload(host, "Office.msi"));
         EnableRemoteDeployment(host);
         var request = Upload(host, "Office.msi");
@@ -157,31 +157,47 @@ public class OutsideServerTests(StandInFixture standIn) : IClassFixture<StandInF
         Assert.Equal("Queued", request.CloudExecutionResult!.State);
     }
 
-    [Fact]
-    public async Task DirectDeploymentPushesItsCodeWhichTheElderRedeemsOnce()
+    /// <summary>
+    /// A remote MSI request as CreateStrictRequest makes it from a signed offline package; off Windows no upload
+    /// has a valid signature, so the request is placed as the upload would leave it.
+    /// </summary>
+    private static InstallRequest RemoteRequest(ServiceHost host, bool direct)
     {
-        var host = Host(c => { c.PushChannel = "pushplus"; c.PushPushPlusToken = standIn.Server.Options.PushPlusToken; });
-        EnableRemoteDeployment(host);
-        var request = Upload(host, "Printer.msi");
-        Assert.True(request.DirectDeployment && request.RemoteDeployment);
-        for (var i = 0; i < 100 && !request.DirectCodeDelivered; i++) await Task.Delay(100);
-        var code = request.ApprovalCode!;
-        var pushes = await standIn.GuardianAsync(HttpMethod.Get, "/guardian/pushes");
-        Assert.Contains(pushes.EnumerateArray(), p => p.GetProperty("content").GetString()!.Contains(request.Id) && p.GetProperty("content").GetString()!.Contains("开通码：" + code));
-
-        Assert.NotNull(host.Approval.ApproveByCode(request.Id, code, Sid).View);
-        Assert.True(request.RemoteDeploymentApproved);
-        Assert.Null(host.Approval.ApproveByCode(request.Id, code, Sid).View);
+        host.Store.StrictProtection = new StrictPolicyView("enforced", Sid);
+        var request = new InstallRequest
+        {
+            SoftwareName = "打印机驱动", FilePath = Path.Combine(host.Root, "Printer.msi"), UserSid = Sid, RequiresGuardianInstall = true,
+            Sha256 = new string('e', 64), FileSize = 42, RemoteDeploymentAuthorizationId = Guid.NewGuid().ToString("N"),
+            DirectDeployment = direct, DirectCodeExpiresAt = direct ? DateTime.Now.AddHours(1) : null, ApprovalCode = direct ? "246810" : null,
+        };
+        lock (host.Store.RequestsLock) host.Store.Requests.Insert(0, request);
+        return request;
     }
 
     [Fact]
-    public async Task RemoteUploadWithoutDirectPushTakesTheCodeOfThePhoneApproval()
+    public void DirectDeploymentCodeIsTakenOnlyAfterItsPushAndOnce()
+    {
+        var host = Host(c => { c.PushChannel = "pushplus"; c.PushPushPlusToken = standIn.Server.Options.PushPlusToken; });
+        EnableRemoteDeployment(host);
+        // An unsigned MSI would fail the remote install, so its upload stays a legacy request with a local code.
+        var unsigned = Upload(host, "Printer.msi");
+        Assert.True(!unsigned.RemoteDeployment && unsigned.ApprovalMode == RequestApprovalMode.Legacy && unsigned.ApprovalCode is not null);
+
+        var request = RemoteRequest(host, direct: true);
+        Assert.Null(host.Approval.ApproveByCode(request.Id, "246810", Sid).View);
+        request.DirectCodeDelivered = true;
+        Assert.NotNull(host.Approval.ApproveByCode(request.Id, "246810", Sid).View);
+        Assert.True(request.RemoteDeploymentApproved);
+        Assert.Null(host.Approval.ApproveByCode(request.Id, "246810", Sid).View);
+    }
+
+    [Fact]
+    public async Task RemoteRequestWithoutDirectPushTakesTheCodeOfThePhoneApproval()
     {
         var host = Host();
         EnableRemoteDeployment(host);
         host.Cloud.OnDecision = host.Approval.ApplyCloudDecision;
-        var request = Upload(host, "Scanner.msi");
-        Assert.True(request.RemoteDeployment && !request.DirectDeployment && request.ApprovalCode is null);
+        var request = RemoteRequest(host, direct: false);
         await host.Cloud.SyncOnceAsync();
         var decision = await standIn.GuardianAsync(HttpMethod.Post, $"/guardian/requests/{request.Id}/approve", new { note = "可以" });
         await host.Cloud.SyncOnceAsync();
