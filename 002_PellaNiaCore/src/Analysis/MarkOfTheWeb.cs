@@ -113,11 +113,11 @@ public static class MarkOfTheWeb
         {
             var hostIsOfficial = SoftwareAnalyzer.IsOfficialDomainHost(hostDomain);
             var referrerIsThirdParty = IsKnownThirdPartyPortal(referrerDomain);
-            // The referrer replaces the host only when both URLs exist, the host is not official
-            // and the referrer is a listed portal.
+            // The referrer's site replaces the host only when both URLs exist, the host is not
+            // official and the referrer is a listed portal; the download address stays HostUrl.
             if (!hostIsOfficial && referrerIsThirdParty)
             {
-                return (referrerUrl, referrerDomain);
+                return (hostUrl, referrerDomain);
             }
         }
 

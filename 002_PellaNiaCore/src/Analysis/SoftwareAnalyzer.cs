@@ -19,9 +19,8 @@ namespace PellaNia.Core.Analysis;
 public static class SoftwareAnalyzer
 {
     /// <summary>
-    /// Signers are matched by case-insensitive substring, so "Google LLC" also covers longer
-    /// subject strings that contain it, and a short entry matches any signer that merely contains
-    /// it.
+    /// Matched case-insensitively against the start of the signer's common name, up to a word
+    /// boundary, so "Google LLC" covers "CN=Google LLC, O=…" but "CN=Fans of Google LLC" does not match.
     /// </summary>
     private static readonly string[] KnownTrustedPublishers =
     {
@@ -92,8 +91,11 @@ public static class SoftwareAnalyzer
     /// <summary>判断签名者是否为知名软件厂商（供白名单外的可执行文件/安装程序复用）。</summary>
     public static bool IsKnownTrustedPublisher(string? signer)
     {
-        return !string.IsNullOrWhiteSpace(signer)
-               && KnownTrustedPublishers.Any(p => signer.Contains(p, System.StringComparison.OrdinalIgnoreCase));
+        if (string.IsNullOrWhiteSpace(signer)) return false;
+        var match = System.Text.RegularExpressions.Regex.Match(signer, @"(?:^|,)\s*CN=(""[^""]*""|[^,]*)", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var cn = (match.Success ? match.Groups[1].Value : signer).Trim().Trim('"');
+        return KnownTrustedPublishers.Any(p => cn.StartsWith(p, System.StringComparison.OrdinalIgnoreCase)
+                                               && (cn.Length == p.Length || !char.IsLetterOrDigit(cn[p.Length])));
     }
 
     /// <summary>按当前已填好的告警维度重算一次综合结论（VirusTotal 异步回填后调用）。</summary>

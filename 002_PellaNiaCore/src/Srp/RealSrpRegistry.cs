@@ -77,9 +77,7 @@ public sealed class RealSrpRegistry : ISrpRegistry
             else
             {
                 key.SetValue("ItemData", rule.Hash ?? Array.Empty<byte>(), RegistryValueKind.Binary);
-                // The file size is cast to int, so a size above int.MaxValue wraps to a negative
-                // DWORD.
-                key.SetValue("ItemSize", (int)rule.FileSize, RegistryValueKind.DWord);
+                key.SetValue("ItemSize", rule.FileSize, RegistryValueKind.QWord);
                 key.SetValue("HashAlg", rule.HashAlgId, RegistryValueKind.DWord);
             }
         }
@@ -129,13 +127,7 @@ public sealed class RealSrpRegistry : ISrpRegistry
 
             if (!enable)
             {
-                // DefaultLevel 0 with no TransparentEnabled is also treated as left by PellaNia
-                // and is removed on disable.
-                var wasEnabledByPellaNia = currentDefault is int defaultValue
-                    && defaultValue == 0
-                    && currentTransparent is null
-                    && !hasLegacyRules;
-                if (ownedGlobals || currentHasOurAllow || wasEnabledByPellaNia)
+                if (ownedGlobals || currentHasOurAllow)
                 {
                     key?.DeleteValue("TransparentEnabled", throwOnMissingValue: false);
                     key?.DeleteValue("DefaultLevel", throwOnMissingValue: false);
@@ -147,8 +139,7 @@ public sealed class RealSrpRegistry : ISrpRegistry
             // 启用：写入 DefaultLevel=262144（0x40000，不受限）与 TransparentEnabled=1。
             // 若已有并非由我们设置的冲突全局值，不覆盖，明确报错。
             var wouldOverride = !ownedGlobals && !currentHasOurAllow
-                && (currentTransparent is not null
-                    || (currentDefault is not null && !(currentDefault is int defaultInt && defaultInt == 0)));
+                && (currentTransparent is not null || currentDefault is not null);
             if (wouldOverride)
             {
                 throw new InvalidOperationException("检测到现有软件限制策略，PellaNia 保留现有系统策略。");

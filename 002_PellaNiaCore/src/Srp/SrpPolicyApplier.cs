@@ -51,6 +51,7 @@ public sealed class SrpPolicyApplier
 
         // Phase 2: 写入尚未存在或不一致的规则。
         var written = 0;
+        var failed = 0;
         foreach (var rule in desired)
         {
             // A rule with matching ID, level, kind and data is left alone, which keeps repeated
@@ -64,6 +65,7 @@ public sealed class SrpPolicyApplier
             catch (Exception ex)
             {
                 problems.Add($"写入规则 {rule.Tag} 失败：{ex.Message}");
+                failed++;
             }
         }
 
@@ -82,9 +84,8 @@ public sealed class SrpPolicyApplier
             }
         }
 
-        // Kept counts failed writes too, since it is desired minus written. For 10 desired and 3
-        // written, Kept is 7.
-        return new ApplyResult(Written: written, Removed: removed, Kept: desired.Count - written, Problems: problems);
+        // Kept is desired minus written and failed: for 10 desired, 3 written and 1 failed, Kept is 6.
+        return new ApplyResult(Written: written, Removed: removed, Kept: desired.Count - written - failed, Problems: problems);
     }
 
     public ApplyResult Verify(IReadOnlyList<SrpRule> desired, bool enabled)

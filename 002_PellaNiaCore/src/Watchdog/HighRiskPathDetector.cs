@@ -12,7 +12,8 @@ public static partial class HighRiskPathDetector
     public static bool IsHighRisk(string? path)
     {
         if (string.IsNullOrEmpty(path)) return false;
+        path = path.Replace('/', '\\');
         if (path.StartsWith(WindowsTemp, StringComparison.OrdinalIgnoreCase)) return true;
-        return Pattern().IsMatch(path.Replace('/', '\\'));
+        return Pattern().IsMatch(path);
     }
 }

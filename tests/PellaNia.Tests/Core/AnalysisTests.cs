@@ -30,6 +30,10 @@ public class AnalysisTests
         var known = new SoftwareReport { Signature = SignatureStatus.Valid, Signer = "CN=Google LLC, O=Google LLC" };
         SoftwareAnalyzer.ComputeConclusion(known, null);
         Assert.Equal(ConclusionLevel.Approve, known.Conclusion);
+        // A signer that only carries a vendor's name inside its own is no known vendor.
+        var lookalike = new SoftwareReport { Signature = SignatureStatus.Valid, Signer = "CN=Fans of Google LLC, O=Fans of Google LLC" };
+        SoftwareAnalyzer.ComputeConclusion(lookalike, null);
+        Assert.Equal(ConclusionLevel.Caution, lookalike.Conclusion);
 
         var unsigned = new SoftwareReport { DownloadHost = "dl.pc6.com", VirusTotal = new VirusTotalResult { UnknownSample = true } };
         SoftwareAnalyzer.ComputeConclusion(unsigned, null);
