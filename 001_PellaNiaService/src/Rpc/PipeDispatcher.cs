@@ -66,7 +66,7 @@ public sealed class PipeDispatcher
             "cancel-request" => CancelRequest(request),
             "decide-request" => Guard(request, DecideRequest),
             "approve-by-code" => ApproveByCode(request),
-            "get-events" => PipeReply.Ok2(_store.Events.Take(100).ToList()),
+            "get-events" => PipeReply.Ok2(_store.RecentEvents(100)),
             "get-software" => PipeReply.Ok2(_store.Software.Take(100).ToList()),
             "reset-policy" => Guard(request, ResetPolicy),
             "reload-policy" => Guard(request, ReloadPolicy),
@@ -139,7 +139,7 @@ public sealed class PipeDispatcher
             cfg.VirusTotalApiKey
         }.Where(s => !string.IsNullOrWhiteSpace(s) && s.Length >= 6).ToArray();
 
-        var recentEvents = _store.Events.Take(30).ToList();
+        var recentEvents = _store.RecentEvents(30);
         List<InstallRequestView> recentRequests;
         int pendingCount;
         // Pending count and recent requests come from one locked pass, so the two numbers agree
@@ -507,13 +507,14 @@ public sealed class PipeDispatcher
             PendingCount: _approval.PendingCount(),
             BlockedToday: _store.BlockedToday(),
             ServiceVersion: "0.3.39");
+        var events = _store.RecentEvents(10);
         return PipeReply.Ok2(new StatusData
         {
             Status = status,
             StrictProtection = _store.StrictProtection,
-            Events = _store.Events.Take(10).ToList(),
+            Events = events,
             Requests = _approval.RecentRequestViews(10),
-            LatestEventId = _store.Events.FirstOrDefault()?.Id ?? string.Empty
+            LatestEventId = events.FirstOrDefault()?.Id ?? string.Empty
         });
     }
 
@@ -721,8 +722,7 @@ public sealed class PipeDispatcher
             return PipeReply.Fail("这条后台安装申请只能由老人输入家属提供的开通码。");
         }
         var note = payload.Note ?? "守护人在本机操作";
-        // Run-only approvals take the strict policy lock and report ApplyDecision's error. The
-        // general path below returns Ok whatever ApplyDecision reports.
+        // Run-only approvals take the strict policy lock; both paths report ApplyDecision's error.
         if (payload.Approved && pending?.RunOnly == true)
         {
             lock (_store.StrictPolicyLock)
@@ -732,8 +732,8 @@ public sealed class PipeDispatcher
             }
         }
 
-        _approval.ApplyDecision(payload.RequestId, payload.Approved, note, false);
-        return PipeReply.Ok2(new { ok = true });
+        var error = _approval.ApplyDecision(payload.RequestId, payload.Approved, note, false);
+        return error is null ? PipeReply.Ok2(new { ok = true }) : PipeReply.Fail(error);
     }
 
     private PipeReply ApproveByCode(PipeRequest request)

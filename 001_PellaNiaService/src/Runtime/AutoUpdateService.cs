@@ -241,7 +241,7 @@ public sealed class AutoUpdateService
 
         // 同一版本在本次进程中只尝试一次，避免失败安装器反复循环打扰使用者。
         if (!_attemptedVersions.Add(manifest.Version)) return false;
-        if (Interlocked.CompareExchange(ref _upgradeRunning, 1, 0) != 0) return false;
+        if (Interlocked.CompareExchange(ref _upgradeRunning, 1, 0) != 0) { _attemptedVersions.Remove(manifest.Version); return false; }
         try
         {
             return await DownloadAndInstallAsync(manifest, isManual: false, ct);
@@ -410,14 +410,32 @@ public sealed class AutoUpdateService
         _logger.LogInformation("更新包 {Version} 校验通过，准备静默升级。", manifest.Version);
         try { await Task.Delay(800, ct); } catch { /* ignore */ }
 
-        Process.Start(new ProcessStartInfo
+        try
         {
-            FileName = targetPath,
-            Arguments = $"/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /LOG=\"" + logPath + "\"",
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = updateDir,
-        });
+            Process.Start(new ProcessStartInfo
+            {
+                FileName = targetPath,
+                Arguments = $"/VERYSILENT /SUPPRESSMSGBOXES /NORESTART /LOG=\"" + logPath + "\"",
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WorkingDirectory = updateDir,
+            });
+        }
+        catch
+        {
+            // 安装器没能启动：不会再有升级后的恢复，这里立即重新开启刚关闭的保护。
+            try { File.Delete(statePath); } catch { /* ignore */ }
+            if (restoreStrict)
+            {
+                lock (_store.StrictPolicyLock)
+                {
+                    var result = StrictPolicy.StrictSetupCommands.QuickEnable(_store.RootPath, postUpdateState.PreviousUserSid);
+                    _store.StrictProtection = new StrictPolicyController(_store.RootPath).GetStatus();
+                    if (!result.Success) _logger.LogWarning("升级安装器未启动，重新开启严格保护未完成：{Message}", result.Message);
+                }
+            }
+            throw;
+        }
         return true;
     }
 

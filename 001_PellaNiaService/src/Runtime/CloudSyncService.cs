@@ -128,7 +128,7 @@ public sealed class CloudSyncService
                         var (started, msg) = OnRemoteUpdateRequested is null
                             ? (false, "当前模式不支持远程升级。")
                             : await OnRemoteUpdateRequested();
-                        await _client.AckRemoteCommandAsync(cmd.CommandId, machineId, true, msg);
+                        await _client.AckRemoteCommandAsync(cmd.CommandId, machineId, started, msg);
                         _logger.LogInformation("已处理手机端远程一键升级指令（{Id}）：started={Started} - {Msg}", cmd.CommandId, started, msg);
                         continue;
                     }

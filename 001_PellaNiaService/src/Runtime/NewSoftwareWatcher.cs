@@ -151,7 +151,8 @@ public sealed class NewSoftwareWatcher
         foreach (var view in new[] { RegistryView.Registry64, RegistryView.Registry32 })
         {
             using var hklmRoot = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view);
-            ScanUninstallTree(hklmRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"), "HKLM", result);
+            using var uninstall = hklmRoot.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall");
+            ScanUninstallTree(uninstall, "HKLM", result);
         }
 
         using var hku = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default);

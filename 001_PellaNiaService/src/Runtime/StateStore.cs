@@ -231,7 +231,10 @@ public sealed class StateStore
     /// <summary>
     /// Compares local dates, so events are counted by the machine's calendar day.
     /// </summary>
-    public int BlockedToday() => Events.Count(e => e.Time.Date == DateTime.Today);
+    public int BlockedToday() { lock (_lock) return Events.Count(e => e.Time.Date == DateTime.Today); }
+
+    /// <summary>The newest events, copied under the lock that AddEvent writes under.</summary>
+    public List<BlockedEvent> RecentEvents(int count) { lock (_lock) return Events.Take(count).ToList(); }
 
     public bool IsWhitelistedProcessName(string processName)
     {

@@ -67,6 +67,11 @@ internal sealed partial class ControlledDeployment
             if (attributes.Any(value => (value & 0x2000) != 0))
                 throw new InvalidDataException("MSI 依赖包外文件，无法后台安装。");
         }
+        catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException is System.Runtime.InteropServices.COMException inner)
+        {
+            // OpenDatabase through InvokeMember wraps the COM failure; callers expect the COMException.
+            System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(inner);
+        }
         finally
         {
             // Both COM objects are released even when a check throws, so the package file is not
@@ -82,7 +87,7 @@ internal sealed partial class ControlledDeployment
         {
             using var stream = File.OpenRead(path);
             Span<byte> prefix = stackalloc byte[8];
-            // Throws EndOfStreamException for files shorter than 8 bytes; only COMException is
+            // Throws EndOfStreamException for files shorter than 8 bytes; only COM failures are
             // wrapped below.
             stream.ReadExactly(prefix);
             if (Path.GetExtension(path).Equals(".exe", StringComparison.OrdinalIgnoreCase))
@@ -111,7 +116,8 @@ internal sealed partial class ControlledDeployment
                 System.Runtime.InteropServices.Marshal.FinalReleaseComObject(installer);
             }
         }
-        catch (System.Runtime.InteropServices.COMException ex)
+        catch (Exception ex) when (ex is System.Runtime.InteropServices.COMException
+            or System.Reflection.TargetInvocationException { InnerException: System.Runtime.InteropServices.COMException })
         {
             throw new InvalidDataException("无法读取离线 MSI 安装数据库。", ex);
         }

@@ -151,7 +151,7 @@ internal sealed partial class ControlledDeployment
     {
         if (!request.RequiresGuardianInstall || !request.IsPermitActive || request.UserSid != sid
             || Path.GetExtension(request.FilePath).ToLowerInvariant() is not (".msi" or ".exe")
-            || Path.GetExtension(request.FilePath) == ".exe" && request.ApprovalMode != RequestApprovalMode.CloudAutomatic) return false;
+            || Path.GetExtension(request.FilePath).Equals(".exe", StringComparison.OrdinalIgnoreCase) && request.ApprovalMode != RequestApprovalMode.CloudAutomatic) return false;
         StrictPolicy.StrictDirectory.RequireTrusted(Root);
         using var _ = Lock();
         bool remote = request.RemoteDeployment;

@@ -62,7 +62,7 @@ internal static class RemoteNativeProcess
                 using (var identity = new WindowsIdentity(raw.DangerousGetHandle()))
                     sessions.Add(new InstallSession((int)session.Id,
                         identity.User!.Value,
-                        identity.Groups?.Any(group => group.Value == "S-1-5-32-544") == true,
+                        InAdministrators(identity),
                         session.State == 0));
             }
             return sessions;
@@ -208,7 +208,7 @@ internal static class RemoteNativeProcess
                 // Only the 0x8 cap is kept, which removes kill-on-close. Processes the installer
                 // left running then survive when the job handle is disposed at the end of this
                 // method.
-                limits = new ExtendedLimits { Basic = new BasicLimits { Flags = 8 } };
+                limits = new ExtendedLimits { Basic = new BasicLimits { Flags = 8, ActiveProcesses = 128 } };
                 SetInformationJobObject(job, 9, ref limits,
                     (uint)Marshal.SizeOf<ExtendedLimits>());
                 // Setting this flag keeps the finally block from terminating the job that was just
@@ -303,8 +303,7 @@ internal static class RemoteNativeProcess
         {
             // Outside single-account state, the session token must not belong to a member of
             // Administrators.
-            if (identity.User?.Value != sid || (!singleAccount
-                && identity.Groups?.Any(group => group.Value == "S-1-5-32-544") == true))
+            if (identity.User?.Value != sid || (!singleAccount && InAdministrators(identity)))
                 throw new UnauthorizedAccessException("安装会话不属于获批账户。");
             SafeAccessTokenHandle restricted;
             if (approvedInstaller && !singleAccount)
@@ -327,6 +326,12 @@ internal static class RemoteNativeProcess
             return restricted;
         }
     }
+    /// <summary>
+    /// Groups lists only enabled groups; a token filtered by User Account Control holds
+    /// Administrators as deny-only, which the claims still show.
+    /// </summary>
+    private static bool InAdministrators(WindowsIdentity identity) => identity.Claims.Any(claim =>
+        claim.Value == "S-1-5-32-544" && claim.Type is System.Security.Claims.ClaimTypes.GroupSid or System.Security.Claims.ClaimTypes.DenyOnlySid);
     private static SafeAccessTokenHandle AdministratorToken(SafeAccessTokenHandle original, int session)
     {
         // The supplied token must belong to an administrator and must not be SYSTEM.

@@ -88,13 +88,16 @@ public static class StrictSetupCommands
                 // Leave a flag so the official update rules are added in the background.
                 try { File.WriteAllText(Path.Combine(root, "pending-official-updates.flag"), DateTime.UtcNow.ToString("O")); } catch { }
             }
-            else if (!StrictPolicyController.HasState(root))
+            else
             {
-                // With nothing to adopt and no existing state, an empty whitelist is audited and
-                // then enforced, so only the always-trusted programs stay runnable.
-                var audit = Audit(root, targetSid, Array.Empty<string>());
-                if (!audit.Success) return audit;
-                
+                // With nothing to adopt and no existing state, an empty whitelist is audited first;
+                // the policy is then enforced, so only the always-trusted programs stay runnable.
+                if (!StrictPolicyController.HasState(root))
+                {
+                    var audit = Audit(root, targetSid, Array.Empty<string>());
+                    if (!audit.Success) return audit;
+                }
+
                 var enforce = c.Enforce();
                 if (!enforce.Success) return enforce;
                 try { File.WriteAllText(Path.Combine(root, "pending-official-updates.flag"), DateTime.UtcNow.ToString("O")); } catch { }

@@ -217,12 +217,15 @@ public class OutsideServerTests(StandInFixture standIn) : IClassFixture<StandInF
         var machine = host.Store.Config.MachineId;
         var reset = await standIn.GuardianAsync(HttpMethod.Post, "/guardian/commands", new { machineId = machine, action = "reset_guardian_password", password = "from-phone-1" });
         var pause = await standIn.GuardianAsync(HttpMethod.Post, "/guardian/commands", new { machineId = machine, action = "pause_maintenance", minutes = 30 });
+        // No upgrade was started, so the phone is not told that it was.
+        var upgrade = await standIn.GuardianAsync(HttpMethod.Post, "/guardian/commands", new { machineId = machine, action = "remote_update" });
 
         await host.Cloud.SyncOnceAsync();
         Assert.True(PasswordHasher.Verify("from-phone-1", host.Store.Config.GuardianPasswordHash!));
         var acks = standIn.Server.Cloud.Acks.Where(a => a.MachineId == machine).ToDictionary(a => a.CommandId);
         Assert.True(acks[reset.GetProperty("commandId").GetString()!].Ok);
         Assert.False(acks[pause.GetProperty("commandId").GetString()!].Ok);
+        Assert.False(acks[upgrade.GetProperty("commandId").GetString()!].Ok);
         Assert.DoesNotContain(standIn.Server.Cloud.PendingCommands, c => c.DeviceId == machine);
     }
 
