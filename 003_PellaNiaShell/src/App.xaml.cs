@@ -105,7 +105,8 @@ public partial class App : System.Windows.Application
         Hub.StatusRefreshed -= ShowFirstRunSetup;
         if (!Hub.Status.Status.PasswordSet)
         {
-            new FirstRunWizardWindow("").Show();
+            // StatusRefreshed may be raised off the UI thread, where no window can be created.
+            Current.Dispatcher.Invoke(() => new FirstRunWizardWindow("").Show());
         }
     }
 

@@ -186,7 +186,8 @@ public sealed class ShellHub
                     break;
                 case BlockAction.AutoAllowed:
                     var req = data.Requests.FirstOrDefault(r => r.Id == evt.RequestId);
-                    if (req is not null && !req.RequiresGuardianInstall && File.Exists(req.FilePath)
+                    if (req is not null && req.ApprovalMode != RequestApprovalMode.CloudAutomatic
+                        && !req.RequiresGuardianInstall && File.Exists(req.FilePath)
                         && _notifiedRequests.Add("ready:" + req.Id))
                         InstallReady?.Invoke(req);
                     break;
