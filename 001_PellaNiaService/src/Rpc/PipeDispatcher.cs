@@ -57,17 +57,17 @@ public sealed class PipeDispatcher
             "set-config" => Guard(request, SetConfig),
             "set-password" => SetPassword(request),
             "verify-password" => VerifyPassword(request),
-            "get-whitelist" => PipeReply.Ok2(_store.Whitelist),
+            "get-whitelist" => PipeReply.Success(_store.Whitelist),
             "save-whitelist-entry" => Guard(request, SaveWhitelistEntry),
             "remove-whitelist" => Guard(request, RemoveWhitelist),
-            "get-requests" => PipeReply.Ok2(_approval.RecentRequestViews(50)),
+            "get-requests" => PipeReply.Success(_approval.RecentRequestViews(50)),
             "get-request" => GetRequest(request),
             "create-request" => CreateRequest(request),
             "cancel-request" => CancelRequest(request),
             "decide-request" => Guard(request, DecideRequest),
             "approve-by-code" => ApproveByCode(request),
-            "get-events" => PipeReply.Ok2(_store.RecentEvents(100)),
-            "get-software" => PipeReply.Ok2(_store.Software.Take(100).ToList()),
+            "get-events" => PipeReply.Success(_store.RecentEvents(100)),
+            "get-software" => PipeReply.Success(_store.Software.Take(100).ToList()),
             "reset-policy" => Guard(request, ResetPolicy),
             "reload-policy" => Guard(request, ReloadPolicy),
             "test-push" => Guard(request, TestPush),
@@ -91,7 +91,7 @@ public sealed class PipeDispatcher
         try
         {
             var result = _autoUpdater.CheckOnlyAsync().GetAwaiter().GetResult();
-            return PipeReply.Ok2(result);
+            return PipeReply.Success(result);
         }
         catch (Exception ex)
         {
@@ -105,7 +105,7 @@ public sealed class PipeDispatcher
         try
         {
             var progress = _autoUpdater.StartManualUpdate();
-            return PipeReply.Ok2(progress);
+            return PipeReply.Success(progress);
         }
         catch (Exception ex)
         {
@@ -117,9 +117,9 @@ public sealed class PipeDispatcher
     {
         if (_autoUpdater == null)
         {
-            return PipeReply.Ok2(new UpdateProgressView { State = "idle", Percent = 0, Message = "就绪" });
+            return PipeReply.Success(new UpdateProgressView { State = "idle", Percent = 0, Message = "就绪" });
         }
-        return PipeReply.Ok2(_autoUpdater.GetProgress());
+        return PipeReply.Success(_autoUpdater.GetProgress());
     }
 
     private PipeReply ExportDiagnostics(PipeRequest _)
@@ -244,7 +244,7 @@ public sealed class PipeDispatcher
             LogFiles = logs
         };
 
-        return PipeReply.Ok2(view);
+        return PipeReply.Success(view);
     }
 
     private PipeReply TestVirusTotal(PipeRequest request)
@@ -265,7 +265,7 @@ public sealed class PipeDispatcher
         {
             return PipeReply.Fail(message);
         }
-        return PipeReply.Ok2(new { message });
+        return PipeReply.Success(new { message });
     }
 
     /// <summary>
@@ -319,7 +319,7 @@ public sealed class PipeDispatcher
                 _store.StrictProtection = controller.GetStatus();
             }
             return result.Success
-                ? PipeReply.Ok2(new { status = result.Status, message = result.Message })
+                ? PipeReply.Success(new { status = result.Status, message = result.Message })
                 : PipeReply.Fail(result.Message);
         }
         catch (Exception ex)
@@ -342,7 +342,7 @@ public sealed class PipeDispatcher
                 _store.StrictProtection = controller.GetStatus();
             }
             return result.Success
-                ? PipeReply.Ok2(new { status = result.Status, message = result.Message })
+                ? PipeReply.Success(new { status = result.Status, message = result.Message })
                 : PipeReply.Fail(result.Message);
         }
         catch (Exception ex)
@@ -387,7 +387,7 @@ public sealed class PipeDispatcher
 
             var json = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             var account = JsonSerializer.Deserialize<AccountOverviewView>(json, Json);
-            return account is null ? PipeReply.Fail("云端返回的账户数据格式无效。") : PipeReply.Ok2(account);
+            return account is null ? PipeReply.Fail("云端返回的账户数据格式无效。") : PipeReply.Success(account);
         }
         catch (Exception ex)
         {
@@ -422,7 +422,7 @@ public sealed class PipeDispatcher
             var data = JsonSerializer.Deserialize<CloudAdminConfigView>(json, Json);
             return data is null
                 ? PipeReply.Fail("云端返回的配置格式无效。")
-                : PipeReply.Ok2(data);
+                : PipeReply.Success(data);
         }
         catch (Exception ex)
         {
@@ -463,7 +463,7 @@ public sealed class PipeDispatcher
                 return PipeReply.Fail($"云端保存失败（HTTP {(int)response.StatusCode}），请核对服务地址与家庭密钥。");
             }
 
-            return PipeReply.Ok2(new { saved = true, message = "云端公众号与 AI 设置已保存并即时生效。" });
+            return PipeReply.Success(new { saved = true, message = "云端公众号与 AI 设置已保存并即时生效。" });
         }
         catch (Exception ex)
         {
@@ -508,7 +508,7 @@ public sealed class PipeDispatcher
             BlockedToday: _store.BlockedToday(),
             ServiceVersion: "0.3.39");
         var events = _store.RecentEvents(10);
-        return PipeReply.Ok2(new StatusData
+        return PipeReply.Success(new StatusData
         {
             Status = status,
             StrictProtection = _store.StrictProtection,
@@ -521,7 +521,7 @@ public sealed class PipeDispatcher
     private PipeReply GetConfig()
     {
         var cfg = _store.Config;
-        return PipeReply.Ok2(new ConfigView
+        return PipeReply.Success(new ConfigView
         {
             MachineId = cfg.MachineId,
             MachineName = cfg.MachineName,
@@ -612,7 +612,7 @@ public sealed class PipeDispatcher
         {
             return PipeReply.Fail("配置已保存，但部分规则写入失败：" + string.Join("；", apply.Problems));
         }
-        return PipeReply.Ok2(GetConfigView());
+        return PipeReply.Success(GetConfigView());
     }
 
     private ConfigView GetConfigView()
@@ -635,7 +635,7 @@ public sealed class PipeDispatcher
             return PipeReply.Fail("当前守护人密码不正确");
         _store.MutateConfig(c => c.GuardianPasswordHash = PasswordHasher.Hash(payload.NewPassword));
         _logger.LogInformation("守护人密码已更新");
-        return PipeReply.Ok2(new { ok = true });
+        return PipeReply.Success(new { ok = true });
     }
 
     private PipeReply VerifyPassword(PipeRequest request)
@@ -643,7 +643,7 @@ public sealed class PipeDispatcher
         var ok = PasswordOk(request);
         // A wrong password still returns Ok; the answer is in the result flag rather than in a
         // failure reply.
-        return PipeReply.Ok2(new VerifyPasswordResult(ok));
+        return PipeReply.Success(new VerifyPasswordResult(ok));
     }
 
     private PipeReply SaveWhitelistEntry(PipeRequest request)
@@ -661,7 +661,7 @@ public sealed class PipeDispatcher
         // Changing the allow-list revokes the automatic temporary permits, so old grants do not
         // outlive the rule change.
         _approval.RevokeAutoPermits();
-        return PipeReply.Ok2(_store.Whitelist);
+        return PipeReply.Success(_store.Whitelist);
     }
 
     private PipeReply RemoveWhitelist(PipeRequest request)
@@ -674,7 +674,7 @@ public sealed class PipeDispatcher
         _store.SaveWhitelist();
         _engine.Apply();
         _approval.RevokeAutoPermits();
-        return PipeReply.Ok2(_store.Whitelist);
+        return PipeReply.Success(_store.Whitelist);
     }
 
     private PipeReply CreateRequest(PipeRequest request)
@@ -690,14 +690,14 @@ public sealed class PipeDispatcher
         var req = _approval.CreateRequestFromUi(payload.FilePath, payload.SoftwareName, payload.PublisherHint);
         return req is null
             ? PipeReply.Fail("该文件不存在或无需申请")
-            : PipeReply.Ok2(InstallRequestView.From(req));
+            : PipeReply.Success(InstallRequestView.From(req));
     }
 
     private PipeReply GetRequest(PipeRequest request)
     {
         var payload = Deserialize<RequestIdPayload>(request);
         var req = payload is null ? null : _approval.RequestView(payload.RequestId);
-        return req is null ? PipeReply.Fail("申请不存在") : PipeReply.Ok2(req);
+        return req is null ? PipeReply.Fail("申请不存在") : PipeReply.Success(req);
     }
 
     private PipeReply CancelRequest(PipeRequest request)
@@ -705,7 +705,7 @@ public sealed class PipeDispatcher
         var payload = Deserialize<CancelRequestPayload>(request);
         if (payload is null) return PipeReply.Fail("参数错误");
         _approval.Cancel(payload.RequestId);
-        return PipeReply.Ok2(new { ok = true });
+        return PipeReply.Success(new { ok = true });
     }
 
     private PipeReply DecideRequest(PipeRequest request)
@@ -728,12 +728,12 @@ public sealed class PipeDispatcher
             lock (_store.StrictPolicyLock)
             {
                 var decisionError = _approval.ApplyDecision(payload.RequestId, approved: true, note: note, pendingOnly: false);
-                return decisionError is null ? PipeReply.Ok2(new { ok = true }) : PipeReply.Fail(decisionError);
+                return decisionError is null ? PipeReply.Success(new { ok = true }) : PipeReply.Fail(decisionError);
             }
         }
 
         var error = _approval.ApplyDecision(payload.RequestId, payload.Approved, note, false);
-        return error is null ? PipeReply.Ok2(new { ok = true }) : PipeReply.Fail(error);
+        return error is null ? PipeReply.Success(new { ok = true }) : PipeReply.Fail(error);
     }
 
     private PipeReply ApproveByCode(PipeRequest request)
@@ -743,7 +743,7 @@ public sealed class PipeDispatcher
             return PipeReply.Fail("请输入 6 位开通码");
 
         var (view, error) = _approval.ApproveByCode(payload.RequestId, payload.Code.Trim(), null);
-        return view is null ? PipeReply.Fail(error) : PipeReply.Ok2(view);
+        return view is null ? PipeReply.Fail(error) : PipeReply.Success(view);
     }
 
     /// <summary>老人账户上传的安装包（/strict-request）。暂存失败的异常交给本地 API 映射为 413 或 507。</summary>
@@ -753,7 +753,7 @@ public sealed class PipeDispatcher
         if (protection.Mode != "enforced" || protection.UserSid != sid)
             return PipeReply.Fail("请切换到受严格保护的老人账户后再提交安装包。");
         var request = _approval.CreateStrictRequest(body, fileName, sid, contentLength, downloadHost, sourcePath);
-        return PipeReply.Ok2(InstallRequestView.From(request));
+        return PipeReply.Success(InstallRequestView.From(request));
     }
 
     internal PipeReply SubmitRunRequest(RunRequestPayload payload, string sid)
@@ -772,7 +772,7 @@ public sealed class PipeDispatcher
             PellaNia.Service.StrictPolicy.StrictDirectory.RequireTrustedFile(Path.Combine(_store.RootPath, "events.json"));
             PellaNia.Service.StrictPolicy.StrictDirectory.RequireTrustedFile(Path.Combine(_store.RootPath, "requests.json"));
             PellaNia.Service.StrictPolicy.StrictDirectory.RequireTrustedFile(Path.Combine(_store.RootPath, "requests.json.tmp"));
-            return PipeReply.Ok2(InstallRequestView.From(_approval.CreateRunRequest(payload.EventId, sid)));
+            return PipeReply.Success(InstallRequestView.From(_approval.CreateRunRequest(payload.EventId, sid)));
         }
         catch (Exception ex) when (ex is IOException or ArgumentException or InvalidOperationException or UnauthorizedAccessException)
         {
@@ -815,7 +815,7 @@ public sealed class PipeDispatcher
                 var (approved, approvalError) = _approval.ApproveByCode(pending.Id, payload.Code, sid);
                 return approved is null
                     ? PipeReply.Fail(approvalError)
-                    : PipeReply.Ok2(new StrictCodeLaunchData(approved, null, false));
+                    : PipeReply.Success(new StrictCodeLaunchData(approved, null, false));
             }
         }
 
@@ -833,11 +833,11 @@ public sealed class PipeDispatcher
                 if (pending.InstallAsOriginalUser)
                 {
                     _userInstall.Queue(pending, sid);
-                    return PipeReply.Ok2(new StrictCodeLaunchData(view, null, true));
+                    return PipeReply.Success(new StrictCodeLaunchData(view, null, true));
                 }
                 if (_deployment.TryQueue(pending, sid))
                 {
-                    return PipeReply.Ok2(new StrictCodeLaunchData(view, null, true));
+                    return PipeReply.Success(new StrictCodeLaunchData(view, null, true));
                 }
                 if (pending.RemoteDeployment)
                 {
@@ -847,7 +847,7 @@ public sealed class PipeDispatcher
                     return PipeReply.Fail("后台安装授权已撤销或暂不可用，请联系家属。");
                 }
 
-                return PipeReply.Ok2(new StrictCodeLaunchData(
+                return PipeReply.Success(new StrictCodeLaunchData(
                     view,
                     _codeInstall.Prepare(pending, sid),
                     false));
@@ -871,7 +871,7 @@ public sealed class PipeDispatcher
         {
             _codeInstall.Complete(payload.RequestId, sid);
         }
-        return PipeReply.Ok2(new { });
+        return PipeReply.Success(new { });
     }
 
     internal void SweepStrictCode(bool all = false)
@@ -903,7 +903,7 @@ public sealed class PipeDispatcher
         _store.MutateConfig(c => c.ProtectionEnabled = payload?.Enable == true);
         _engine.Reset();
         _logger.LogWarning("守护人重置了防护策略");
-        return PipeReply.Ok2(new { ok = true });
+        return PipeReply.Success(new { ok = true });
     }
 
     private PipeReply ReloadPolicy(PipeRequest request)
@@ -914,7 +914,7 @@ public sealed class PipeDispatcher
             _store.StrictProtection = new PellaNia.Service.StrictPolicy.StrictPolicyController(_store.RootPath).GetStatus();
         }
         var apply = _engine.Apply();
-        return PipeReply.Ok2(new { apply.Written, apply.Removed, apply.Kept });
+        return PipeReply.Success(new { apply.Written, apply.Removed, apply.Kept });
     }
 
     /// <summary>
@@ -959,7 +959,7 @@ public sealed class PipeDispatcher
             // Success here means only that the cloud accepted the report. Receipt still has to be
             // confirmed in WeChat.
             return sent
-                ? PipeReply.Ok2(new { ok = true, message = "云端已受理测试通知，请在普通微信确认收件。此测试不会安装软件。" })
+                ? PipeReply.Success(new { ok = true, message = "云端已受理测试通知，请在普通微信确认收件。此测试不会安装软件。" })
                 : PipeReply.Fail("云端未能受理测试通知，请家属检查微信通道。");
         }
 
@@ -970,7 +970,7 @@ public sealed class PipeDispatcher
             "【电脑守护】测试消息",
             $"这是来自 **{cfg.MachineName}** 的推送测试。\n\n收到这条消息，说明微信通知配置成功 ✅\n\n以后这台电脑想安装白名单以外的软件时，您会收到类似消息（含 6 位开通码）。").GetAwaiter().GetResult();
         return ok
-            ? PipeReply.Ok2(new { ok = true, message = "已发送，请查看微信" })
+            ? PipeReply.Success(new { ok = true, message = "已发送，请查看微信" })
             : PipeReply.Fail("推送失败：" + message);
     }
 

@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace PellaNia.Core.Protocol;
 
 /// <summary>
-/// İşlem onay durumu. Exchange path'i supervise etmez (bloklama yok), ama requestId'yi
-/// izleyip kurulumun başlayıp başlamadığını ve bittiğini SID-kapsamlı olarak raporlar.
+/// Approval state of an installation. It does not supervise the install path (nothing is
+/// blocked), but follows the requestId and reports, per SID, whether the install started and finished.
 /// </summary>
 public sealed record InstallationStateView(
     Core.Models.RequestStatus ApprovalStatus,
@@ -16,11 +16,11 @@ public sealed record InstallationStateView(
     string Message,
     bool NeedsReview = false,
     bool InstallAsOriginalUser = false,
-    // Bulut otomatik yürütme zincirindeki durum; yalnız bulut otomatik onaylı isteklerde dolar, yoksa null.
+    // State in the cloud-automatic execution chain; set only for cloud-automatic approved requests, otherwise null.
     bool CloudAutomatic = false,
     string? CloudExecutionState = null);
 
-// İstek/cevap zarfları ve payload record'ları JSON'da taşınır.
+// Request and reply envelopes and payload records travel as JSON.
 
 public sealed class PipeRequest
 {
@@ -33,7 +33,7 @@ public sealed class PipeRequest
     /// record.
     /// </summary>
     public JsonElement? Payload { get; set; }
-    // Korumalı işlemler için zarfta ayrı taşınan parola; diğer istemciler null bırakır.
+    // Password carried separately in the envelope for protected operations; other clients leave it null.
     public string? Password { get; set; }
 }
 
@@ -47,23 +47,23 @@ public sealed class PipeReply
     /// Data is serialized with web defaults (camelCase names), so clients must read camelCase keys;
     /// an anonymous object { count = 2 } arrives as {"count":2}.
     /// </summary>
-    public static PipeReply Ok2(object data) => new() { Ok = true, Data = JsonSerializer.SerializeToElement(data, JsonOpts) };
+    public static PipeReply Success(object data) => new() { Ok = true, Data = JsonSerializer.SerializeToElement(data, JsonOpts) };
     /// <summary>
     /// Fail leaves Data null; callers check Ok before reading Data or Error.
     /// </summary>
     public static PipeReply Fail(string error) => new() { Ok = false, Error = error };
 
     /// <summary>
-    /// Declared after Ok2 but static field initializers run before any static member is used, so
-    /// JsonOpts is set when Ok2 first runs.
+    /// Declared after Success but static field initializers run before any static member is used, so
+    /// JsonOpts is set when Success first runs.
     /// </summary>
     private static readonly JsonSerializerOptions JsonOpts = new(JsonSerializerDefaults.Web);
 }
 
-/// <summary>VirusTotal API key doğrulama isteği payload'u.</summary>
+/// <summary>Payload of a VirusTotal API key check.</summary>
 public sealed record TestVirusTotalPayload(string ApiKey);
 
-/// <summary>Tanı dışa aktarımında dahil edilen tek bir log dosyasının özeti.</summary>
+/// <summary>Summary of one log file included in the diagnostics export.</summary>
 public sealed record DiagnosticsLogFile
 {
     public string FileName { get; init; } = "";
@@ -76,10 +76,10 @@ public sealed record DiagnosticsLogFile
 }
 
 /// <summary>
-/// Tanı dışa aktarımında KVKK-güvenli konfigürasyon özeti: anahtar/token/parola yalnızca bayrak olarak,
-/// bağlanılan aile adı, koruma ayarları ve bulut hattı (pushChannel: "none" | "relay" | "direct").
-/// VirusTotal API key'i yalnızca hasVirusTotalApiKey bayrağı olarak geçer — değeri hiçbir koşulda
-/// export'a dahil edilmez.
+/// Privacy-safe configuration summary in the diagnostics export: keys, tokens and the password
+/// appear only as flags, next to the bound family name, protection settings and the cloud line
+/// (pushChannel: "none" | "relay" | "direct"). The VirusTotal API key appears only as the
+/// hasVirusTotalApiKey flag; its value never goes into the export.
 /// </summary>
 public sealed record DiagnosticsConfigSummary
 {
