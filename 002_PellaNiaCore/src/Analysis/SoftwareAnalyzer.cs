@@ -115,18 +115,18 @@ public static class SoftwareAnalyzer
         {
             // Three or more engines is the threshold; one or two detections fall through to the
             // later rules.
-            Set(report, ConclusionLevel.Reject, $"VirusTotal {report.VirusTotal.Malicious}/{report.VirusTotal.TotalEngines} 引擎报毒");
+            Set(report, ConclusionLevel.Reject, $"VirusTotal {vt.Malicious}/{vt.TotalEngines} 引擎报毒");
             return;
         }
 
         // c) 疑似冒名：文件长得像某软件（带了白名单要求），但签名者不对
-        if (whitelistMatch?.Entry is { } wlUsed
+        if (whitelistMatch?.Entry is { } entry
             && report.SignerMatchesWhitelist is false
             && report.Signature == SignatureStatus.Valid)
         {
             // Needs SignerMatchesWhitelist to be exactly false; null (no keywords on the entry)
             // does not count as impersonation.
-            Set(report, ConclusionLevel.Reject, $"疑似冒名：文件像“{whitelistMatch.Entry.Name}”，但签名公司是“{TrimSigner(report.Signer)}”");
+            Set(report, ConclusionLevel.Reject, $"疑似冒名：文件像“{entry.Name}”，但签名公司是“{TrimSigner(report.Signer)}”");
             return;
         }
 
@@ -157,7 +157,7 @@ public static class SoftwareAnalyzer
         // g) 其它：签名有但非白名单/未知 → 谨慎确认；无签名 → 谨慎确认；
         //    查不到 hash（新软件/罕见样本）单独指出。
         var reason = report.Signature == SignatureStatus.None
-            ? $"无数字签名"
+            ? "无数字签名"
             : $"签名有效（{TrimSigner(report.Signer)}），请核实软件用途";
 
         // The rare-sample note is added for both unsigned and signed files.
@@ -189,7 +189,7 @@ public static class SoftwareAnalyzer
             && report.Conclusion == ConclusionLevel.Reject
             && report.ConclusionReason.Contains("冒名"))
         {
-            Set(report, ConclusionLevel.Caution, $"签名有效但与白名单软件的官方签名者不符");
+            Set(report, ConclusionLevel.Caution, "签名有效但与白名单软件的官方签名者不符");
         }
     }
 

@@ -13,10 +13,7 @@ public sealed class DryRunSrpRegistry : ISrpRegistry
     public sealed record PlannedOp(string Op, string Detail);
 
     public List<PlannedOp> Ops { get; } = new();
-    /// <summary>
-    /// Holds rule tags, not GUIDs, despite the property name.
-    /// </summary>
-    public HashSet<string> WrittenRuleIds { get; } = new();
+    public HashSet<string> WrittenRuleTags { get; } = new();
     public bool GlobalsEnabled { get; private set; }
 
     /// <summary>
@@ -28,7 +25,7 @@ public sealed class DryRunSrpRegistry : ISrpRegistry
     public void WriteRule(SrpRule rule)
     {
         Ops.Add(new PlannedOp("write-rule", $"{rule.Level}/{rule.Kind} [{rule.Tag}] {(rule.Kind == SrpRuleKind.Path ? rule.PathPattern : rule.Hash?.Length + " bytes")}"));
-        WrittenRuleIds.Add(rule.Tag);
+        WrittenRuleTags.Add(rule.Tag);
     }
 
     public void DeleteRule(Guid ruleId, SafetyLevel level, SrpRuleKind kind) =>

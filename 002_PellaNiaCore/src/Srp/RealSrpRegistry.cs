@@ -152,7 +152,7 @@ public sealed class RealSrpRegistry : ISrpRegistry
             // The ownership marker is written before the policy values so a later disable
             // recognises them as ours.
             target.SetValue(GlobalsOwner, 1, RegistryValueKind.DWord);
-            target.SetValue("DefaultLevel", 0x40000, RegistryValueKind.DWord);
+            target.SetValue("DefaultLevel", (int)SafetyLevel.Unrestricted, RegistryValueKind.DWord);
             target.SetValue("TransparentEnabled", 1, RegistryValueKind.DWord);
         }
     }

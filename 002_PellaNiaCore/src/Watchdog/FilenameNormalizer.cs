@@ -18,10 +18,10 @@ public static partial class FilenameNormalizer
     public static string Normalize(string fileName)
     {
         var n = Path.GetFileNameWithoutExtension(fileName);
-        n = DigitsRegex().Replace(n, "");
+        n = VersionNoiseRegex().Replace(n, "");
         return n.ToLowerInvariant().Trim();
     }
 
     [GeneratedRegex(@"[\d]+(\.[\d]+)*|x64|x86|arm64|win\d+|官方版|正式版|最新版|绿色版|中文版", RegexOptions.IgnoreCase)]
-    private static partial Regex DigitsRegex();
+    private static partial Regex VersionNoiseRegex();
 }
