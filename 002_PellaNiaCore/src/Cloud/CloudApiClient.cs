@@ -102,9 +102,8 @@ public sealed class CloudApiClient(HttpClient http)
         if (!Ready) return null;
         try
         {
-            // The app version sent with every poll is fixed in this string and must be updated by
-            // hand.
-            using var request = JsonRequest(HttpMethod.Get, $"{BaseUrl.TrimEnd('/')}/api/commands?machineId={Uri.EscapeDataString(machineId)}&appVersion=0.3.39", null);
+            // Every poll sends the app version.
+            using var request = JsonRequest(HttpMethod.Get, $"{BaseUrl.TrimEnd('/')}/api/commands?machineId={Uri.EscapeDataString(machineId)}&appVersion={Protocol.Brand.Version}", null);
             using var response = await _http.SendAsync(request);
             if (!response.IsSuccessStatusCode) return null;
             return await response.Content.ReadFromJsonAsync<List<CloudRemoteCommand>>(Json);

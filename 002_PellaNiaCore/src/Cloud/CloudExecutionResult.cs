@@ -4,9 +4,9 @@ using PellaNia.Core.Models;
 using PellaNia.Core.Security;
 
 /// <summary>
-/// Version defaults to "0.3.39" when the caller leaves it out.
+/// Version defaults to the app's own version when the caller leaves it out.
 /// </summary>
-public sealed record CloudCapabilities(int AutomaticApprovalVersion,bool NotificationsConfigured,string Version="0.3.39");
+public sealed record CloudCapabilities(int AutomaticApprovalVersion,bool NotificationsConfigured,string Version=Protocol.Brand.Version);
 /// <summary>
 /// Defaults describe a manual installation request, so a result without those fields reads as
 /// manual approval; nullable ExitCode marks no exit code.
