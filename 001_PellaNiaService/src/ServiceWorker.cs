@@ -76,7 +76,7 @@ public sealed class ServiceWorker : BackgroundService {
     /// channel. Only SRP, the watchers, the cloud and the pipe and API servers run.
     /// </summary>
     protected override async Task ExecuteAsync(CancellationToken stoppingToken) {
-        _logger.LogInformation("PellaNia 服务启动 v{Version}（SRP 干跑：{DryRun}）", "0.3.39", _args.DryRun);
+        _logger.LogInformation("PellaNia 服务启动 v{Version}（SRP 干跑：{DryRun}）", Brand.Version, _args.DryRun);
         if (!_args.DryRun) {
             // 加固数据目录的访问控制
             NewSoftwareWatcher.TryHardenDataFolderAcl();
@@ -245,9 +245,8 @@ public sealed class ServiceWorker : BackgroundService {
                 if (strict != null) {
                     // This snapshot is taken before the resume so a mode change can be detected
                     // afterwards.
-                    var mgrSnapStrict = _store.StrictProtection;
-                    object lockObj1 = _store.StrictPolicyLock;
-                    lock (lockObj1) {
+                    var strictBeforeResume = _store.StrictProtection;
+                    lock (_store.StrictPolicyLock) {
                         try {
                             var resumeResult = strict.TryAutoResumeIfExpired();
                             if (resumeResult != null && resumeResult.Success) {
@@ -260,7 +259,7 @@ public sealed class ServiceWorker : BackgroundService {
                     }
                     // The mode comparison runs outside the lock. A changed mode reapplies SRP and,
                     // if strict is now enforced, starts the AppLocker listener again.
-                    if (mgrSnapStrict.Mode != _store.StrictProtection.Mode) {
+                    if (strictBeforeResume.Mode != _store.StrictProtection.Mode) {
                         // 模式变化后重新应用策略
                         srpEngine.Apply();
                         if (_store.StrictEnforced) {

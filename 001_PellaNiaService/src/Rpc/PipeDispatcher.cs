@@ -207,7 +207,7 @@ public sealed class PipeDispatcher
         var view = new DiagnosticsSnapshotView
         {
             GeneratedAtUtc = DateTime.UtcNow,
-            AppVersion = "0.3.39",
+            AppVersion = Brand.Version,
             OsVersion = Environment.OSVersion.ToString(),
             RuntimeVersion = Environment.Version.ToString(),
             StrictMode = policy.Mode,
@@ -506,7 +506,7 @@ public sealed class PipeDispatcher
             WhitelistCount: _store.Whitelist.Count,
             PendingCount: _approval.PendingCount(),
             BlockedToday: _store.BlockedToday(),
-            ServiceVersion: "0.3.39");
+            ServiceVersion: Brand.Version);
         var events = _store.RecentEvents(10);
         return PipeReply.Success(new StatusData
         {

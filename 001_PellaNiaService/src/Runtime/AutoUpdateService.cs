@@ -14,7 +14,7 @@ namespace PellaNia.Service.Runtime;
 /// <summary>
 /// 终端客户端自动更新：使用设备绑定令牌访问云端，验证 SHA-256 与官方签名后
 /// 静默安装更新包（/VERYSILENT）。
-/// <para>v0.3.39：增加 <see cref="HandlePostUpdateRecoveryAsync"/>，用户或自动升级
+/// <para>增加 <see cref="HandlePostUpdateRecoveryAsync"/>，用户或自动升级
 /// 静默覆盖安装后，若更新前已开启<b>严格保护</b>将自动重新开启；<see cref="StartManualUpdate"/>
 /// 暴露进度供托盘图标与 Dashboard 更新卡片实时展示。</para></summary>
 public sealed class AutoUpdateService
@@ -347,7 +347,7 @@ public sealed class AutoUpdateService
         else
             File.Move(tempPath, targetPath);
 
-        // v0.3.39：记录升级前的严格保护状态，供升级完成后由 Service 自动恢复。
+        // 记录升级前的严格保护状态，供升级完成后由 Service 自动恢复。
         var hasPolicy = StrictPolicyController.HasState(_store.RootPath);
         var restoreStrict = hasPolicy
             && (_store.StrictProtection.Mode == "enforced" || _store.StrictProtection.Mode == "paused");
@@ -440,7 +440,7 @@ public sealed class AutoUpdateService
     }
 
     /// <summary>
-    /// v0.3.39：升级后自动恢复入口（Service 启动阶段调用）。读取升级前写入的恢复状态：
+    /// 升级后自动恢复入口（Service 启动阶段调用）。读取升级前写入的恢复状态：
     /// 1) 拉起 Shell 托盘（恢复提示图标与实时进度展示）；2) 若严格保护升级前已开启，
     /// 自动重新创建保护并提示"已升级至 vX，保护已自动恢复"。
     /// </summary>

@@ -11,8 +11,8 @@ internal sealed partial class ControlledDeployment
         var executable = Environment.ProcessPath ??
                        throw new InvalidOperationException("无法定位已安装的守护服务。");
         using var installed = StrictDirectory.OpenInstalledExecutable(executable);
-        dynamic schedulerType = Scheduler();
-        dynamic root = schedulerType.GetFolder(@"\");
+        dynamic scheduler = Scheduler();
+        dynamic root = scheduler.GetFolder(@"\");
         var existing = GetTask(root);
         // Scheduler state 2 is queued and 4 is running; re-registering then would replace the
         // definition under an active worker.
@@ -22,14 +22,13 @@ internal sealed partial class ControlledDeployment
             throw new InvalidOperationException("正在后台安装，请稍后登记。");
         }
 
-        const int userLogon = 22;
-        const int tasksRunOnlyIfLoggedOn = 2;
+        const int createOrUpdateWithoutPrincipalAce = 22;
         const int highestPrivileges = 1;
-        const int taskLogonType = 2;
+        const int s4uLogon = 2;
 
-        dynamic definition = schedulerType.NewTask(0);
+        dynamic definition = scheduler.NewTask(0);
         definition.Principal.UserId = sid;
-        definition.Principal.LogonType = taskLogonType;
+        definition.Principal.LogonType = s4uLogon;
         definition.Principal.RunLevel = highestPrivileges;
         // 1 queues a second start behind the running instance rather than running both.
         definition.Settings.MultipleInstances = 1;
@@ -46,10 +45,10 @@ internal sealed partial class ControlledDeployment
         root.RegisterTaskDefinition(
             TaskName,
             definition,
-            userLogon,
+            createOrUpdateWithoutPrincipalAce,
             sid,
             null,
-            tasksRunOnlyIfLoggedOn,
+            s4uLogon,
             TaskSecurity);
     }
 }

@@ -149,14 +149,14 @@ internal sealed partial class ControlledDeployment
             var oldImage = cloudApproved ? InstallationSnapshot.Capture(oldRoots) : null;
             var startInfo = new ProcessStartInfo(command) { UseShellExecute = false, CreateNoWindow = true, WorkingDirectory = Environment.SystemDirectory };
             foreach (var arg in args) startInfo.ArgumentList.Add(arg);
-            using var job2 = CreateKillOnCloseJob();
+            using var jobObject = CreateKillOnCloseJob();
             using var process = Process.Start(startInfo) ?? throw new InvalidOperationException("安装程序未能启动。");
             try
             {
                 // The installer is placed in the job right after it starts. Anything it spawns
                 // from then on joins the job, so the timeout, revocation and final termination
                 // reach the whole process tree and not only the first process.
-                AssignProcessToJobObject(job2, process.Handle);
+                AssignProcessToJobObject(jobObject, process.Handle);
                 var identity = ReadInstallerIdentity(process);
                 WriteWorkerEvidence(workerPath, new(job.RequestId, workerSid, Process.GetCurrentProcess().SessionId, Environment.ProcessId, process.Id, WindowsIdentity.GetCurrent().IsSystem, DateTime.UtcNow, identity.Evidence, identity.Elevated));
                 // The result file is marked started before the long wait, so the requester can see
@@ -167,16 +167,16 @@ internal sealed partial class ControlledDeployment
                 {
                     // Termination uses 0xC000013A, the NTSTATUS code for a control-C exit, so a
                     // stopped installer is not reported with a success code.
-                    if (timeout.Elapsed >= SilentInstallTimeout) { TerminateJobObject(job2, 0xC000013A); throw new TimeoutException("后台静默安装超过 15 分钟未结束（安装包可能在后台弹出隐藏窗口或卡住），已停止进程。"); }
+                    if (timeout.Elapsed >= SilentInstallTimeout) { TerminateJobObject(jobObject, 0xC000013A); throw new TimeoutException("后台静默安装超过 15 分钟未结束（安装包可能在后台弹出隐藏窗口或卡住），已停止进程。"); }
                     // Revocation is checked every two-second poll. An installer that is already
                     // running stops within one poll after approval, protection mode or remote
                     // authorization changes.
-                    if (!IsStillAuthorized(job)) { TerminateJobObject(job2, 0xC000013A); throw new InvalidOperationException("安装授权已撤销或保护状态已变化，已停止后台安装。"); }
+                    if (!IsStillAuthorized(job)) { TerminateJobObject(jobObject, 0xC000013A); throw new InvalidOperationException("安装授权已撤销或保护状态已变化，已停止后台安装。"); }
                 }
                 var code = process.ExitCode;
                 var drain = Stopwatch.StartNew();
-                while (ActiveJobProcesses(job2) > 0 && drain.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(250);
-                _ = TerminateJobObject(job2, 0);
+                while (ActiveJobProcesses(jobObject) > 0 && drain.Elapsed < TimeSpan.FromSeconds(60)) Thread.Sleep(250);
+                _ = TerminateJobObject(jobObject, 0);
                 // 0 means success. 1641 and 3010 are the Windows Installer codes for success that
                 // needs a restart, so all three count as an installed package.
                 var success = code is 0 or 1641 or 3010;
@@ -217,7 +217,7 @@ internal sealed partial class ControlledDeployment
                 }
                 StrictInstallLauncher.WriteResult(resultPath, success, message, process.Id, success, code, allowed, false);
             }
-            finally { try { TerminateJobObject(job2, 0xC000013A); } catch { } }
+            finally { try { TerminateJobObject(jobObject, 0xC000013A); } catch { } }
         }
         catch (Exception exception) { StrictInstallLauncher.WriteResult(resultPath, false, $"后台安装失败：{exception.Message}", null, false, null, false, false); }
     }

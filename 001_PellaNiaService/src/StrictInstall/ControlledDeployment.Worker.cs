@@ -150,7 +150,7 @@ internal sealed partial class ControlledDeployment
         dynamic folder = Scheduler().GetFolder("\\");
         dynamic task = GetTask(folder)
             ?? throw new InvalidOperationException("预授权的管理员安装任务不可用，请家属重新授权。");
-        dynamic taskSid = VerifyTask(task);
+        string taskSid = VerifyTask(task);
         // The task's identity must still match the administrator recorded in the remote
         // authorization, not only the generation.
         if (!string.Equals(taskSid, authorization.AdministratorSid, StringComparison.Ordinal))
