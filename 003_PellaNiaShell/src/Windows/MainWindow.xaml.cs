@@ -19,8 +19,8 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         HeaderText.Text = "电脑守护";
-        VersionBadgeText.Text = "PellaNia 0.3.39";
-        MainUpdateVersionText.Text = "当前版本：v0.3.39";
+        VersionBadgeText.Text = $"PellaNia {Brand.Version}";
+        MainUpdateVersionText.Text = $"当前版本：v{Brand.Version}";
         // 先用缓存立即展示，再从服务端刷新，避免窗口首屏空白。
         RefreshFromHub();
         Loaded += async (_, _) =>
@@ -173,7 +173,7 @@ public partial class MainWindow : Window
             SetBanner(
                 "升级完成，正在恢复保护…",
                 "自动恢复严格保护中",
-                "已升级至 v0.3.39，后台正在自动重新开启严格保护（约 25 秒），请稍候",
+                $"已升级至 v{Brand.Version}，后台正在自动重新开启严格保护（约 25 秒），请稍候",
                 Color.FromRgb(0x00, 0x51, 0xA8),
                 Color.FromRgb(0xEB, 0xF4, 0xFF),
                 Color.FromRgb(0xCF, 0xE0, 0xF5));
@@ -657,7 +657,7 @@ public partial class MainWindow : Window
             var check = PipeClient.DataOf<UpdateCheckView>(reply);
             if (reply is not { Ok: true } || check is null)
             {
-                MainUpdateVersionText.Text = "当前版本：v0.3.39";
+                MainUpdateVersionText.Text = $"当前版本：v{Brand.Version}";
                 MainUpdateDetailText.Text = reply?.Error ?? "检查更新失败，请稍后重试。";
                 BtnMainStartUpdate.Visibility = Visibility.Collapsed;
                 return;
