@@ -243,10 +243,8 @@ public sealed class ApprovalManager
             **开通码：{request.ApprovalCode}**（{outcome}）
             不确定就拒绝：家人控制台 → 申请审批 → ✘ 拒绝
             """;
-        var (ok, err) = await DirectPusher.SendAsync(config.PushChannel, config.PushServerChanKey, config.PushPushPlusToken,
+        var (pushSucceeded, pushError) = await DirectPusher.SendAsync(config.PushChannel, config.PushServerChanKey, config.PushPushPlusToken,
             $"【电脑守护】{(request.Report?.Conclusion == ConclusionLevel.Approve ? "✅建议放行" : request.Report?.Conclusion == ConclusionLevel.Reject ? "🔴建议拒绝" : "⚠️需判断")}：{request.SoftwareName}", body);
-        var pushSucceeded = ok;
-        var pushError = err;
         // For direct deployment the push result decides the request's fate, since ApproveByCode
         // refuses codes until DirectCodeDelivered is true.
         if (request.DirectDeployment)
