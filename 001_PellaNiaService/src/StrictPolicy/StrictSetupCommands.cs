@@ -20,8 +20,8 @@ public static class StrictSetupCommands
     {
         try
         {
-            var c = new StrictPolicyController(root);
-            var status = StrictPolicyController.HasState(root) ? c.GetStatus() : null;
+            var controller = new StrictPolicyController(root);
+            var status = StrictPolicyController.HasState(root) ? controller.GetStatus() : null;
             var targetSid = status?.UserSid;
             var adoptedCount = 0;
 
@@ -30,7 +30,7 @@ public static class StrictSetupCommands
             if (status is { Mode: "enforced", UserSid: not null })
             {
                 if (!status.OfficialUpdatesEnabled)
-                    c.SetOfficialUpdates(true);
+                    controller.SetOfficialUpdates(true);
                 return new StrictPolicyResult(true, "✅ 电脑已处于严格保护状态，并已开启官方软件更新放行。",
                     new("enforced", status.UserSid, null, true, false));
             }
@@ -98,7 +98,7 @@ public static class StrictSetupCommands
                     if (!audit.Success) return audit;
                 }
 
-                var enforce = c.Enforce();
+                var enforce = controller.Enforce();
                 if (!enforce.Success) return enforce;
                 try { File.WriteAllText(Path.Combine(root, "pending-official-updates.flag"), DateTime.UtcNow.ToString("O")); } catch { }
             }
