@@ -271,28 +271,27 @@ public partial class App : System.Windows.Application
             var lines = new List<string> { "=== popup layout selftest ===" };
             try
             {
-                var w = popup;
-                lines.Add($"窗口 ActualHeight={ge(w.ActualHeight)} (MaxHeight={w.MaxHeight})");
+                lines.Add($"窗口 ActualHeight={RoundPixels(popup.ActualHeight)} (MaxHeight={popup.MaxHeight})");
                 var probes = new (string Name, FrameworkElement El)[]
                 {
-                    ("HeadText", w.HeadText),
-                    ("StateText", w.StateText),
-                    ("ReportBox", w.ReportBox),
-                    ("CodePanel", w.CodePanel),
-                    ("CodeBox", w.CodeBox),
-                    ("CodeButton", w.CodeButton),
-                    ("CancelButton", w.CancelButton),
+                    ("HeadText", popup.HeadText),
+                    ("StateText", popup.StateText),
+                    ("ReportBox", popup.ReportBox),
+                    ("CodePanel", popup.CodePanel),
+                    ("CodeBox", popup.CodeBox),
+                    ("CodeButton", popup.CodeButton),
+                    ("CancelButton", popup.CancelButton),
                 };
                 var allInside = true;
                 foreach (var (name, el) in probes)
                 {
                     // Each element's bottom-left corner is mapped into window coordinates to get
                     // its bottom edge.
-                    var bottom = el.TransformToAncestor(w).Transform(new System.Windows.Point(0, el.ActualHeight));
+                    var bottom = el.TransformToAncestor(popup).Transform(new System.Windows.Point(0, el.ActualHeight));
                     // A 1-pixel tolerance allows for rounding. In a 600-pixel window, a bottom
                     // edge at 599 passes and one at 599.5 fails.
-                    var inside = bottom.Y <= w.ActualHeight - 1.0;
-                    lines.Add($"{name,-12} bottom={ge(bottom.Y)} inside={inside} visible={el.Visibility}");
+                    var inside = bottom.Y <= popup.ActualHeight - 1.0;
+                    lines.Add($"{name,-12} bottom={RoundPixels(bottom.Y)} inside={inside} visible={el.Visibility}");
                     if (!inside) allInside = false;
                 }
                 lines.Add(allInside ? "RESULT: PASS —— 所有关键元素均在窗口内" : "RESULT: FAIL —— 有元素被裁剪！");
@@ -311,7 +310,7 @@ public partial class App : System.Windows.Application
     /// <summary>
     /// Rounds to whole pixels for the report, so that 412.6 prints as 413.
     /// </summary>
-    internal static double ge(double v) => Math.Round(v);
+    internal static double RoundPixels(double v) => Math.Round(v);
 
     internal static void TryLogError(Exception exception)
     {
